@@ -1389,4 +1389,11 @@ namespace PlayerMapLayers
         private static Minimap _sessionMap;
         private static Player _sessionPlayer;
     }
+
+    /// <summary>
+    /// The names are the config's text.
+    /// </summary>
+    internal enum RemotePinVisibility { All, SelectedPlayers, None }
+
+    internal enum PendingAction { None, Preview, Apply }
 }

@@ -151,14 +151,14 @@ internal static class CraftProjects
     {
         // Positions default to -1 and are clamped to the range -1 to 1.
         ConfigEntry<float> Position(string key) => file.Bind("Crafting", key, -1f,
-            new(L10n.Pick("Personal window position", "Position personnelle de la fenêtre"),
+            new ConfigDescription(L10n.Pick("Personal window position", "Position personnelle de la fenêtre"),
                 new AcceptableValueRange<float>(-1f, 1f)));
         Enabled = file.Bind("Crafting", "CraftingProjects", true,
             L10n.Pick("Recipe search and craft list", "Recherche de recettes et liste de fabrication"));
         Chests = file.Bind("Crafting", "NearbyChests", false, SourceTitle);
         // The range 2 to 30 matches the slider bounds in DrawSource.
         Radius = file.Bind("Crafting", "ChestRadius", 10,
-            new(RadiusTitle, new AcceptableValueRange<int>(2, 30)));
+            new ConfigDescription(RadiusTitle, new AcceptableValueRange<int>(2, 30)));
         Order = file.Bind("Crafting", "RecipeOrder", RecipeOrder.Vanilla,
             L10n.Pick("Recipe order", "Ordre des recettes"));
         Group = file.Bind("Crafting", "RecipeType", RecipeGroup.All, FilterTitle);
@@ -346,4 +346,14 @@ internal static class CraftList
             ((RectTransform)item.transform).anchoredPosition = new(0, -i * gui.m_recipeListSpace);
         }
     }
+}
+
+internal enum RecipeOrder { Vanilla, Name, Tier }
+
+/// <summary>
+/// In the order of CraftProjects.Label.
+/// </summary>
+internal enum RecipeGroup
+{
+    All, Swords, Shields, Pickaxes, Axes, Blades, Blunt, Spears, Ranged, Magic, Tools, Armour, Food, Ammo, Other
 }

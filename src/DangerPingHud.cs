@@ -488,3 +488,7 @@ internal static class DangerPingRelay
     }
     internal static bool Alive(long peer) => peer == ZNet.GetUID() ? Player.m_localPlayer != null : ZNet.instance.GetPeer(peer)?.IsReady() ?? false;
 }
+
+internal enum DangerPhase { Approx = 0, Tracking, LastSeen }
+
+internal enum DangerTargetStyle { Orbit, Diamond }

@@ -7,6 +7,7 @@ namespace PlayerMapLayers;
 readonly struct GaugeReserve {
     internal readonly float Current;
     internal readonly float Capacity;
+    internal const int Health = 0, Stamina = 1, Eitr = 2, Adrenaline = 3;
     internal GaugeReserve(float current, float capacity) { Current = current; Capacity = capacity; }
     /// <summary>
     /// Zero capacity or a negative current reads as empty. For example, 30 of 120 gives 0.25.
@@ -365,3 +366,5 @@ sealed class HammerMenuControls : MonoBehaviour {
         Display(!active);
     }
 }
+
+internal enum WarningLight { Off, Steady, Pulse }

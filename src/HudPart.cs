@@ -78,7 +78,7 @@ namespace PlayerMapLayers
 				? odin ? (health ? new(20f, 20f, 468f, 483f) : new(27f, 23f, 466f, 468f))
 				: health ? new(36f, 40f, 448f, 454f) : new(29f, 45f, 457f, 459f)
 				: new(health ? 5f : 8f, 4f, size - 13f, size - 6f);
-			if (carved && HudStyleSettings.Mount.Value >= GlobeMount.Thor)
+			if (carved && HudStyleSettings.Mount.Value >= GlobeMount.Freyja)
 			{
 				wood = HudStyleSettings.Mount.Value switch
 				{

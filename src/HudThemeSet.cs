@@ -106,9 +106,9 @@ namespace PlayerMapLayers
         internal static bool FollowsGauges(ConfigEntry<NavigationTheme> choice)
         {
             var source = NavigationSettings.SourceFor(choice).Value;
-            // Gauges always follows the gauges. Follow only does so while matched.
+            // Gauges always follows the gauges. Automatic only does so while matched.
             return source == InstrumentLook.Gauges
-                || (source == InstrumentLook.Follow && Matched);
+                || (source == InstrumentLook.Automatic && Matched);
         }
 
         internal static InstrumentStyle For(ConfigEntry<NavigationTheme> choice) =>
@@ -189,4 +189,6 @@ namespace PlayerMapLayers
             UnityEngine.GUILayout.EndHorizontal();
         }
     }
+
+    internal enum InterfaceLook { Personal, MatchGauges, Vanilla }
 }

@@ -86,3 +86,8 @@ internal sealed class InstrumentStyle
         Ink = ink;
     }
 }
+
+/// <summary>
+/// In the order of InstrumentStyle.All.
+/// </summary>
+internal enum NavigationTheme { Solar, Nordic, Compact, Marine, Frost, Ember, MidgardBronze, Odin, Olaf, Freyja, Jormungandr, Yggdrasil, Thor }

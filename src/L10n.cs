@@ -444,4 +444,9 @@ namespace PlayerMapLayers
         /// </summary>
         internal static string Pick(string english, string french) => Translate(Current, english, english, french);
     }
+
+    /// <summary>
+    /// The values index L10n.Cultures and, after French, the catalog columns.
+    /// </summary>
+    internal enum UiLanguage { English, French, Spanish, German, Russian, Chinese, TraditionalChinese }
 }

@@ -209,7 +209,7 @@ internal sealed class MapRouteHold : MonoBehaviour,UnityEngine.EventSystems.IPoi
     // A press becomes a follow once it has been held on a pin for the configured number of seconds.
     public void OnPointerDown(UnityEngine.EventSystems.PointerEventData e){
         // A second press while one is tracked is ignored.
-        if(_tracking || e.button!=CompassRoute.FollowButton.Value || !CanStart())return;
+        if(_tracking || (int)e.button!=(int)CompassRoute.FollowButton.Value || !CanStart())return;
 
         Camera? camera=e.pressEventCamera;
         float best=float.MaxValue;
@@ -230,7 +230,7 @@ internal sealed class MapRouteHold : MonoBehaviour,UnityEngine.EventSystems.IPoi
         }
         if(hit==null)return;
         _pin=hit;
-        _button=e.button;
+        _button=(MapFollowButton)e.button;
         _camera=camera;
         _start=e.position;
         _pointerId=e.pointerId;

@@ -447,4 +447,6 @@ namespace PlayerMapLayers
                 a, Alpha(a, 0f));
         }
     }
+
+    internal enum MidgardLayer { Liquid, Blade, Rage, Warning }
 }

@@ -155,7 +155,7 @@ namespace PlayerMapLayers
 					return;
 				_mount = mount;
 				bool carved = mount != GlobeMount.Off, life = _resource == 0;
-				bool aesir = mount >= GlobeMount.Thor;
+				bool aesir = mount >= GlobeMount.Freyja;
 				InstrumentStyle style = HudThemeSet.All[HudThemeSet.Index(GaugeModel.Midgard, HudMotif.Original, mount)].Instruments;
 				// Drops the first five characters of the dial name; a shorter name would throw.
 				string? aesirName = aesir ? style.Dial[5..] : null;
@@ -257,7 +257,7 @@ namespace PlayerMapLayers
 				bool critical = CombatHud.Critical(reserve);
 				bool rageCritical = _ring && CombatHud.Critical(rage);
 				_visual.alpha = CombatHud.Opacity(critical);
-				_fill.Configure(_resource == 1 ? MidgardLayer.Stamina : MidgardLayer.Fill, _resource,
+				_fill.Configure(_resource == 1 ? MidgardLayer.Blade : MidgardLayer.Liquid, _resource,
 					reserve.Fraction);
 				// Rounded up so 0.2 reads 1 and only a truly empty gauge reads 0; negative values
 				// clamp to 0.

@@ -104,7 +104,7 @@ namespace PlayerMapLayers {
 				TintedBand(rect, style.HorizonBand ?? "band_horizon", style.Midgard ? Color.white : style.Accent);
 			} else if (style.Band != null) {
 				TintedBand(rect, style.Band, (style.Midgard || !HudThemeSet.FollowsGauges(NavigationSettings.CompassTheme)) ? Color.white : style.Accent);
-			} else if (style.Theme == CompassTheme.Vanilla) {
+			} else if (style.Theme == NavigationTheme.Compact) {
 				Fill(rect, Back);
 			} else {
 				Fill(new Rect(rect.x, y + 30f, span, 1f), new Color(0.08f, 0.1f, 0.11f, 0.6f));

@@ -296,3 +296,10 @@ internal static class NavigationSettings
         file.Bind("Navigation layout", name, initial,
             new ConfigDescription(L10n.Pick("Position within the available screen space.", "Position dans l’espace disponible à l’écran."), new AcceptableValueRange<float>(0f, 1f)));
 }
+
+internal enum AltitudeView { List, Tiers }
+
+/// <summary>
+/// Automatic follows the gauges only while the HUD is matched; Gauges always does.
+/// </summary>
+internal enum InstrumentLook { Automatic, Personal, Gauges }

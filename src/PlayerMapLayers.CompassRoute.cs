@@ -354,4 +354,9 @@ namespace PlayerMapLayers
             EndHorizontal();
         }
     }
+
+    /// <summary>
+    /// Left to Middle equal PointerEventData.InputButton.
+    /// </summary>
+    internal enum MapFollowButton { Left, Right, Middle, Off }
 }

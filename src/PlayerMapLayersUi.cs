@@ -289,6 +289,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
         if (controls.Open)
         {
             if (GUILayout.Button(L10n.Pick("Back", "Retour"))) controls.Open = false;
+            controls.DrawOptions();
             WindowControls.Drag(_window.width);
             return;
         }

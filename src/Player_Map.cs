@@ -425,4 +425,13 @@ namespace PlayerMapLayers
         }
 
     }
+
+    internal enum HudMotif { Original, Runes, Bronze, Fjord, Crystal, Ash }
+
+    internal enum GaugeModel { Default, Astrolabes, Talismans, Flasks, Midgard }
+
+    /// <summary>
+    /// The four gods start at Freyja, 3, as HudThemeSet.Index and MidgardGraphic expect.
+    /// </summary>
+    internal enum GlobeMount { Off = -1, Bronze, Odin, Olaf, Freyja, Jormungandr, Yggdrasil, Thor }
 }

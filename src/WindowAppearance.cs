@@ -12,6 +12,8 @@ namespace PlayerMapLayers
         /// e.g. theme 8 gives palette 102, which reads HudThemeSet.All[2].
         /// </summary>
         private const int FirstGauge = 6;
+        // The parchment palette id.
+        internal const int Archive = (int)PanelTheme.Parchment;
 
         // 0 = vanilla; themes until FirstGauge; then one palette per gauge motif. Palettes
         // above 99 carry a gauge's own colours - metal bezel, sheet, readouts - that a
@@ -403,7 +405,7 @@ namespace PlayerMapLayers
                 {
                     // Flipping the toggle swaps between the gauge theme and the personal one.
                     source.Value = followed ? InstrumentLook.Personal
-                        : InstrumentLook.Gauge;
+                        : InstrumentLook.Gauges;
                 }
                 for (int start = 0; start < InstrumentStyle.All.Length; start += columns)
                 {
@@ -461,5 +463,14 @@ namespace PlayerMapLayers
         private static readonly Dictionary<(GUISkin, Font), GUISkin> LocalSkins =
             new Dictionary<(GUISkin, Font), GUISkin>();
         private static readonly List<Texture2D> VanillaTextures = new List<Texture2D>();
+    }
+
+    /// <summary>
+    /// 0 to 5 are plain themes; from 6 each follows HudThemeSet.All in order.
+    /// </summary>
+    internal enum PanelTheme
+    {
+        Original, Parchment, Pine, Fjord, Frost, Forge, Bars, Runes, BronzeBars, FjordBars, Crystal, Ash,
+        Astrolabes, Talismans, Flasks, MidgardBronze, Odin, Olaf, Freyja, Jormungandr, Yggdrasil, Thor
     }
 }

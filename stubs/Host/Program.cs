@@ -4,11 +4,11 @@ using StandIn;
 
 var options = SessionOptions.Parse(args);
 using var session = Session.Start(options);
-Console.WriteLine($"ready: {(options.Dedicated ? "dedicated server" : options.JoinPort.HasValue ? "client" : "single player")}, world {options.World}, game folder {options.DataDir}");
+System.Console.WriteLine($"ready: {(options.Dedicated ? "dedicated server" : options.JoinPort.HasValue ? "client" : "single player")}, world {options.World}, game folder {options.DataDir}");
 string line;
-while ((line = Console.ReadLine()) != null) {
+while ((line = System.Console.ReadLine()) != null) {
     if (line.Trim() == "quit") break;
-    try { Console.WriteLine(session.Run(line)); }
-    catch (Exception e) { Console.WriteLine($"error: {e.Message}"); }
+    try { System.Console.WriteLine(session.Run(line)); }
+    catch (Exception e) { System.Console.WriteLine($"error: {e.Message}"); }
 }
-Console.WriteLine("quit");
+System.Console.WriteLine("quit");

@@ -80,7 +80,7 @@ namespace StandIn {
         internal static void Report(Exception e) {
             if (e is TargetInvocationException { InnerException: not null } t) e = t.InnerException;
             Errors.Add(e);
-            Console.WriteLine($"[Error  : Unity Log] {e}");
+            System.Console.WriteLine($"[Error  : Unity Log] {e}");
         }
 
         static MethodInfo Find(Type type, string name) {
@@ -188,12 +188,18 @@ namespace StandIn {
             var isActive = go.activeInHierarchy;
             if (wasActive == isActive) return;
             foreach (var g in Subtree(go).ToList()) {
-                if (!g.m_activeSelf) continue;
+                if (!Reached(g, go)) continue;
                 foreach (var c in g.m_components.ToArray())
                     if (c is MonoBehaviour b && !b.m_destroyed) {
                         if (isActive) Activate(b); else Deactivate(b);
                     }
             }
+        }
+
+        /// <summary>Whether a change of the root's state reaches this object (no inactive object between them).</summary>
+        static bool Reached(GameObject g, GameObject root) {
+            for (var t = g.m_transform; t.m_go != root; t = t.m_parent) if (!t.m_go.m_activeSelf) return false;
+            return true;
         }
 
         internal static void SetEnabled(Behaviour behaviour, bool value) {

@@ -350,6 +350,10 @@ namespace UnityEngine {
         public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
+        public float SqrDistance(Vector3 point) {
+            var d = Vector3.Max(Vector3.Max(min - point, point - max), Vector3.zero);
+            return d.sqrMagnitude;
+        }
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public void Encapsulate(Vector3 point) {
             var lo = Vector3.Min(min, point); var hi = Vector3.Max(max, point);
@@ -372,6 +376,9 @@ namespace UnityEngine {
         public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
         public static Color cyan => new Color(0f, 1f, 1f, 1f);
         public static Color magenta => new Color(1f, 0f, 1f, 1f);
+        /// <summary>The colour with each channel turned from linear to sRGB gamma space.</summary>
+        public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
+        static float ToGamma(float c) => c <= 0.0031308f ? 12.92f * c : 1.055f * (float)Math.Pow(c, 1.0 / 2.4) - 0.055f;
         public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
         public float maxColorComponent => Math.Max(Math.Max(r, g), b);
         public float this[int i] { get => i == 0 ? r : i == 1 ? g : i == 2 ? b : a; }
