@@ -141,7 +141,7 @@ internal sealed class CharacterWindow : MonoBehaviour
             GUI.backgroundColor = new Color(background.r, background.g, background.b,
                 background.a * NavigationSettings.MenuOpacity.Value);
             Collect(player);
-            _window.height = Mathf.Min(Screen.height - 12f, 44f + 22f * _rows.Count + (_settings ? 260f : 0f));
+            _window.height = Mathf.Min(Screen.height - 12f, 44f + 22f * _rows.Count + (_settings ? 214f : 0f));
             if (!_dragging)
                 _window.position = NavigationSettings.DockSheet.Value && Dock(out Vector2 beside) ? beside
                     : new Vector2(NavigationMath.Anchored(NavigationSettings.SheetX.Value, Screen.width, _window.width),
