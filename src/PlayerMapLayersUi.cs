@@ -609,7 +609,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
         GUILayout.Label(L10n.Pick("Check explorers to combine their maps. Shared ground is neutral.", "Coche les explorateurs à afficher. Les zones explorées en commun restent neutres."), _smallStyle);
         _scroll = GUILayout.BeginScrollView(_scroll, GUI.skin.box, GUILayout.Height(_layerListHeight));
         if (layers.Count == 0) GUILayout.Label(L10n.T("empty"), _smallStyle);
-        foreach (LayerDescriptor descriptor in layers) DrawLayer(descriptor);
+        foreach (LayerDescriptor descriptor in layers.ToArray()) DrawLayer(descriptor);
         GUILayout.EndScrollView();
     }
 
