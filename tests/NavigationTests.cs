@@ -24,10 +24,10 @@ namespace PlayerMapLayers.Tests {
 
         static string[] Click(float x, float z) => new[] { Over(x, z), "down 0", "up 0", "frame 30" };
 
-        /// <summary>Clicks the nth (from the end when negative) drawn control or uGUI object whose shown text matches.</summary>
-        static void Press(Game game, string text, int nth = -1, int button = 0) {
+        /// <summary>Clicks, with the pointer, the last shown control or uGUI object whose line matches.</summary>
+        static void Press(Game game, string text, int button = 0) {
             var found = Regex.Matches(game.Show(), Regex.Escape(text) + "[^(\n]*\\(x ([-\\d.]+), y ([-\\d.]+), w ([\\d.]+), h ([\\d.]+)\\)");
-            var g = found[nth < 0 ? found.Count + nth : nth].Groups;
+            var g = found[found.Count - 1].Groups;
             float F(int i) => float.Parse(g[i].Value, CultureInfo.InvariantCulture);
             game.Run(FormattableString.Invariant($"mouse {F(1) + F(3) / 2} {F(2) + F(4) / 2}"), "down " + button, "up " + button, "frame 3");
         }
