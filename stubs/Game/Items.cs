@@ -202,6 +202,7 @@ public class Inventory {
 
 public class Piece : MonoBehaviour {
     public new string m_name = "";
+    public string m_description = "";
     public Sprite m_icon;
     long m_creator;
 

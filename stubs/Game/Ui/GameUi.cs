@@ -11,7 +11,7 @@ namespace StandIn {
     public static class GameUi {
         public static readonly string[] Commands = { "build", "messages", "recipes", "binding NAME", "rebind NAME (then press a key)" };
         static TMP_FontAsset s_font;
-        static Sprite s_button, s_panel, s_crafting, s_wood;
+        static Sprite s_button, s_panel, s_crafting, s_wood, s_track, s_handle;
 
         /// <summary>The game's screen-covering canvas ("_GameMain"); the map and other screens may be put under it.</summary>
         public static RectTransform Root { get; private set; }
@@ -26,6 +26,8 @@ namespace StandIn {
                 s_panel = Art("panel_bkg", new Color32(40, 32, 26, 230));
                 s_crafting = Art("crafting_panel_bkg", new Color32(90, 70, 50, 240));
                 s_wood = Art("woodpanel_playerinventory", new Color32(100, 78, 55, 240));
+                s_track = Art("Background", new Color32(60, 50, 40, 255));
+                s_handle = Art("UISprite", new Color32(200, 170, 120, 255));
             }
             if (!EventSystem.current) new GameObject("EventSystem", typeof(EventSystem));
             var main = new GameObject("_GameMain", typeof(RectTransform));
@@ -252,10 +254,10 @@ namespace StandIn {
         static Scrollbar Scrollbar(RectTransform parent, string name, Vector2 position, float height) {
             var rect = Rect(name, parent, new Vector2(1f, 0.5f), new Vector2(1f, 0.5f), position, new Vector2(16, height));
             var scrollbar = rect.gameObject.AddComponent<Scrollbar>();
-            scrollbar.targetGraphic = Image(rect, s_panel, Color.white);
+            scrollbar.targetGraphic = Image(rect, s_track, Color.white);
             scrollbar.direction = UnityEngine.UI.Scrollbar.Direction.BottomToTop;
             scrollbar.handleRect = Stretch("Handle", Stretch("Sliding Area", rect));
-            Image(scrollbar.handleRect, s_button, Color.white);
+            Image(scrollbar.handleRect, s_handle, Color.white);
             return scrollbar;
         }
 

@@ -116,10 +116,11 @@ public class Hud : MonoBehaviour {
         }
     }
 
-    /// <summary>The selected building piece's name and icon.</summary>
+    /// <summary>The selected building piece's name, description and icon.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupPieceInfo(Piece piece) {
         m_buildSelection.text = piece ? Localization.instance.Localize(piece.m_name) : "";
+        m_pieceDescription.text = piece ? Localization.instance.Localize(piece.m_description) : "";
         m_buildIcon.sprite = piece ? piece.m_icon : null;
     }
 }
