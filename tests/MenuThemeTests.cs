@@ -52,8 +52,7 @@ namespace PlayerMapLayers.Tests {
                 Assert.Equal("PML vanilla crafting_panel_bkg", art.name);
                 Assert.Equal(new Color32(90, 70, 50, 240), (Color32)art.GetPixel(16, 16));
 
-                NavigationSettings.MenuTheme.Value = PanelTheme.Pine;
-                game.Run("frame 2");
+                game.Run("click HUD themes", "click Windows", "click Pine", "frame");
                 pine = Cached(Pine);
                 Assert.Equal("PlayerMapLayers_Pine", pine.name);
                 Assert.Equal(WindowAppearance.Ink(Pine), (Color32)pine.window.normal.textColor);
@@ -62,8 +61,7 @@ namespace PlayerMapLayers.Tests {
                 Assert.Equal("PML_Active_Pine", pine.button.hover.background.name);
                 Assert.Equal("PML_Active_Pine", pine.horizontalSliderThumb.normal.background.name);
 
-                HudThemeSet.Interface.Value = InterfaceLook.MatchGauges;
-                game.Run("frame 2");
+                game.Run("click Match gauges", "frame");
                 Assert.Equal("PlayerMapLayers_" + HudThemeSet.Current.Key, Cached(100 + HudThemeSet.CurrentIndex).name);
 
                 game.Run("language Chinese", "frame 2");
