@@ -226,16 +226,17 @@ namespace PlayerMapLayers.Tests {
         public void CraftAllMovesMissingMaterialsFromTheChestAndCraftsEveryBatch() {
             using var game = Bench(chests: true);
             game.Run("chest Bronze 10");
-            List(game, "Recipe_SwordBronze");
+            List(game, "Recipe_SwordBronze", "Recipe_Hammer");
             game.Run("press Rows/Favorite/Plus", "frame 40");
-            Assert.Equal("20 / 16|14 / 4|50 / 4", Texts("Rows/Available"));
+            Assert.Equal("20 / 16|14 / 4|25 / 2|50 / 7", Texts("Rows/Available"));
             game.Run("press Page/Craft all", "frame 5");
             Assert.True(CraftQueue.Busy);
-            Assert.Equal("Crafted 0/2", Texts("Page/Status"));
+            Assert.Equal("Crafted 0/3", Texts("Page/Status"));
             Assert.Equal("Cancel", Texts("Page/Craft all/Caption"));
-            game.Run("frame 300");
-            Assert.Contains("TopLeft: Crafted 2/2", Messages(game));
+            game.Run("frame 400");
+            Assert.Contains("TopLeft: Crafted 3/3", Messages(game));
             Assert.Equal(3, Count(Player.m_localPlayer.GetInventory(), "SwordBronze"));
+            Assert.Equal(2, Count(Player.m_localPlayer.GetInventory(), "Hammer"));
             Assert.Equal(4, Count(Chest.GetInventory(), "Bronze"));
             Assert.Empty(Engine.Errors);
         }
