@@ -34,14 +34,21 @@ namespace PlayerMapLayers.Tests {
                 Assert.NotNull(host.GetComponent<CraftingWindow>());
                 Assert.NotNull(host.GetComponent<DangerPingHud>());
                 Assert.True(Harmony.HasAnyPatches(Plugin.PluginGuid));
-                game.Run("frame 120");
-                // Update ticks: the hub asked the (local) server for its layer index.
+                NavigationSettings.MenuTheme.Value = PanelTheme.Fjord;
+                game.Run("frame 120", "key Escape");
+                // Update ticks: the hub asked the (local) server for its layer index; the menus take the theme.
                 Assert.Contains("Received the server layer index", game.Log);
-                Assert.Contains("Altitude", game.Show());
+                Assert.Contains("Arrange the HUD", game.Show());
+                var menu = Menu.instance.m_continueButton.GetComponent<Image>();
+                Assert.StartsWith("PML Fjord ", menu.sprite.name);
+                Object.Destroy(host);
+                game.Run("frame 2");
+                Assert.False(host);
+                Assert.False(Harmony.HasAnyPatches(Plugin.PluginGuid));
+                Assert.DoesNotContain("PML", menu.sprite.name);
+                Assert.DoesNotContain("Arrange the HUD", game.Show());
                 Assert.Empty(Engine.Errors);
             }
-            Assert.False(host);
-            Assert.False(Harmony.HasAnyPatches(Plugin.PluginGuid));
             Assert.Empty(Engine.Errors);
         }
 
