@@ -170,7 +170,7 @@ namespace StandIn {
         static ItemDrop.ItemData Give(Inventory inventory, string prefab, int count) =>
             inventory.AddItem(prefab, count, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, true);
 
-        /// <summary>The places, in the same order in every process (their ZNetViews take the world's object ids in turn).</summary>
+        /// <summary>The meadows' ground (the square within them) and the places, in the same order in every process (their ZNetViews take the world's object ids in turn).</summary>
         static void BuildPlaces() {
             var bench = Object.Instantiate(s_prefabs.transform.Find("piece_workbench").gameObject, OnGround(WorkbenchAt), Quaternion.identity);
             bench.name = "piece_workbench";
@@ -194,6 +194,10 @@ namespace StandIn {
             s_table.m_readSwitch = Switch(table.transform, "ReadMap", "$piece_cartographytable_read");
             s_table.m_writeSwitch = Switch(table.transform, "WriteMap", "$piece_cartographytable_write");
             table.SetActive(true);
+            var ground = new GameObject("Meadows", typeof(BoxCollider));
+            ground.layer = LayerMask.NameToLayer("terrain");
+            ground.transform.position = OnGround(Vector3.zero) + Vector3.down * 0.5f;
+            ground.GetComponent<BoxCollider>().size = new Vector3(1400f, 1f, 1400f);
             var creature = new GameObject("Greyling", typeof(CapsuleCollider), typeof(Character));
             creature.layer = LayerMask.NameToLayer("character");
             creature.transform.position = OnGround(CreatureAt);

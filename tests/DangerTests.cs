@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace PlayerMapLayers.Tests {
+    public class DangerTests {
+        const string Marked = "Label \"Greyling\"";
+
+        static Character Creature => Character.GetAllCharacters().Single(c => !c.IsPlayer());
+
+        static float LabelX(string shown, string text) =>
+            float.Parse(Regex.Match(shown, $"Label \"{text}\" \\(x ([\\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
+
+        static string DoubleAlt(Game game) => game.Run("key LeftAlt", "key LeftAlt", "show");
+
+        [Fact]
+        public void DoubleAltOnTheCreatureMarksItWithNameAndSoundTracksItThenShowsLastSeen() {
+            using var game = new Game();
+            game.Run("frame 10", "aim creature", "key LeftAlt", "hold LeftAlt");
+            Assert.True(Plugin.Instance.GetComponent<AudioSource>().isPlaying);
+            var shown = game.Run("release LeftAlt", "show");
+            Assert.Contains("Texture \"PML_target_triangle\"", shown);
+            Assert.Contains(Marked, shown);
+            Assert.DoesNotContain("BaseHud(Clone)/Name", shown);
+
+            var x = LabelX(shown, "Greyling");
+            Creature.transform.position += Vector3.right * 2f;
+            game.Run("frame 10");
+            Assert.True(LabelX(game.Show(), "Greyling") > x + 20f);
+
+            game.Run("aim 0 -50", "frame 5", "aim creature");
+            Assert.Contains("Label \"Greyling · Last seen\"", game.Show());
+            game.Run("frame 200");
+            shown = game.Show();
+            Assert.DoesNotContain("Greyling ·", shown);
+            Assert.Contains("BaseHud(Clone)/Name \"Greyling\"", shown);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void MarkingNeedsAQuickPairOfTheSameAltAndASightLineAndGivesAStickOnTheGroundOrADiamond() {
+            using var game = new Game();
+            game.Run("frame 10", "aim creature");
+            Assert.DoesNotContain(Marked, game.Run("key LeftAlt", "frame 30", "key LeftAlt", "show"));
+            Assert.DoesNotContain(Marked, game.Run("frame 30", "key LeftAlt", "key RightAlt", "show"));
+            game.Run("map large", "key LeftAlt", "key LeftAlt", "map small");
+            Assert.DoesNotContain(Marked, game.Show());
+            NavigationSettings.DangerPings.Value = false;
+            game.Run("key LeftAlt", "key LeftAlt");
+            NavigationSettings.DangerPings.Value = true;
+            Assert.DoesNotContain(Marked, game.Run("frame 2", "show"));
+            game.Run("aim 30 150");
+            Assert.DoesNotContain("Label \"Danger\"", DoubleAlt(game));
+
+            game.Run("aim 3 20");
+            var shown = DoubleAlt(game);
+            Assert.Contains("Label \"Danger\"", shown);
+            Assert.DoesNotContain("PML_target", shown);
+            Assert.Null(Plugin.Instance.GetComponent<AudioSource>());
+
+            game.Run("frame 450", "aim creature");
+            NavigationSettings.TargetStyle.Value = DangerTargetStyle.Diamond;
+            shown = DoubleAlt(game);
+            Assert.Contains("Texture \"PML_target_diamond\"", shown);
+            Assert.DoesNotContain("PML_target_triangle", shown);
+
+            game.Run("frame 450", "hit", "hit", "hit", "hit");
+            shown = DoubleAlt(game);
+            Assert.DoesNotContain("Label \"Danger\"", shown);
+            Assert.DoesNotContain(Marked, shown);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void ReceivedAlertsAreOnePerAuthorNearbyTurnToLastSeenAndExpire() {
+            using var game = new Game();
+            game.Run("frame 10", "aim creature");
+            var me = Player.m_localPlayer.transform.position;
+            var creature = Creature.GetCenterPoint();
+            var sample = new DangerSample { Remaining = 7f, Body = new Vector2(.5f, .75f) };
+            DangerPingHud.Receive(1L, DangerPhase.Tracking, me + Vector3.forward * 101f, creature, "$enemy_greyling", sample);
+            Assert.DoesNotContain(Marked, game.Run("frame 2", "show"));
+            DangerPingHud.Receive(1L, DangerPhase.Tracking, me, creature, "$enemy_greyling", sample);
+            var shown = game.Run("frame 2", "show");
+            Assert.Contains(Marked, shown);
+            Assert.DoesNotContain("BaseHud(Clone)/Name", shown);
+            Assert.Contains("Label \"Greyling · Last seen\"", game.Run("frame 45", "show"));
+            Assert.DoesNotContain("Label \"Greyling", game.Run("frame 180", "show"));
+
+            DangerPingHud.Receive(1L, DangerPhase.Tracking, me, creature, "$enemy_greyling", sample);
+            DangerPingHud.Receive(1L, DangerPhase.Approx, me, me + Vector3.forward * 20f, "", sample);
+            shown = game.Run("frame 2", "show");
+            Assert.Contains("Label \"Danger\"", shown);
+            Assert.DoesNotContain(Marked, shown);
+            DangerPingHud.Receive(2L, DangerPhase.Tracking, me, creature, "$enemy_greyling", sample);
+            Assert.Contains(Marked, game.Run("frame 2", "show"));
+            shown = game.Run("goto 0 -150", "frame 2", "show");
+            Assert.DoesNotContain(Marked, shown);
+            Assert.DoesNotContain("Label \"Danger\"", shown);
+
+            Assert.True(DangerAlert.Valid(0, 7f, "") && DangerAlert.Valid(2, 3f, "x"));
+            Assert.False(DangerAlert.Valid(0, 1f, "x") || DangerAlert.Valid(1, 1f, "") || DangerAlert.Valid(2, 3.5f, "x") ||
+                         DangerAlert.Valid(1, 0f, "x") || DangerAlert.Valid(3, 1f, "x") || DangerAlert.Valid(1, 1f, new string('x', 65)));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void TheDedicatedServerRelaysAnAlertToPlayersWithin100Metres() {
+            const int port = 27810;
+            using var server = new HostProcess("--server", port.ToString(CultureInfo.InvariantCulture));
+            Assert.Contains("Player Map Layers network RPCs registered.", server.Seen);
+            server.Send("wait 10");
+            using var astrid = new HostProcess("--join", port.ToString(CultureInfo.InvariantCulture), "--name", "Astrid");
+            Assert.Contains("connected to server on 127.0.0.1:27810 as Astrid", astrid.Seen);
+            server.Drain();
+            Assert.Contains("peer connected: Astrid", server.Seen);
+            server.Send("wait 10");
+            using var game = new Game(new SessionOptions { JoinPort = port, Name = "Bjorn" });
+            Assert.Contains("connected to server on 127.0.0.1:27810 as Bjorn", game.Log);
+            Assert.Contains("peer connected: Astrid", game.Log);
+            game.Run("goto 5 -5", "aim creature", "frame 40");
+            astrid.Run("aim creature", "frame 40");
+            server.Drain();
+            Assert.Contains("peer connected: Bjorn", server.Seen);
+
+            Assert.Contains(Marked, astrid.Run("key LeftAlt", "key LeftAlt", "show"));
+            server.Drain();
+            var shown = game.Run("wait 5", "frame 2", "show");
+            Assert.Contains(Marked, shown);
+            Assert.Contains("Texture \"PML_target_triangle\"", shown);
+
+            game.Run("goto 300 0", "frame 40");
+            server.Drain();
+            Assert.Contains(Marked, astrid.Run("key LeftAlt", "key LeftAlt", "show"));
+            server.Drain();
+            Assert.StartsWith("no message", game.Run("wait 2"));
+            Assert.Empty(Engine.Errors);
+        }
+
+        /// <summary>The host started as a child process with its own game folder; killed on dispose.</summary>
+        sealed class HostProcess : IDisposable {
+            readonly Process _process;
+            readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
+            readonly string _folder = Path.Combine(Path.GetTempPath(), "pml-danger-" + Guid.NewGuid().ToString("N"));
+            readonly StringBuilder _seen = new StringBuilder();
+
+            public string Seen => _seen.ToString();
+
+            public HostProcess(params string[] args) {
+                // The built host's program, run beside this build of the plug-in and the stand-ins.
+                var bin = new DirectoryInfo(AppContext.BaseDirectory);
+                var host = Path.Combine(bin.FullName, "..", "..", "..", "..", "stubs", "Host", "bin", bin.Parent.Name, "net10.0");
+                var app = Directory.CreateDirectory(Path.Combine(_folder, "app")).FullName;
+                foreach (var file in new[] { "Host.dll", "Host.runtimeconfig.json" }) File.Copy(Path.Combine(host, file), Path.Combine(app, file));
+                foreach (var file in new[] { "Stubs.dll", "PlayerMapLayers.dll", "0Harmony.dll" }) File.Copy(Path.Combine(bin.FullName, file), Path.Combine(app, file));
+                var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+                info.ArgumentList.Add(Path.Combine(app, "Host.dll"));
+                foreach (var arg in args.Concat(new[] { "--data", Path.Combine(_folder, "game") })) info.ArgumentList.Add(arg);
+                _process = Process.Start(info);
+                _process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
+                _process.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
+                _process.BeginOutputReadLine();
+                _process.BeginErrorReadLine();
+                Until("ready:");
+            }
+
+            public void Send(string line) => _process.StandardInput.WriteLine(line);
+
+            /// <summary>Reads lines up to the first one holding the text, within 30 s.</summary>
+            public string Until(string text) {
+                var read = new StringBuilder();
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                while (_lines.TryTake(out var line, TimeSpan.FromMilliseconds(Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds)))) {
+                    read.AppendLine(line);
+                    _seen.AppendLine(line);
+                    if (line.Contains(text)) return read.ToString();
+                }
+                throw new TimeoutException($"no \"{text}\" from the host; it printed:\n{Seen}");
+            }
+
+            /// <summary>Runs the commands and returns what they printed.</summary>
+            public string Run(params string[] lines) {
+                foreach (var line in lines.Append("done")) Send(line);
+                return Until("unknown command \"done\"");
+            }
+
+            /// <summary>Runs frames while network messages keep coming.</summary>
+            public void Drain() {
+                while (!Run("wait 0.5").Contains("no message")) { }
+            }
+
+            public void Dispose() {
+                try { if (!_process.HasExited) _process.Kill(true); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
+                _process.Dispose();
+                try { Directory.Delete(_folder, true); } catch (IOException) { }
+            }
+        }
+    }
+}
