@@ -304,45 +304,23 @@ namespace PlayerMapLayers.Tests {
 
         [Fact]
         public void DedicatedServerHandsTheChestToTheClientThatAsks() {
-            var folder = Path.Combine(Path.GetTempPath(), "pml-craft-srv-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "ellavex.playermaplayers.cfg"), "[Debug]\nDetailedLogging = true\n");
-            var host = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Host", "bin", "Debug", "net10.0", "Host.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{host}\" --server 27710 --data \"{folder}\"") {
-                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
-            };
-            var log = new StringBuilder();
-            using var server = Process.Start(start);
-            server.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
-            server.BeginOutputReadLine();
-            bool Logged(string text) { lock (log) return log.ToString().Contains(text); }
-            var running = true;
-            try {
-                for (var i = 0; i < 600 && !Logged("ready:"); i++) Thread.Sleep(50);
-                var frames = new Thread(() => { while (running) { server.StandardInput.WriteLine("frame 2"); Thread.Sleep(20); } });
-                frames.Start();
-                using (var game = new Game(new SessionOptions { JoinPort = 27710, Name = "Astrid" })) {
-                    CraftProjects.Chests.Value = true;
-                    game.Run("use workbench", "press ListRoot/Recipe_SwordBronze", "frame 40");
-                    Assert.False(Chest.IsOwner());
-                    game.Run("press craftButton");
-                    for (var i = 0; i < 300 && !Messages(game).Contains("Crafted 1/1"); i++) { game.Run("frame 2"); Thread.Sleep(10); }
-                    Assert.Contains("TopLeft: Crafted 1/1", Messages(game));
-                    Assert.True(Chest.IsOwner());
-                    Assert.Equal(2, Count(Chest.GetInventory(), "Bronze"));
-                    Assert.Empty(Engine.Errors);
-                }
-                running = false;
-                frames.Join();
-                Assert.Matches(@"Crafting chest \d+:\d+ handoff granted", log.ToString());
-            } finally {
-                running = false;
-                try { Directory.Delete(folder, true); } catch (IOException) { }
-                if (!server.HasExited) {
-                    try { server.StandardInput.WriteLine("quit"); } catch (IOException) { }
-                    if (!server.WaitForExit(5000)) server.Kill(true);
-                }
+            using var server = new Child("--server 27710", folder => {
+                Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+                File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "ellavex.playermaplayers.cfg"), "[Debug]\nDetailedLogging = true\n");
+            });
+            server.Pump();
+            using (var game = new Game(new SessionOptions { JoinPort = 27710, Name = "Astrid" })) {
+                CraftProjects.Chests.Value = true;
+                game.Run("use workbench", "press ListRoot/Recipe_SwordBronze", "frame 40");
+                Assert.False(Chest.IsOwner());
+                game.Run("press craftButton");
+                for (var i = 0; i < 300 && !Messages(game).Contains("Crafted 1/1"); i++) { game.Run("frame 2"); Thread.Sleep(10); }
+                Assert.Contains("TopLeft: Crafted 1/1", Messages(game));
+                Assert.True(Chest.IsOwner());
+                Assert.Equal(2, Count(Chest.GetInventory(), "Bronze"));
+                Assert.Empty(Engine.Errors);
             }
+            Assert.Matches(@"Crafting chest \d+:\d+ handoff granted", server.Output);
         }
 
         [Fact]

@@ -115,13 +115,13 @@ namespace PlayerMapLayers.Tests {
         [Fact]
         public void TheDedicatedServerRelaysAnAlertToPlayersWithin100Metres() {
             const int port = 27810;
-            using var server = new HostProcess("--server", port.ToString(CultureInfo.InvariantCulture));
-            Assert.Contains("Player Map Layers network RPCs registered.", server.Seen);
+            using var server = new Child($"--server {port}");
+            Assert.Contains("Player Map Layers network RPCs registered.", server.Output);
             server.Send("wait 10");
-            using var astrid = new HostProcess("--join", port.ToString(CultureInfo.InvariantCulture), "--name", "Astrid");
-            Assert.Contains("connected to server on 127.0.0.1:27810 as Astrid", astrid.Seen);
+            using var astrid = new Child($"--join {port} --name Astrid");
+            Assert.Contains("connected to server on 127.0.0.1:27810 as Astrid", astrid.Output);
             server.Drain();
-            Assert.Contains("peer connected: Astrid", server.Seen);
+            Assert.Contains("peer connected: Astrid", server.Output);
             server.Send("wait 10");
             using var game = new Game(new SessionOptions { JoinPort = port, Name = "Bjorn" });
             Assert.Contains("connected to server on 127.0.0.1:27810 as Bjorn", game.Log);
@@ -129,7 +129,7 @@ namespace PlayerMapLayers.Tests {
             game.Run("goto 5 -5", "aim creature", "frame 40");
             astrid.Run("aim creature", "frame 40");
             server.Drain();
-            Assert.Contains("peer connected: Bjorn", server.Seen);
+            Assert.Contains("peer connected: Bjorn", server.Output);
 
             Assert.Contains(Marked, astrid.Run("key LeftAlt", "key LeftAlt", "show"));
             server.Drain();
@@ -143,65 +143,6 @@ namespace PlayerMapLayers.Tests {
             server.Drain();
             Assert.StartsWith("no message", game.Run("wait 2"));
             Assert.Empty(Engine.Errors);
-        }
-
-        /// <summary>The host started as a child process with its own game folder; killed on dispose.</summary>
-        sealed class HostProcess : IDisposable {
-            readonly Process _process;
-            readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
-            readonly string _folder = Path.Combine(Path.GetTempPath(), "pml-danger-" + Guid.NewGuid().ToString("N"));
-            readonly StringBuilder _seen = new StringBuilder();
-
-            public string Seen => _seen.ToString();
-
-            public HostProcess(params string[] args) {
-                // The built host's program, run beside this build of the plug-in and the stand-ins.
-                var bin = new DirectoryInfo(AppContext.BaseDirectory);
-                var host = Path.Combine(bin.FullName, "..", "..", "..", "..", "stubs", "Host", "bin", bin.Parent.Name, "net10.0");
-                var app = Directory.CreateDirectory(Path.Combine(_folder, "app")).FullName;
-                foreach (var file in new[] { "Host.dll", "Host.runtimeconfig.json" }) File.Copy(Path.Combine(host, file), Path.Combine(app, file));
-                foreach (var file in new[] { "Stubs.dll", "PlayerMapLayers.dll", "0Harmony.dll" }) File.Copy(Path.Combine(bin.FullName, file), Path.Combine(app, file));
-                var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                info.ArgumentList.Add(Path.Combine(app, "Host.dll"));
-                foreach (var arg in args.Concat(new[] { "--data", Path.Combine(_folder, "game") })) info.ArgumentList.Add(arg);
-                _process = Process.Start(info);
-                _process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
-                _process.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
-                _process.BeginOutputReadLine();
-                _process.BeginErrorReadLine();
-                Until("ready:");
-            }
-
-            public void Send(string line) => _process.StandardInput.WriteLine(line);
-
-            /// <summary>Reads lines up to the first one holding the text, within 30 s.</summary>
-            public string Until(string text) {
-                var read = new StringBuilder();
-                var deadline = DateTime.UtcNow.AddSeconds(30);
-                while (_lines.TryTake(out var line, TimeSpan.FromMilliseconds(Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds)))) {
-                    read.AppendLine(line);
-                    _seen.AppendLine(line);
-                    if (line.Contains(text)) return read.ToString();
-                }
-                throw new TimeoutException($"no \"{text}\" from the host; it printed:\n{Seen}");
-            }
-
-            /// <summary>Runs the commands and returns what they printed.</summary>
-            public string Run(params string[] lines) {
-                foreach (var line in lines.Append("done")) Send(line);
-                return Until("unknown command \"done\"");
-            }
-
-            /// <summary>Runs frames while network messages keep coming.</summary>
-            public void Drain() {
-                while (!Run("wait 0.5").Contains("no message")) { }
-            }
-
-            public void Dispose() {
-                try { if (!_process.HasExited) _process.Kill(true); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
-                _process.Dispose();
-                try { Directory.Delete(_folder, true); } catch (IOException) { }
-            }
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using StandIn;
 
 namespace PlayerMapLayers.Tests {
@@ -36,6 +39,69 @@ namespace PlayerMapLayers.Tests {
         public void Dispose() {
             try { Session.Dispose(); }
             finally { System.Console.SetOut(_console); }
+        }
+    }
+
+    /// <summary>
+    /// The host program (built beside the tests) as a child process with its own game folder, fed
+    /// commands on its standard input; killed and its folder removed on dispose.
+    /// </summary>
+    sealed class Child : IDisposable {
+        readonly Process _process;
+        readonly StringBuilder _out = new StringBuilder();
+        Timer _pump;
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "pml-child-" + Guid.NewGuid().ToString("N"));
+
+        /// <param name="args">The host's options, without --data.</param>
+        /// <param name="prepare">Writes into the game folder before the host starts.</param>
+        public Child(string args, Action<string> prepare = null) {
+            Directory.CreateDirectory(Folder);
+            prepare?.Invoke(Folder);
+            var host = Path.Combine(AppContext.BaseDirectory, "Host.dll");
+            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{host}\" {args} --data \"{Folder}\"") {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
+            });
+            _process.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            WaitFor("ready:");
+        }
+
+        /// <summary>Everything the host printed so far.</summary>
+        public string Output { get { lock (_out) return _out.ToString(); } }
+
+        public void Send(params string[] lines) {
+            lock (_process) foreach (var line in lines) _process.StandardInput.WriteLine(line);
+        }
+
+        /// <summary>Runs the commands and returns what they printed.</summary>
+        public string Run(params string[] lines) {
+            var from = Output.Length;
+            Send(lines.Append("done").ToArray());
+            return WaitFor("unknown command \"done\"", from).Substring(from);
+        }
+
+        /// <summary>Keeps the child running frames so that it handles its network traffic.</summary>
+        public void Pump() => _pump = new Timer(_ => { try { Send("frame 2"); } catch (IOException) { } }, null, 0, 30);
+
+        /// <summary>Runs frames while network messages keep coming.</summary>
+        public void Drain() {
+            while (!Run("wait 0.5").Contains("no message")) { }
+        }
+
+        /// <summary>Waits up to 30 s for the text after the given position of the output; returns the output.</summary>
+        public string WaitFor(string text, int from = 0) {
+            for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; Thread.Sleep(20)) {
+                var output = Output;
+                if (output.IndexOf(text, from, StringComparison.Ordinal) >= 0) return output;
+            }
+            throw new TimeoutException($"no \"{text}\" in:\n{Output}");
+        }
+
+        public void Dispose() {
+            _pump?.Dispose();
+            try { _process.Kill(true); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
+            _process.Dispose();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
     }
 }

@@ -270,36 +270,8 @@ namespace PlayerMapLayers.Tests {
             Assert.Empty(Engine.Errors);
         }
 
-        /// <summary>A joining client in its own process, driven through its standard input.</summary>
-        sealed class Client : IDisposable {
-            readonly Process _process;
-            readonly StringBuilder _output = new StringBuilder();
-
-            public Client(int port, string folder) {
-                var host = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Host", "bin", "Debug", "net10.0", "Host.dll");
-                _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{host}\" --join {port} --name Astrid --data \"{folder}\"") {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
-                });
-                _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-                _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-                _process.BeginOutputReadLine();
-                _process.BeginErrorReadLine();
-            }
-
-            public string Output { get { lock (_output) return _output.ToString(); } }
-
-            public void Send(params string[] lines) {
-                foreach (var line in lines) _process.StandardInput.WriteLine(line);
-                _process.StandardInput.Flush();
-            }
-
-            public void Dispose() {
-                try { if (!_process.HasExited) _process.Kill(true); } finally { _process.Dispose(); }
-            }
-        }
-
         /// <summary>Runs the server's frames (and has the client run its own) until the condition holds.</summary>
-        static void Until(Game server, Client client, Func<bool> condition, string what, bool serverRuns = true) {
+        static void Until(Game server, Child client, Func<bool> condition, string what, bool serverRuns = true) {
             var deadline = DateTime.UtcNow.AddSeconds(60);
             while (!condition()) {
                 Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what + "\n" + client.Output);
@@ -312,8 +284,7 @@ namespace PlayerMapLayers.Tests {
         [Fact]
         public void DedicatedServerStoresAJoiningClientsLayerAndIdentityAndRefusesOversize() {
             using var server = new Game(new SessionOptions { ServerPort = 27210 });
-            var folder = Path.Combine(Path.GetTempPath(), "pml-client-" + Guid.NewGuid().ToString("N"));
-            using var client = new Client(27210, folder);
+            using var client = new Child("--join 27210 --name Astrid");
             Until(server, client, () => client.Output.Contains("Received the server layer index with 0"), "the client's join");
 
             client.Send("explore 0 0 300", "table write");
@@ -324,7 +295,7 @@ namespace PlayerMapLayers.Tests {
             Until(server, client, () => Stored("Astrid").Revision == 2, "the second revision");
 
             Plugin.AllowIdentityChanges.Value = false;
-            var preferences = Path.Combine(folder, "persistent", "PlayerMapLayers", "client-preferences.cfg");
+            var preferences = Path.Combine(client.Folder, "persistent", "PlayerMapLayers", "client-preferences.cfg");
             client.Send("key M", "frame 2", "click Navigation", "frame 2", "click Settings", "frame 2", "click Map and pins   ›", "frame 2",
                 "click ▶  My identity", "frame 2", "click Green", "frame 2");
             Until(server, client, () => File.ReadAllText(preferences).Contains("PreferredColor = #009E73"), "the colour choice", false);

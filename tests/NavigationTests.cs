@@ -44,18 +44,15 @@ namespace PlayerMapLayers.Tests {
         // J11 across processes: a dedicated server and Astrid run as children; this process is Bjorn.
         [Fact]
         public void TickedPinsSynchronizedByOnePlayerReachTheOthersAsHaloedTemporaryPinsThatTheFiltersHide() {
-            var dir = Path.Combine(Path.GetTempPath(), "pml-nav-" + Guid.NewGuid().ToString("N"));
-            using var server = new Child($"--server {Port} --data \"{dir}/srv\"");
-            server.WaitFor("ready:");
+            using var server = new Child($"--server {Port}");
             server.Pump();
-            using var astrid = new Child($"--join {Port} --name Astrid --data \"{dir}/a\"");
-            astrid.WaitFor("ready:");
+            using var astrid = new Child($"--join {Port} --name Astrid");
             astrid.Pump();
             astrid.WaitFor("Received 0 explicitly shared pin(s)");
             astrid.Send("pin 30 20 Icon1 Copper", "pin -20 10 4722 Tin", "pin 40 -30 Icon2 Secret", "key M", "frame 5", "click Navigation", "frame 3",
                 "click Sharing", "frame 3", "click Copper", "frame 2", "click Tin", "frame 2", "click Synchronize checked pins");
             server.WaitFor("Stored 2 explicitly shared pin(s) for 'Astrid'.");
-            Assert.Single(Directory.GetFiles(dir + "/srv", "*.pmp", SearchOption.AllDirectories));
+            Assert.Single(Directory.GetFiles(server.Folder, "*.pmp", SearchOption.AllDirectories));
 
             using var game = new Game(new SessionOptions { JoinPort = Port, Name = "Bjorn" });
             for (var until = DateTime.UtcNow.AddSeconds(20); ClientState.RemotePins.Count < 2 && DateTime.UtcNow < until;) game.Run("wait 0.5");
@@ -392,43 +389,6 @@ namespace PlayerMapLayers.Tests {
         sealed class ColorNear : IEqualityComparer<Color> {
             public bool Equals(Color a, Color b) => Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) + Mathf.Abs(a.a - b.a) < 0.01f;
             public int GetHashCode(Color c) => 0;
-        }
-
-        /// <summary>The host program as a child process, fed commands on its standard input.</summary>
-        sealed class Child : IDisposable {
-            readonly Process _process;
-            readonly StringBuilder _out = new StringBuilder();
-            Timer _pump;
-
-            public Child(string args) {
-                var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-                var config = Path.GetFileName(Path.GetDirectoryName(bin));
-                var host = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "stubs", "Host", "bin", config, Path.GetFileName(bin), "Host.dll"));
-                _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{host}\" {args}") {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false
-                });
-                _process.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-                _process.BeginOutputReadLine();
-            }
-
-            public void Send(params string[] lines) {
-                lock (_process) foreach (var line in lines) _process.StandardInput.WriteLine(line);
-            }
-
-            /// <summary>Keeps the child running frames so that it handles its network traffic.</summary>
-            public void Pump() => _pump = new Timer(_ => { try { Send("frame 2"); } catch (IOException) { } }, null, 0, 30);
-
-            public void WaitFor(string text) {
-                for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; Thread.Sleep(50))
-                    lock (_out) if (_out.ToString().Contains(text)) return;
-                lock (_out) throw new TimeoutException($"no \"{text}\" in:\n{_out}");
-            }
-
-            public void Dispose() {
-                _pump?.Dispose();
-                try { _process.Kill(true); } catch (InvalidOperationException) { }
-                _process.Dispose();
-            }
         }
     }
 }
