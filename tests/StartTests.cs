@@ -81,8 +81,7 @@ namespace PlayerMapLayers.Tests {
             Assert.NotEqual(home, hotbar.anchoredPosition);
             Assert.Equal("PML Fjord " + art, menu.sprite.name);
 
-            Plugin.Enabled.Value = false;
-            game.Run("frame 3");
+            game.Run("config [General] Enabled = false", "frame 3");
             var shown = game.Show();
             Assert.DoesNotContain("Player Map Layers", shown);
             Assert.DoesNotContain("PML Map pins", shown);
@@ -94,8 +93,7 @@ namespace PlayerMapLayers.Tests {
             Assert.Contains("Menu/Logout", game.Show());
             Assert.DoesNotContain("Arrange the HUD", game.Show());
 
-            Plugin.Enabled.Value = true;
-            game.Run("frame 3");
+            game.Run("config [General] Enabled = true", "frame 3");
             Assert.Contains("PML HUD layout/Text \"Arrange the HUD\"", game.Show());
             Assert.Equal("PML Fjord " + art, menu.sprite.name);
             Assert.NotEqual(home, hotbar.anchoredPosition);

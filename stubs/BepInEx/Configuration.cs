@@ -1,4 +1,4 @@
-// Stand-in for BepInEx.Configuration: a .cfg file of typed entries, loaded, clamped, saved and watched as BepInEx does.
+// Stand-in for BepInEx.Configuration: a .cfg file of typed entries, loaded, clamped, saved and reporting changes as BepInEx does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -128,6 +128,7 @@ namespace BepInEx.Configuration {
     /// <summary>A settings file: `Key = value` lines under `[Section]` headers, with comment lines describing each setting.</summary>
     public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>> {
         internal static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
+        static readonly List<WeakReference<ConfigFile>> Open = new List<WeakReference<ConfigFile>>();
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         readonly List<ConfigEntryBase> _order = new List<ConfigEntryBase>();
         /// <summary>Values read from the file for settings not bound (yet); kept and written back.</summary>
@@ -140,6 +141,7 @@ namespace BepInEx.Configuration {
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata) {
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
+            lock (Open) Open.Add(new WeakReference<ConfigFile>(this));
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
@@ -161,6 +163,17 @@ namespace BepInEx.Configuration {
             }
             Changed();
             return entry;
+        }
+
+        /// <summary>Sets a bound setting of any open file from its text, as a configuration manager does while the game runs.</summary>
+        internal static string SetWhileRunning(string section, string key, string value) {
+            lock (Open)
+                foreach (var reference in Open)
+                    if (reference.TryGetTarget(out var file) && file._entries.TryGetValue(new ConfigDefinition(section, key), out var entry)) {
+                        entry.SetSerializedValue(value);
+                        return $"[{section}] {key} = {entry.GetSerializedValue()} ({Path.GetFileName(file.ConfigFilePath)})";
+                    }
+            return $"no setting [{section}] {key} is bound";
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>

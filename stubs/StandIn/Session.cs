@@ -132,8 +132,16 @@ namespace StandIn {
                     text.AppendLine("UI:");
                     foreach (var l in UiDriver.Describe()) text.Append("  ").AppendLine(l);
                     return text.ToString().TrimEnd();
+                case "config": {
+                    var setting = System.Text.RegularExpressions.Regex.Match(rest, @"^\[(.+?)\]\s*(\S+)\s*=\s*(.*)$");
+                    if (!setting.Success) return "config [Section] Key = value";
+                    var done = BepInEx.Configuration.ConfigFile.SetWhileRunning(setting.Groups[1].Value, setting.Groups[2].Value, setting.Groups[3].Value.Trim());
+                    Engine.Frame();
+                    return done;
+                }
                 case "help":
                     return "input: frame [N], key K, hold K, release K, mouse X Y, down B, up B, scroll D, click TEXT, press PATH, type TEXT, show, quit\n" +
+                           "settings: config [Section] Key = value\n" +
                            "game: " + string.Join(", ", World.Commands);
                 default:
                     var args = rest.Length == 0 ? Array.Empty<string>() : rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);

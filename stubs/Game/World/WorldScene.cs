@@ -225,18 +225,18 @@ namespace StandIn {
             var hud = GameUi.Root.Find("Hud");
             root.SetSiblingIndex(hud ? hud.GetSiblingIndex() + 1 : 0);
             var map = go.AddComponent<Minimap>();
-            var small = Rect("small", root, Vector2.one, Vector2.one, new Vector2(-20f, -20f), new Vector2(220f, 220f));
+            var small = GameUi.Rect("small", root, Vector2.one, Vector2.one, new Vector2(-20f, -20f), new Vector2(220f, 220f));
             map.m_smallRoot = small.gameObject;
             map.m_mapImageSmall = MapImage(small, 0f, out map.m_pinRootSmall);
-            map.m_biomeNameSmall = Text(Rect("biome", small, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(220f, 24f)), font);
-            var large = Stretch(Rect("large", root, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), root);
+            map.m_biomeNameSmall = Text(GameUi.Rect("biome", small, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(220f, 24f)), font);
+            var large = Stretch(GameUi.Rect("large", root, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), root);
             map.m_largeRoot = large.gameObject;
             map.m_mapImageLarge = MapImage(large, 60f, out map.m_pinRootLarge);
-            map.m_biomeNameLarge = Text(Rect("biome", large, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(400f, 30f)), font);
-            var row = Rect("IconPanel", large, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(70f, 0f), new Vector2(60f, 280f));
+            map.m_biomeNameLarge = Text(GameUi.Rect("biome", large, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(400f, 30f)), font);
+            var row = GameUi.Rect("IconPanel", large, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(70f, 0f), new Vector2(60f, 280f));
             row.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.5f);
-            Stretch(Rect("Bkg", row, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), row).gameObject.AddComponent<Image>().color = new Color(0.2f, 0.15f, 0.1f, 0.8f);
-            Rect("iconhints", row, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(60f, 40f));
+            Stretch(GameUi.Rect("Bkg", row, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), row).gameObject.AddComponent<Image>().color = new Color(0.2f, 0.15f, 0.1f, 0.8f);
+            GameUi.Rect("iconhints", row, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(60f, 40f));
             var types = new[] { Minimap.PinType.Icon0, Minimap.PinType.Icon1, Minimap.PinType.Icon2, Minimap.PinType.Icon3, Minimap.PinType.Icon4,
                 Minimap.PinType.Death, Minimap.PinType.Boss, Minimap.PinType.Ping };
             var colors = new Color32[] { new(230, 80, 60, 255), new(240, 200, 60, 255), new(90, 200, 90, 255), new(80, 150, 240, 255), new(200, 120, 220, 255),
@@ -245,10 +245,10 @@ namespace StandIn {
             for (var i = 0; i < types.Length; i++) {
                 var icon = Icon("mapicon_" + types[i].ToString().ToLowerInvariant(), colors[i]);
                 map.m_icons.Add(new Minimap.SpriteData { m_name = types[i], m_icon = icon });
-                var button = Rect(types[i].ToString(), row, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -8f - 34f * i), new Vector2(30f, 30f));
+                var button = GameUi.Rect(types[i].ToString(), row, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -8f - 34f * i), new Vector2(30f, 30f));
                 button.gameObject.AddComponent<Image>().sprite = icon;
                 button.gameObject.AddComponent<Button>();
-                selected[i] = Stretch(Rect("selected", button, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), button).gameObject.AddComponent<Image>();
+                selected[i] = Stretch(GameUi.Rect("selected", button, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), button).gameObject.AddComponent<Image>();
                 selected[i].raycastTarget = false;
             }
             foreach (var (type, color) in new[] { (Minimap.PinType.Bed, new Color32(120, 160, 220, 255)), (Minimap.PinType.Shout, new Color32(250, 250, 250, 255)),
@@ -262,20 +262,10 @@ namespace StandIn {
         }
 
         static RawImage MapImage(RectTransform parent, float margin, out RectTransform pinRoot) {
-            var rect = Stretch(Rect("map", parent, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), parent, margin);
+            var rect = Stretch(GameUi.Rect("map", parent, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), parent, margin);
             var image = rect.gameObject.AddComponent<RawImage>();
-            pinRoot = Stretch(Rect("pin_root", rect, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), rect);
+            pinRoot = Stretch(GameUi.Rect("pin_root", rect, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), rect);
             return image;
-        }
-
-        static RectTransform Rect(string name, Transform parent, Vector2 anchor, Vector2 pivot, Vector2 position, Vector2 size) {
-            var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
-            rect.SetParent(parent, false);
-            rect.anchorMin = rect.anchorMax = anchor;
-            rect.pivot = pivot;
-            rect.anchoredPosition = position;
-            rect.sizeDelta = size;
-            return rect;
         }
 
         static RectTransform Stretch(RectTransform rect, Transform parent, float margin = 0f) {
