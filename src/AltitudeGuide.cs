@@ -10,7 +10,7 @@ namespace PlayerMapLayers
     {
         internal struct Band
         {
-            internal string Name, Range;
+            internal string Name, Range, Label;
             internal float Low, High;
 
             /// <summary>
@@ -56,7 +56,10 @@ namespace PlayerMapLayers
         private UiLanguage _language;
         private float _next = float.NegativeInfinity;
 
-        internal int Rows { get; private set; }
+        /// <summary>
+        /// Each biome lists a resource once, so every band is a row.
+        /// </summary>
+        internal int Rows => _bands.Count;
         internal int ResourceCount => Resources.Length;
 
         /// <summary>
@@ -69,7 +72,6 @@ namespace PlayerMapLayers
             _language = language;
             _next = time + 1f;
             _bands.Clear();
-            var present = new HashSet<int>();
             if (zones && Elevations.TryGetValue(biome, out var rows))
                 foreach (var (resource, low, high) in rows)
                 {
@@ -80,10 +82,9 @@ namespace PlayerMapLayers
                         Low = low,
                         High = high
                     };
+                    band.Label = band.Name + " " + band.Range;
                     _bands.Add((resource, band));
-                    present.Add(resource);
                 }
-            Rows = present.Count;
         }
 
         /// <summary>
@@ -111,7 +112,7 @@ namespace PlayerMapLayers
             var tiers = new Tiers();
             foreach (var (resource, band) in _bands)
             {
-                var step = new Step { Label = band.Name + " " + band.Range, Resource = resource, Band = band };
+                var step = new Step { Label = band.Label, Resource = resource, Band = band };
                 int direction = band.Direction(metres);
                 if (direction == 0) tiers.Current ??= step;
                 else if (direction > 0 && (tiers.Above is not Step above || band.Low < above.Band.Low)) tiers.Above = step;

@@ -20,10 +20,15 @@ internal static class BinaryProtocol
 
     private static string Hex(byte[] data)
     {
-        using var sha = SHA256.Create();
         var text = new StringBuilder(64);
-        foreach (byte value in sha.ComputeHash(data)) text.Append(value.ToString("x2"));
+        foreach (byte value in Sha256(data)) text.Append(value.ToString("x2"));
         return text.ToString();
+    }
+
+    private static byte[] Sha256(byte[] data)
+    {
+        using var sha = SHA256.Create();
+        return sha.ComputeHash(data);
     }
 
     internal static byte[] Compress(byte[] data)
@@ -56,8 +61,7 @@ internal static class BinaryProtocol
     /// </summary>
     internal static string ShortUuid(string accountKey, string salt)
     {
-        using var sha = SHA256.Create();
-        byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes((salt ?? "") + "|" + (accountKey ?? "")));
+        byte[] hash = Sha256(Encoding.UTF8.GetBytes((salt ?? "") + "|" + (accountKey ?? "")));
         var bytes = new byte[16];
         Array.Copy(hash, bytes, 16);
         bytes[7] = (byte)((bytes[7] & 0x0F) | 0x50);

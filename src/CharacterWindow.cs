@@ -140,12 +140,11 @@ internal sealed class CharacterWindow : MonoBehaviour
             GUI.skin = WindowAppearance.Skin(skin, false);
             GUI.backgroundColor = new Color(background.r, background.g, background.b,
                 background.a * NavigationSettings.MenuOpacity.Value);
-            Collect(player);
+            if (Event.current.type == EventType.Layout) Collect(player);
             _window.height = Mathf.Min(Screen.height - 12f, 44f + 22f * _rows.Count + (_settings ? 214f : 0f));
             if (!_dragging)
                 _window.position = NavigationSettings.DockSheet.Value && Dock(out Vector2 beside) ? beside
-                    : new Vector2(NavigationMath.Anchored(NavigationSettings.SheetX.Value, Screen.width, _window.width),
-                        NavigationMath.Anchored(NavigationSettings.SheetY.Value, Screen.height, _window.height));
+                    : HudPlacement.At(new Vector2(NavigationSettings.SheetX.Value, NavigationSettings.SheetY.Value), _window.size).position;
             Vector2 before = _window.position;
             _window = GUI.Window(GetInstanceID(), _window, DrawWindow, "", GUI.skin.window);
             if (before != _window.position) _dragging = true;
@@ -156,8 +155,9 @@ internal sealed class CharacterWindow : MonoBehaviour
             if (_dragging && !Input.GetMouseButton(0))
             {
                 NavigationSettings.DockSheet.Value = false;
-                NavigationSettings.SheetX.Value = NavigationMath.Normalized(_window.x, Screen.width, _window.width);
-                NavigationSettings.SheetY.Value = NavigationMath.Normalized(_window.y, Screen.height, _window.height);
+                Vector2 anchor = HudPlacement.Anchor(_window);
+                NavigationSettings.SheetX.Value = anchor.x;
+                NavigationSettings.SheetY.Value = anchor.y;
                 _dragging = false;
             }
         }
@@ -217,17 +217,7 @@ internal sealed class CharacterWindow : MonoBehaviour
     private void DrawWindow(int id)
     {
         // The title strip matches the plug-in's other windows; a button press ends this event.
-        GUI.Label(new Rect(10f, 3f, _window.width - 84f, 20f), Player.m_localPlayer.GetPlayerName());
-        if (GUI.Button(new Rect(_window.width - 64f, 3f, 26f, 20f), WindowControls.GearTexture))
-        {
-            _settings = !_settings;
-            return;
-        }
-        if (GUI.Button(new Rect(_window.width - 34f, 3f, 26f, 20f), "×"))
-        {
-            Show(false);
-            return;
-        }
+        if (WindowControls.Header(_window.width, Player.m_localPlayer.GetPlayerName(), ref _settings, () => Show(false))) return;
         foreach (var (text, item) in _rows) GUILayout.Label(item ? text : "    " + text);
         if (_settings)
         {

@@ -97,10 +97,22 @@ namespace PlayerMapLayers
         /// </summary>
         internal bool Header(float width, string title, Action close, bool drag)
         {
+            bool open = Open;
+            bool changed = Header(width, title, ref open, close);
+            Open = open;
+            if (!changed && drag) Drag(width);
+            return changed;
+        }
+
+        /// <summary>
+        /// The title strip of a window whose gear toggles a settings page of its own.
+        /// </summary>
+        internal static bool Header(float width, string title, ref bool open, Action close)
+        {
             GUI.Label(new Rect(10f, 3f, width - 84f, Strip - 6f), title);
             if (GUI.Button(new Rect(width - 64f, 3f, 26f, Strip - 6f), GearTexture))
             {
-                Open = !Open;
+                open = !open;
                 return true;
             }
             if (GUI.Button(new Rect(width - 34f, 3f, 26f, Strip - 6f), "×"))
@@ -108,7 +120,6 @@ namespace PlayerMapLayers
                 close();
                 return true;
             }
-            if (drag) Drag(width);
             return false;
         }
 

@@ -12,6 +12,7 @@ namespace StandIn {
         public static readonly string[] Commands = { "build", "messages", "recipes", "binding NAME", "rebind NAME (then press a key)" };
         static TMP_FontAsset s_font;
         static Sprite s_button, s_panel, s_crafting, s_wood, s_track, s_handle;
+        static readonly Vector4 Sliced = new Vector4(8, 8, 8, 8);
 
         /// <summary>The game's screen-covering canvas ("_GameMain"); the map and other screens may be put under it.</summary>
         public static RectTransform Root { get; private set; }
@@ -22,12 +23,12 @@ namespace StandIn {
             ZInput.Initialize();
             if (!s_font) s_font = Asset<TMP_FontAsset>("AveriaSerifLibre-Bold SDF");
             if (!s_button) {
-                s_button = Art("button", new Color32(120, 90, 60, 255));
-                s_panel = Art("panel_bkg", new Color32(40, 32, 26, 230));
-                s_crafting = Art("crafting_panel_bkg", new Color32(90, 70, 50, 240));
-                s_wood = Art("woodpanel_playerinventory", new Color32(100, 78, 55, 240));
-                s_track = Art("Background", new Color32(60, 50, 40, 255));
-                s_handle = Art("UISprite", new Color32(200, 170, 120, 255));
+                s_button = Art("button", new Color32(120, 90, 60, 255), Sliced);
+                s_panel = Art("panel_bkg", new Color32(40, 32, 26, 230), Sliced);
+                s_crafting = Art("crafting_panel_bkg", new Color32(90, 70, 50, 240), Sliced);
+                s_wood = Art("woodpanel_playerinventory", new Color32(100, 78, 55, 240), Sliced);
+                s_track = Art("Background", new Color32(60, 50, 40, 255), Sliced);
+                s_handle = Art("UISprite", new Color32(200, 170, 120, 255), Sliced);
             }
             if (!EventSystem.current) new GameObject("EventSystem", typeof(EventSystem));
             var main = new GameObject("_GameMain", typeof(RectTransform));
@@ -84,12 +85,12 @@ namespace StandIn {
             return asset;
         }
 
-        /// <summary>A sliced sprite of one colour, named like the game's artwork.</summary>
-        static Sprite Art(string name, Color32 color) {
+        /// <summary>A sprite of one colour named like the game's artwork; a border makes it sliced.</summary>
+        internal static Sprite Art(string name, Color32 color, Vector4 border = default) {
             var texture = new Texture2D(32, 32) { name = name };
             texture.SetPixels32(Enumerable.Repeat(color, 32 * 32).ToArray());
             texture.Apply();
-            var sprite = Sprite.Create(texture, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect, new Vector4(8, 8, 8, 8));
+            var sprite = Sprite.Create(texture, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect, border);
             sprite.name = name;
             return sprite;
         }

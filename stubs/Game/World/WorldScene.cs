@@ -16,14 +16,6 @@ namespace StandIn {
 
         static Vector3 OnGround(Vector3 p) => new Vector3(p.x, ZoneSystem.instance.GetGroundHeight(p), p.z);
 
-        static Sprite Icon(string name, Color32 color) {
-            var texture = new Texture2D(32, 32) { name = name };
-            texture.SetPixels32(Enumerable.Repeat(color, 32 * 32).ToArray());
-            var sprite = Sprite.Create(texture, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f));
-            sprite.name = name;
-            return sprite;
-        }
-
         /// <summary>An object under the inactive prefab holder: its components never wake.</summary>
         static GameObject Prefab(string name, params Type[] components) {
             var go = new GameObject(name);
@@ -39,7 +31,7 @@ namespace StandIn {
             shared.m_name = "$item_" + token;
             shared.m_itemType = type;
             shared.m_maxStackSize = maxStack;
-            shared.m_icons = new[] { Icon(prefab, color) };
+            shared.m_icons = new[] { GameUi.Art(prefab, color) };
             shared.m_skillType = Skills.SkillType.None;
             drop.m_itemData.m_dropPrefab = drop.gameObject;
             db.m_items.Add(drop.gameObject);
@@ -70,7 +62,7 @@ namespace StandIn {
             effect.name = name;
             effect.m_name = token;
             effect.m_ttl = ttl;
-            effect.m_icon = Icon(name, color);
+            effect.m_icon = GameUi.Art(name, color);
             db.m_StatusEffects.Add(effect);
             return effect;
         }
@@ -243,7 +235,7 @@ namespace StandIn {
                 new(200, 200, 200, 255), new(150, 30, 30, 255), new(250, 250, 120, 255) };
             var selected = new Image[types.Length];
             for (var i = 0; i < types.Length; i++) {
-                var icon = Icon("mapicon_" + types[i].ToString().ToLowerInvariant(), colors[i]);
+                var icon = GameUi.Art("mapicon_" + types[i].ToString().ToLowerInvariant(), colors[i]);
                 map.m_icons.Add(new Minimap.SpriteData { m_name = types[i], m_icon = icon });
                 var button = GameUi.Rect(types[i].ToString(), row, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -8f - 34f * i), new Vector2(30f, 30f));
                 button.gameObject.AddComponent<Image>().sprite = icon;
@@ -254,7 +246,7 @@ namespace StandIn {
             foreach (var (type, color) in new[] { (Minimap.PinType.Bed, new Color32(120, 160, 220, 255)), (Minimap.PinType.Shout, new Color32(250, 250, 250, 255)),
                          (Minimap.PinType.Player, new Color32(255, 255, 255, 255)), (Minimap.PinType.RandomEvent, new Color32(220, 60, 60, 255)),
                          (Minimap.PinType.EventArea, new Color32(220, 120, 60, 255)) })
-                map.m_icons.Add(new Minimap.SpriteData { m_name = type, m_icon = Icon("mapicon_" + type.ToString().ToLowerInvariant(), color) });
+                map.m_icons.Add(new Minimap.SpriteData { m_name = type, m_icon = GameUi.Art("mapicon_" + type.ToString().ToLowerInvariant(), color) });
             (map.m_selectedIcon0, map.m_selectedIcon1, map.m_selectedIcon2, map.m_selectedIcon3, map.m_selectedIcon4) = (selected[0], selected[1], selected[2], selected[3], selected[4]);
             (map.m_selectedIconDeath, map.m_selectedIconBoss, map.m_selectedIconPing) = (selected[5], selected[6], selected[7]);
             large.gameObject.SetActive(false);
