@@ -22,14 +22,6 @@ namespace PlayerMapLayers.Tests {
             void OnGUI() => _text = GUI.TextField(new Rect(10f, 300f, 200f, 24f), _text);
         }
 
-        /// <summary>The screen rect (x, y from the top) of a window or control the last `show` listed.</summary>
-        static Rect Drawn(string show, string what) {
-            var m = Regex.Match(show, Regex.Escape(what) + @".*?\(x ([\d.]+), y ([\d.]+), w ([\d.]+), h ([\d.]+)\)");
-            Assert.True(m.Success, what + " not shown:\n" + show);
-            float F(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
-            return new Rect(F(1), F(2), F(3), F(4));
-        }
-
         static Game Bench(bool chests = false) {
             var game = new Game();
             CraftProjects.Chests.Value = chests;
@@ -37,9 +29,10 @@ namespace PlayerMapLayers.Tests {
             return game;
         }
 
-        static void Drag(Game game, float x, float y, float dx, float dy) =>
-            game.Run(FormattableString.Invariant($"mouse {x} {y}"), "down 0", FormattableString.Invariant($"mouse {x + dx / 2} {y + dy / 2}"),
-                FormattableString.Invariant($"mouse {x + dx} {y + dy}"), "up 0", "frame 2");
+        static void Drag(Game game, float x, float y, float dx, float dy) {
+            game.Drag(new Vector2(x, y), new Vector2(x + dx, y + dy));
+            game.Run("frame 2");
+        }
 
         static Container Chest => UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single();
 
@@ -82,14 +75,14 @@ namespace PlayerMapLayers.Tests {
             Assert.DoesNotContain(Sheet, game.Show());
 
             game.Run("key Tab", "press PML Character sheet");
-            var docked = Drawn(game.Show(), Sheet);
+            var docked = Game.Drawn(game.Show(), Sheet);
             var corners = new Vector3[4];
             InventoryGui.instance.m_player.GetWorldCorners(corners);
             Assert.True(docked.x > corners[2].x, $"docked at {docked.x}, inventory ends at {corners[2].x}");
             Drag(game, docked.x + 90f, docked.y + 10f, -400f, 200f);
             Assert.False(NavigationSettings.DockSheet.Value);
             game.Run("key Escape", "key Escape", "key Tab", "press PML Character sheet");
-            var placed = Drawn(game.Show(), Sheet);
+            var placed = Game.Drawn(game.Show(), Sheet);
             Assert.Equal(docked.x - 400f, placed.x, 1f);
             Assert.Equal(docked.y + 200f, placed.y, 1f);
             Assert.Empty(Engine.Errors);
@@ -195,7 +188,7 @@ namespace PlayerMapLayers.Tests {
             game.Run("press PML Recipe search/Filters", "press Choices/All", "mouse 1000 900", "down 0", "up 0");
             Assert.Equal("", Texts("PML Recipe Filters/Title bar/Title"));
             Assert.Equal("Recipe_Hammer,Recipe_Torch,Recipe_SwordBronze,Recipe_Bow,Recipe_AxeFlint,Recipe_ShieldWood", Recipes(game));
-            Assert.Contains("RecipeOrder = Tier", File.ReadAllText(Path.Combine(game.Folder, "persistent", "PlayerMapLayers", "client-preferences.cfg")));
+            Assert.Contains("RecipeOrder = Tier", File.ReadAllText(Game.Preferences(game.Folder)));
         }
 
         [Fact]
@@ -332,14 +325,14 @@ namespace PlayerMapLayers.Tests {
             Drag(game, 540f, 172f, 80f, 82f);
             var moved = before + new Vector3(40f, -41f, 0f);
             Assert.Equal(moved, crafting.position);
-            var preferences = Path.Combine(game.Folder, "persistent", "PlayerMapLayers", "client-preferences.cfg");
+            var preferences = Game.Preferences(game.Folder);
             Assert.Contains("Positions = craft=", File.ReadAllText(preferences));
 
             game.Run("press PML Projects tab", "press Page/Settings", "frame 2");
-            var window = Drawn(game.Show(), "Window of CraftingWindow");
+            var window = Game.Drawn(game.Show(), "Window of CraftingWindow");
             Assert.Equal(-1f, CraftProjects.ProjectsX.Value);
             Drag(game, window.x + 100f, window.y + 10f, 120f, 125f);
-            Assert.Equal(window.position + new Vector2(120f, 125f), Drawn(game.Show(), "Window of CraftingWindow").position);
+            Assert.Equal(window.position + new Vector2(120f, 125f), Game.Drawn(game.Show(), "Window of CraftingWindow").position);
             Assert.Equal(moved, crafting.position);
             Assert.NotEqual(-1f, CraftProjects.ProjectsX.Value);
             game.Run("click Use nearby chests");

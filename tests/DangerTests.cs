@@ -16,8 +16,7 @@ namespace PlayerMapLayers.Tests {
 
         static Character Creature => Character.GetAllCharacters().Single(c => !c.IsPlayer());
 
-        static float LabelX(string shown, string text) =>
-            float.Parse(Regex.Match(shown, $"Label \"{text}\" \\(x ([\\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
+        static float LabelX(string shown, string text) => Game.Drawn(shown, $"Label \"{text}\"").x;
 
         static string DoubleAlt(Game game) => game.Run("key LeftAlt", "key LeftAlt", "show");
 

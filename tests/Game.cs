@@ -1,10 +1,15 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using StandIn;
+using UnityEngine;
+using Xunit;
+using static System.FormattableString;
 
 namespace PlayerMapLayers.Tests {
     /// <summary>
@@ -18,7 +23,7 @@ namespace PlayerMapLayers.Tests {
         public readonly string Folder;
 
         public Game(SessionOptions options = null, string folder = null) {
-            Folder = folder ?? Path.Combine(Path.GetTempPath(), "pml-test-" + Guid.NewGuid().ToString("N"));
+            Folder = folder ?? NewFolder();
             options ??= new SessionOptions();
             options.DataDir = Folder;
             System.Console.SetOut(_log);
@@ -35,6 +40,30 @@ namespace PlayerMapLayers.Tests {
         public string Show() => Session.Run("show");
 
         public string ConfigFile(string name) => File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", name));
+
+        /// <summary>A fresh game folder's path (not created).</summary>
+        public static string NewFolder() => Path.Combine(Path.GetTempPath(), "pml-test-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>The client preferences file of a game folder.</summary>
+        public static string Preferences(string folder) => Path.Combine(folder, "persistent", "PlayerMapLayers", "client-preferences.cfg");
+
+        /// <summary>The screen rect (GUI pixels from the top-left) of the last control or object whose `show` line holds the text.</summary>
+        public static Rect Drawn(string shown, string what) {
+            var found = Regex.Matches(shown, Regex.Escape(what) + @"[^(\n]*\(x ([-\d.]+), y ([-\d.]+), w ([\d.]+), h ([\d.]+)\)");
+            Assert.True(found.Count > 0, what + " not shown:\n" + shown);
+            var g = found[found.Count - 1].Groups;
+            float F(int i) => float.Parse(g[i].Value, CultureInfo.InvariantCulture);
+            return new Rect(F(1), F(2), F(3), F(4));
+        }
+
+        /// <summary>Drags with the left button from one point to another (GUI pixels), through their midpoint.</summary>
+        public void Drag(Vector2 from, Vector2 to) {
+            var mid = (from + to) / 2f;
+            Run(Invariant($"mouse {from.x} {from.y}"), "down 0", Invariant($"mouse {mid.x} {mid.y}"), Invariant($"mouse {to.x} {to.y}"), "up 0");
+        }
+
+        /// <summary>Clicks with a mouse button at a point (GUI pixels).</summary>
+        public void Click(Vector2 at, int button = 0) => Run(Invariant($"mouse {at.x} {at.y}"), "down " + button, "up " + button);
 
         public void Dispose() {
             try { Session.Dispose(); }

@@ -18,12 +18,15 @@ namespace PlayerMapLayers.Tests {
 
         static void Drag(Game game, Vector2 from, Vector2 to, bool alt = false) {
             if (alt) game.Run("hold LeftAlt");
-            var mid = (from + to) / 2f;
-            game.Run($"mouse {from.x} {from.y}", "down 0", $"mouse {mid.x} {mid.y}", $"mouse {to.x} {to.y}", "up 0", "frame");
+            game.Drag(from, to);
+            game.Run("frame");
             if (alt) game.Run("release LeftAlt");
         }
 
-        static void Click(Game game, Vector2 at) => game.Run($"mouse {at.x} {at.y}", "down 0", "up 0", "frame");
+        static void Click(Game game, Vector2 at) {
+            game.Click(at);
+            game.Run("frame");
+        }
 
         /// <summary>A value of the client preferences file as saved on disk.</summary>
         static string Pref(string key) =>
@@ -156,7 +159,7 @@ namespace PlayerMapLayers.Tests {
 
         [Fact]
         public void SavedLayoutIsAppliedEveryFrameAndRestoredWhenTurnedOff() {
-            var folder = Path.Combine(Path.GetTempPath(), "pml-test-" + System.Guid.NewGuid().ToString("N"));
+            var folder = Game.NewFolder();
             Rect native;
             using (var game = new Game(folder: folder)) {
                 game.Run("frame 5");

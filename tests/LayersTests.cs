@@ -132,7 +132,7 @@ namespace PlayerMapLayers.Tests {
             Assert.Equal(3, ClientState.SelectedLayerCount);
 
             // Solo keeps one layer; the choice is saved and comes back when the map opens again.
-            var y = float.Parse(game.Show().Split('\n').Single(l => l.Contains("Toggle \"Bjorn")).Split("y ")[1].Split(',')[0]) + 10f;
+            var y = Game.Drawn(game.Show(), "Toggle \"Bjorn").y + 10f;
             game.Run($"mouse 395 {y}", "down 0", "up 0", "frame 2");
             Assert.Equal(1, ClientState.SelectedLayerCount);
             Assert.True(ClientState.IsSelected(Layer("Bjorn").AccountUuid));
@@ -266,7 +266,7 @@ namespace PlayerMapLayers.Tests {
             Assert.Equal("#E69F00", Plugin.PreferredColor.Value);
             Assert.Equal("Raven", Plugin.PreferredEmblem.Value);
             Assert.Contains("Button \"✓ Orange\"", game.Show());
-            Assert.Contains("PreferredColor = #E69F00", File.ReadAllText(Directory.GetFiles(game.Folder, "client-preferences.cfg", SearchOption.AllDirectories).Single()));
+            Assert.Contains("PreferredColor = #E69F00", File.ReadAllText(Game.Preferences(game.Folder)));
             Assert.Empty(Engine.Errors);
         }
 
@@ -295,7 +295,7 @@ namespace PlayerMapLayers.Tests {
             Until(server, client, () => Stored("Astrid").Revision == 2, "the second revision");
 
             Plugin.AllowIdentityChanges.Value = false;
-            var preferences = Path.Combine(client.Folder, "persistent", "PlayerMapLayers", "client-preferences.cfg");
+            var preferences = Game.Preferences(client.Folder);
             client.Send("key M", "frame 2", "click Navigation", "frame 2", "click Settings", "frame 2", "click Map and pins   ›", "frame 2",
                 "click ▶  My identity", "frame 2", "click Green", "frame 2");
             Until(server, client, () => File.ReadAllText(preferences).Contains("PreferredColor = #009E73"), "the colour choice", false);

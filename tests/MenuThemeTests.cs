@@ -32,7 +32,7 @@ namespace PlayerMapLayers.Tests {
 
         /// <summary>A game whose plug-in folder also holds the stand-ins of the optional mods.</summary>
         static Game WithMods() {
-            var folder = Path.Combine(Path.GetTempPath(), "pml-test-" + Guid.NewGuid().ToString("N"));
+            var folder = Game.NewFolder();
             var plugins = Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "plugins")).FullName;
             File.Copy(typeof(BepInEx.BaseUnityPlugin).Assembly.Location, Path.Combine(plugins, "Stubs.dll"));
             return new Game(null, folder);

@@ -26,10 +26,8 @@ namespace PlayerMapLayers.Tests {
 
         /// <summary>Clicks, with the pointer, the last shown control or uGUI object whose line matches.</summary>
         static void Press(Game game, string text, int button = 0) {
-            var found = Regex.Matches(game.Show(), Regex.Escape(text) + "[^(\n]*\\(x ([-\\d.]+), y ([-\\d.]+), w ([\\d.]+), h ([\\d.]+)\\)");
-            var g = found[found.Count - 1].Groups;
-            float F(int i) => float.Parse(g[i].Value, CultureInfo.InvariantCulture);
-            game.Run(FormattableString.Invariant($"mouse {F(1) + F(3) / 2} {F(2) + F(4) / 2}"), "down " + button, "up " + button, "frame 3");
+            game.Click(Game.Drawn(game.Show(), text).center, button);
+            game.Run("frame 3");
         }
 
         /// <summary>A new game whose GPS route is opened afresh: the route's statics outlive the plug-in between games.</summary>
@@ -371,9 +369,8 @@ namespace PlayerMapLayers.Tests {
         public void ClicksAndDragsOverThePanelOrThePaletteDoNotReachTheMap() {
             using var game = Start();
             game.Run("key M", "frame 5", "click Navigation", "frame 3");
-            var window = Regex.Match(game.Show(), "Window of PlayerMapLayersUi \\(x ([\\d.]+), y ([\\d.]+), w ([\\d.]+), h ([\\d.]+)\\)").Groups;
-            float F(int i) => float.Parse(window[i].Value, CultureInfo.InvariantCulture);
-            var inside = FormattableString.Invariant($"mouse {F(1) + 20} {F(2) + F(4) - 8}");
+            var window = Game.Drawn(game.Show(), "Window of PlayerMapLayersUi");
+            var inside = FormattableString.Invariant($"mouse {window.x + 20} {window.yMax - 8}");
             game.Run(inside, "down 0", "up 0", "down 0", "up 0", "frame 30");
             Press(game, "PML Map pins/Hint");
             Press(game, "PML Map pins/Hint");

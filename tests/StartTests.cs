@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PlayerMapLayers.Tests {
     public class StartTests {
-        static string Preferences(Game game) => Path.Combine(game.Folder, "persistent", "PlayerMapLayers", "client-preferences.cfg");
+        static string Preferences(Game game) => Game.Preferences(game.Folder);
 
         static ConfigEntry<string> Preference(string section, string key) =>
             LocalClientStorage.PreferencesFile.TryGetEntry<string>(section, key, out var entry) ? entry : null;
@@ -105,7 +105,7 @@ namespace PlayerMapLayers.Tests {
 
         [Fact]
         public void LanguageFollowsTheGameWithFrenchBuiltInAndTheCatalogForOthers() {
-            var folder = Path.Combine(Path.GetTempPath(), "pml-test-" + System.Guid.NewGuid().ToString("N"));
+            var folder = Game.NewFolder();
             Directory.CreateDirectory(Path.Combine(folder, "persistent"));
             File.WriteAllText(Path.Combine(folder, "persistent", "PlatformPrefs.txt"), "language=French\n");
             using var game = new Game(null, folder);
@@ -192,7 +192,7 @@ namespace PlayerMapLayers.Tests {
 
         [Fact]
         public void LegacySyncedPreferencesAndPerWorldFilesAreMigratedOnce() {
-            var folder = Path.Combine(Path.GetTempPath(), "pml-test-" + System.Guid.NewGuid().ToString("N"));
+            var folder = Game.NewFolder();
             var synced = Legacy(folder, "ellavex.playermaplayers.cfg");
             File.WriteAllText(synced, SyncedLegacy);
             var options = new SessionOptions { World = "Migrated" };
@@ -227,8 +227,8 @@ namespace PlayerMapLayers.Tests {
 
         [Fact]
         public void LegacyValuesNeverOverwriteAPersonalFileAndAWorldIsTriedOncePerSession() {
-            var folder = Path.Combine(Path.GetTempPath(), "pml-test-" + System.Guid.NewGuid().ToString("N"));
-            var personal = Path.Combine(folder, "persistent", "PlayerMapLayers", "client-preferences.cfg");
+            var folder = Game.NewFolder();
+            var personal = Game.Preferences(folder);
             Directory.CreateDirectory(Path.GetDirectoryName(personal));
             File.WriteAllText(personal, "[Navigation]\nCompass = true\n\n[Pins]\nRemotePinFilter = SelectedPlayers\n");
             foreach (var name in new[] { "Untried", "Kept" }) {
