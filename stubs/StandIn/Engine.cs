@@ -23,12 +23,10 @@ namespace StandIn {
         internal static float TimeScale = 1f;
         internal static bool BatchMode;
         internal static string PersistentDataPath = "";
-        internal static string DataPath = "";
 
         /// <summary>Sets what Application reports: batch mode (a dedicated server) and the game folder.</summary>
         public static void Configure(bool batchMode, string gameFolder) {
             BatchMode = batchMode;
-            DataPath = System.IO.Path.Combine(gameFolder, "valheim_Data");
             PersistentDataPath = System.IO.Path.Combine(gameFolder, "persistent");
             System.IO.Directory.CreateDirectory(PersistentDataPath);
         }
@@ -104,14 +102,14 @@ namespace StandIn {
 
         internal static void AddSceneObject(GameObject go) => Roots.Add(go.m_transform);
 
-        /// <summary>Every live GameObject, depth first in hierarchy order.</summary>
-        internal static IEnumerable<GameObject> SceneObjects() {
+        /// <summary>Every live GameObject, depth first in hierarchy order; with activeOnly, those active in the hierarchy (not descending under an inactive one).</summary>
+        internal static IEnumerable<GameObject> SceneObjects(bool activeOnly = false) {
             var stack = new Stack<Transform>();
             for (var i = Roots.Count - 1; i >= 0; i--) stack.Push(Roots[i]);
             var result = new List<GameObject>();
             while (stack.Count > 0) {
                 var t = stack.Pop();
-                if (t.m_destroyed || t.m_go.m_destroyed) continue;
+                if (t.m_destroyed || t.m_go.m_destroyed || (activeOnly && !t.m_go.m_activeSelf)) continue;
                 result.Add(t.m_go);
                 for (var i = t.m_children.Count - 1; i >= 0; i--) stack.Push(t.m_children[i]);
             }
@@ -136,13 +134,17 @@ namespace StandIn {
             component.m_go = go;
             go.m_components.Add(component);
             if (component is MonoBehaviour b) {
-                var order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
-                b.m_order = order;
-                var index = Behaviours.FindLastIndex(x => x.m_order <= order);
-                Behaviours.Insert(index + 1, b);
+                b.m_order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+                Register(b);
                 if (go.activeInHierarchy) Activate(b);
             }
             return component;
+        }
+
+        /// <summary>Puts a behaviour in the frame order: after every behaviour of the same or a lower execution order.</summary>
+        static void Register(MonoBehaviour b) {
+            var index = Behaviours.FindLastIndex(x => x.m_order <= b.m_order);
+            Behaviours.Insert(index + 1, b);
         }
 
         static RectTransform ToRectTransform(GameObject go) {
@@ -186,20 +188,18 @@ namespace StandIn {
         /// <summary>Sends Awake/OnEnable or OnDisable to a subtree whose active state in the hierarchy changed.</summary>
         internal static void HierarchyChanged(GameObject go, bool wasActive) {
             var isActive = go.activeInHierarchy;
-            if (wasActive == isActive) return;
-            foreach (var g in Subtree(go).ToList()) {
-                if (!Reached(g, go)) continue;
-                foreach (var c in g.m_components.ToArray())
-                    if (c is MonoBehaviour b && !b.m_destroyed) {
-                        if (isActive) Activate(b); else Deactivate(b);
-                    }
-            }
+            if (wasActive != isActive) Propagate(go, isActive);
         }
 
-        /// <summary>Whether a change of the root's state reaches this object (no inactive object between them).</summary>
-        static bool Reached(GameObject g, GameObject root) {
-            for (var t = g.m_transform; t.m_go != root; t = t.m_parent) if (!t.m_go.m_activeSelf) return false;
-            return true;
+        /// <summary>Activates or deactivates the object's behaviours, then its children's; the change stops at an inactive child.</summary>
+        static void Propagate(GameObject go, bool active) {
+            var children = go.m_transform.m_children.ToArray();
+            foreach (var c in go.m_components.ToArray())
+                if (c is MonoBehaviour b && !b.m_destroyed) {
+                    if (active) Activate(b); else Deactivate(b);
+                }
+            foreach (var child in children)
+                if (child.m_go.m_activeSelf) Propagate(child.m_go, active);
         }
 
         internal static void SetEnabled(Behaviour behaviour, bool value) {
@@ -272,17 +272,7 @@ namespace StandIn {
                 parent.m_children.Add(root);
                 if (worldPositionStays) root.position = original.m_transform.position;
             }
-            foreach (var g in Subtree(copy).ToList())
-                foreach (var comp in g.m_components.ToArray()) {
-                    if (comp is MonoBehaviour b) {
-                        var index = Behaviours.FindLastIndex(x => x.m_order <= b.m_order);
-                        Behaviours.Insert(index + 1, b);
-                    }
-                }
-            if (copy.activeInHierarchy)
-                foreach (var g in Subtree(copy).ToList())
-                    if (g.activeInHierarchy)
-                        foreach (var comp in g.m_components.ToArray()) if (comp is MonoBehaviour b) Activate(b);
+            HierarchyChanged(copy, false);
             return copy;
         }
 
@@ -298,7 +288,7 @@ namespace StandIn {
                 if (c is Transform || c.m_destroyed) continue;
                 var clone = (Component)c.CopyAsset();
                 clone.m_go = go;
-                if (clone is MonoBehaviour b) { b.m_awake = false; b.m_started = false; b.m_onEnableCalled = false; }
+                if (clone is MonoBehaviour b) { b.m_awake = false; b.m_started = false; b.m_onEnableCalled = false; Register(b); }
                 go.m_components.Add(clone);
                 map[c] = clone;
             }

@@ -98,22 +98,6 @@ namespace UnityEngine {
                 if (includeInactive || t.m_go.activeInHierarchy) found.AddRange(t.m_go.GetComponents<T>());
             return found.ToArray();
         }
-
-        /// <summary>An active object by name, or by path from a root ("Root/Child").</summary>
-        public static GameObject Find(string name) {
-            foreach (var go in Engine.SceneObjects()) {
-                if (!go.activeInHierarchy || go.m_transform.m_parent is not null) continue;
-                if (go.name == name) return go;
-                var slash = name.IndexOf('/');
-                if (slash > 0 && go.name == name.Substring(0, slash)) {
-                    var found = go.m_transform.Find(name.Substring(slash + 1));
-                    if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;
-                }
-            }
-            foreach (var go in Engine.SceneObjects())
-                if (go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
     }
 
     public class Component : Object {

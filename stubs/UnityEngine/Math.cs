@@ -385,31 +385,6 @@ namespace UnityEngine {
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(a, b, t); }
         public static Color LerpUnclamped(Color a, Color b, float t) =>
             new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-        public static void RGBToHSV(Color rgb, out float H, out float S, out float V) {
-            var max = Math.Max(rgb.r, Math.Max(rgb.g, rgb.b)); var min = Math.Min(rgb.r, Math.Min(rgb.g, rgb.b));
-            V = max; var delta = max - min;
-            S = max > 0f ? delta / max : 0f;
-            if (delta <= 0f) { H = 0f; return; }
-            float h;
-            if (max == rgb.r) h = (rgb.g - rgb.b) / delta;
-            else if (max == rgb.g) h = 2f + (rgb.b - rgb.r) / delta;
-            else h = 4f + (rgb.r - rgb.g) / delta;
-            h /= 6f; if (h < 0f) h += 1f;
-            H = h;
-        }
-        public static Color HSVToRGB(float H, float S, float V) {
-            if (S <= 0f) return new Color(V, V, V, 1f);
-            var h = (H - (float)Math.Floor(H)) * 6f; var i = (int)Math.Floor(h); var f = h - i;
-            var p = V * (1f - S); var q = V * (1f - S * f); var t = V * (1f - S * (1f - f));
-            switch (i % 6) {
-                case 0: return new Color(V, t, p, 1f);
-                case 1: return new Color(q, V, p, 1f);
-                case 2: return new Color(p, V, t, 1f);
-                case 3: return new Color(p, q, V, 1f);
-                case 4: return new Color(t, p, V, 1f);
-                default: return new Color(V, p, q, 1f);
-            }
-        }
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float f) => new Color(a.r * f, a.g * f, a.b * f, a.a * f);
         public static Color operator *(float f, Color a) => a * f;

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using StandIn;
 
 namespace UnityEngine {
@@ -20,7 +19,7 @@ namespace UnityEngine {
     public class Object {
         static int _nextId;
         static readonly List<WeakReference<Object>> AllObjects = new List<WeakReference<Object>>();
-        readonly int _id = ++_nextId;
+        int _id = ++_nextId;
         internal string m_name = "";
         internal bool m_destroyed;
 
@@ -94,7 +93,7 @@ namespace UnityEngine {
         /// <summary>A copy of an asset (not a scene object): its fields, with its own object id.</summary>
         internal virtual Object CopyAsset() {
             var copy = (Object)MemberwiseClone();
-            typeof(Object).GetField(nameof(_id), BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(copy, ++_nextId);
+            copy._id = ++_nextId;
             lock (AllObjects) AllObjects.Add(new WeakReference<Object>(copy));
             return copy;
         }
@@ -112,8 +111,7 @@ namespace UnityEngine {
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object {
             var found = new List<T>();
-            foreach (var go in Engine.SceneObjects()) {
-                if (findObjectsInactive == FindObjectsInactive.Exclude && !go.activeInHierarchy) continue;
+            foreach (var go in Engine.SceneObjects(activeOnly: findObjectsInactive == FindObjectsInactive.Exclude)) {
                 if (go is T self) found.Add(self);
                 foreach (var c in go.m_components) if (c is T t && !c.m_destroyed) found.Add(t);
             }

@@ -26,7 +26,6 @@ namespace UnityEngine {
     public static class Application {
         public static bool isBatchMode => Engine.BatchMode;
         public static string persistentDataPath => Engine.PersistentDataPath;
-        public static string dataPath => Engine.DataPath;
         public static bool isFocused => true;
         public static bool isPlaying => true;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;

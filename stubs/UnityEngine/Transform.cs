@@ -129,15 +129,17 @@ namespace UnityEngine {
     }
 
     public sealed class RectTransform : Transform {
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
-
         Vector2 _anchorMin = new Vector2(0.5f, 0.5f), _anchorMax = new Vector2(0.5f, 0.5f);
         Vector2 _anchoredPosition, _sizeDelta = new Vector2(100f, 100f), _pivot = new Vector2(0.5f, 0.5f);
         float _z;
 
-        /// <summary>Set by a root Canvas: this rect covers the screen.</summary>
-        internal bool m_screenDriven;
+        /// <summary>A root Canvas in screen-space overlay on this object drives the rect to cover the screen.</summary>
+        internal bool ScreenDriven {
+            get {
+                var canvas = m_go?.GetComponent<Canvas>();
+                return canvas != null && canvas.renderMode == RenderMode.ScreenSpaceOverlay && canvas.isRootCanvas;
+            }
+        }
 
         public Vector2 anchorMin { get => _anchorMin; set => _anchorMin = value; }
         public Vector2 anchorMax { get => _anchorMax; set => _anchorMax = value; }
@@ -171,7 +173,7 @@ namespace UnityEngine {
 
         Vector2 Size {
             get {
-                if (m_screenDriven) return new Vector2(Screen.width, Screen.height) / Math.Max(1E-05f, m_localScale.x);
+                if (ScreenDriven) return new Vector2(Screen.width, Screen.height) / Math.Max(1E-05f, m_localScale.x);
                 var parentSize = ParentRect().size;
                 return Vector2.Scale(parentSize, _anchorMax - _anchorMin) + _sizeDelta;
             }
@@ -195,36 +197,15 @@ namespace UnityEngine {
 
         public override Vector3 localPosition {
             get {
-                if (m_screenDriven) return new Vector3(Screen.width * _pivot.x, Screen.height * _pivot.y, 0f);
+                if (ScreenDriven) return new Vector3(Screen.width * _pivot.x, Screen.height * _pivot.y, 0f);
                 var reference = AnchorReference;
                 return new Vector3(reference.x + _anchoredPosition.x, reference.y + _anchoredPosition.y, _z);
             }
             set {
-                if (m_screenDriven) return;
+                if (ScreenDriven) return;
                 _anchoredPosition = (Vector2)value - AnchorReference;
                 _z = value.z;
             }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size) {
-            var i = (int)axis;
-            var parentSize = ParentRect().size;
-            var s = _sizeDelta;
-            s[i] = size - parentSize[i] * (_anchorMax[i] - _anchorMin[i]);
-            _sizeDelta = s;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size) {
-            var axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            var end = edge == Edge.Top || edge == Edge.Right;
-            var anchor = end ? 1f : 0f;
-            var min = _anchorMin; var max = _anchorMax;
-            min[axis] = anchor; max[axis] = anchor;
-            _anchorMin = min; _anchorMax = max;
-            var s = _sizeDelta; s[axis] = size; _sizeDelta = s;
-            var p = _anchoredPosition;
-            p[axis] = end ? -inset - size * (1f - _pivot[axis]) : inset + size * _pivot[axis];
-            _anchoredPosition = p;
         }
 
         public void GetLocalCorners(Vector3[] fourCornersArray) {
@@ -242,13 +223,22 @@ namespace UnityEngine {
             for (var i = 0; i < 4; i++) fourCornersArray[i] = m.MultiplyPoint3x4(fourCornersArray[i]);
         }
 
+        /// <summary>The rect on screen in GUI coordinates (origin top-left, y down), from the world corners of an overlay canvas.</summary>
+        internal Rect ScreenRect() {
+            var corners = new Vector3[4];
+            GetWorldCorners(corners);
+            float x = Mathf.Min(corners[0].x, corners[2].x), top = Mathf.Max(corners[0].y, corners[2].y);
+            float w = Mathf.Abs(corners[2].x - corners[0].x), h = Mathf.Abs(corners[2].y - corners[0].y);
+            return new Rect(x, Screen.height - top, w, h);
+        }
+
         public void ForceUpdateRectTransforms() { }
 
         internal override void CopyFrom(Transform source) {
             base.CopyFrom(source);
             if (source is RectTransform r) {
                 _anchorMin = r._anchorMin; _anchorMax = r._anchorMax; _anchoredPosition = r._anchoredPosition;
-                _sizeDelta = r._sizeDelta; _pivot = r._pivot; _z = r._z; m_screenDriven = r.m_screenDriven;
+                _sizeDelta = r._sizeDelta; _pivot = r._pivot; _z = r._z;
             }
         }
     }

@@ -1,11 +1,9 @@
-// Stand-in for Unity's audio: AudioClip keeping its samples, AudioSource playing for the clip's length of time, AudioMixer groups.
+// Stand-in for Unity's audio: AudioClip with its length and format, AudioSource playing for the clip's length of time, AudioMixer groups.
 using System;
 using System.Linq;
 
 namespace UnityEngine {
     public sealed class AudioClip : Object {
-        float[] _data;
-
         AudioClip() { }
 
         public int samples { get; private set; }
@@ -16,15 +14,12 @@ namespace UnityEngine {
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
         }
 
-        /// <summary>Copies interleaved samples in, from the sample offset; false when they do not fit.</summary>
-        public bool SetData(float[] data, int offsetSamples) {
-            if (data == null || offsetSamples < 0 || offsetSamples * channels + data.Length > _data.Length) return false;
-            Array.Copy(data, 0, _data, offsetSamples * channels, data.Length);
-            return true;
-        }
+        /// <summary>Takes interleaved samples from the sample offset (nothing reads them back, so they are not kept); false when they do not fit.</summary>
+        public bool SetData(float[] data, int offsetSamples) =>
+            data != null && offsetSamples >= 0 && offsetSamples * channels + data.Length <= samples * channels;
     }
 
     /// <summary>Plays a clip: isPlaying stays true for the clip's length of time, or until Stop; a looping clip plays on.</summary>

@@ -182,20 +182,34 @@ namespace UnityEngine.EventSystems {
     /// <summary>Finds the top-most raycast-target graphic under a screen point (canvas sorting order, then hierarchy order).</summary>
     static class UiRaycast {
         internal static GameObject Top(Vector2 screen) {
-            var order = new Dictionary<GameObject, int>();
-            foreach (var go in Engine.SceneObjects()) order[go] = order.Count;
             GameObject top = null;
-            int topSorting = int.MinValue, topIndex = int.MinValue;
+            var topSorting = int.MinValue;
             foreach (var g in Graphic.Enabled.ToArray()) {
                 if (g == null || !g.raycastTarget || !g.isActiveAndEnabled || g.canvasRenderer.cull) continue;
                 var canvas = g.canvas;
                 if (canvas == null || !canvas.isActiveAndEnabled) continue;
                 if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, screen, null) || !Valid(g, screen)) continue;
-                int sorting = canvas.EffectiveOrder, index = order.TryGetValue(g.gameObject, out var i) ? i : -1;
-                if (sorting < topSorting || (sorting == topSorting && index < topIndex)) continue;
-                top = g.gameObject; topSorting = sorting; topIndex = index;
+                var sorting = canvas.EffectiveOrder;
+                if (sorting < topSorting || (sorting == topSorting && top != null && HierarchyOrder(g.transform, top.transform) < 0)) continue;
+                top = g.gameObject; topSorting = sorting;
             }
             return top;
+        }
+
+        /// <summary>Compares two objects' places in the hierarchy, depth first: negative when a comes first (a parent before its children).</summary>
+        static int HierarchyOrder(Transform a, Transform b) {
+            List<int> pa = SiblingPath(a), pb = SiblingPath(b);
+            for (var i = 0; i < pa.Count && i < pb.Count; i++)
+                if (pa[i] != pb[i]) return pa[i].CompareTo(pb[i]);
+            return pa.Count.CompareTo(pb.Count);
+        }
+
+        /// <summary>The sibling indices from the root down to the object.</summary>
+        static List<int> SiblingPath(Transform t) {
+            var path = new List<int>();
+            for (; t != null; t = t.parent) path.Add(t.GetSiblingIndex());
+            path.Reverse();
+            return path;
         }
 
         /// <summary>CanvasGroups that block raycasts (up to an override-sorting canvas) and masks that clip the point out.</summary>

@@ -7,9 +7,18 @@ namespace UnityEngine {
         public float nearClipPlane { get; set; } = 0.3f;
         public float aspect => (float)Screen.width / Screen.height;
 
-        /// <summary>The first enabled camera tagged "MainCamera", as Unity finds it.</summary>
-        public static Camera main =>
-            FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        static Camera s_Main;
+
+        /// <summary>The first enabled camera tagged "MainCamera", as Unity finds it; kept until it is destroyed, disabled, inactive or retagged.</summary>
+        public static Camera main {
+            get {
+                if (s_Main == null || !IsMain(s_Main))
+                    s_Main = FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(IsMain);
+                return s_Main;
+            }
+        }
+
+        static bool IsMain(Camera c) => c.isActiveAndEnabled && c.CompareTag("MainCamera");
 
         /// <summary>x and y from 0 to 1 across the view (origin bottom-left), z the depth in front of the camera (negative behind).</summary>
         public Vector3 WorldToViewportPoint(Vector3 position) {

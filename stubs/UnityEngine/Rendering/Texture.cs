@@ -162,20 +162,17 @@ namespace UnityEngine {
 namespace UnityEngine.Sprites {
     public static class DataUtility {
         /// <summary>The sprite's rect in its texture, as uv: xMin, yMin, xMax, yMax.</summary>
-        public static Vector4 GetOuterUV(Sprite sprite) {
-            if (sprite == null || sprite.texture == null || sprite.texture.width == 0 || sprite.texture.height == 0) return new Vector4(0f, 0f, 1f, 1f);
-            var r = sprite.textureRect;
-            float w = sprite.texture.width, h = sprite.texture.height;
-            return new Vector4(r.xMin / w, r.yMin / h, r.xMax / w, r.yMax / h);
-        }
+        public static Vector4 GetOuterUV(Sprite sprite) => UV(sprite, Vector4.zero);
 
         /// <summary>The sprite's rect less its border, as uv.</summary>
-        public static Vector4 GetInnerUV(Sprite sprite) {
+        public static Vector4 GetInnerUV(Sprite sprite) => UV(sprite, sprite == null ? Vector4.zero : sprite.border);
+
+        /// <summary>The sprite's rect less a border (left, bottom, right, top pixels), as uv; the whole texture without a sprite or texture.</summary>
+        static Vector4 UV(Sprite sprite, Vector4 border) {
             if (sprite == null || sprite.texture == null || sprite.texture.width == 0 || sprite.texture.height == 0) return new Vector4(0f, 0f, 1f, 1f);
             var r = sprite.textureRect;
-            var b = sprite.border;
             float w = sprite.texture.width, h = sprite.texture.height;
-            return new Vector4((r.xMin + b.x) / w, (r.yMin + b.y) / h, (r.xMax - b.z) / w, (r.yMax - b.w) / h);
+            return new Vector4((r.xMin + border.x) / w, (r.yMin + border.y) / h, (r.xMax - border.z) / w, (r.yMax - border.w) / h);
         }
     }
 }

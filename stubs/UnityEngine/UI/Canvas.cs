@@ -12,9 +12,7 @@ namespace UnityEngine {
 
         public static event WillRenderCanvases preWillRenderCanvases;
 
-        RenderMode m_RenderMode;
-
-        public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; Refresh(); } }
+        public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
@@ -50,16 +48,6 @@ namespace UnityEngine {
             }
         }
 
-        /// <summary>A root overlay canvas drives its RectTransform to cover the screen.</summary>
-        internal void Refresh() {
-            if (transform is RectTransform rt) rt.m_screenDriven = isRootCanvas && m_RenderMode == RenderMode.ScreenSpaceOverlay;
-        }
-
-        /// <summary>Refreshes the canvases above a transform (a graphic under them was enabled).</summary>
-        internal static void RefreshAbove(Transform t) {
-            for (; t != null; t = t.parent) t.GetComponent<Canvas>()?.Refresh();
-        }
-
         internal static void RaiseWillRender() => preWillRenderCanvases?.Invoke();
     }
 
@@ -75,24 +63,18 @@ namespace UnityEngine {
     public sealed class CanvasRenderer : Component {
         Color m_Color = Color.white;
         UIVertex[] m_Vertices = new UIVertex[0];
-        int[] m_Indices = new int[0];
 
         public bool cull { get; set; }
 
         /// <summary>The vertices of the mesh the graphic built last (a stand-in read-out; Unity keeps it on the GPU side).</summary>
         public IReadOnlyList<UIVertex> vertices => m_Vertices;
-        /// <summary>The triangle indices of the mesh the graphic built last.</summary>
-        public IReadOnlyList<int> indices => m_Indices;
 
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
         public void SetAlpha(float alpha) => m_Color.a = alpha;
         public float GetAlpha() => m_Color.a;
 
-        internal void SetBuiltMesh(VertexHelper vh) {
-            m_Vertices = vh.Vertices;
-            m_Indices = vh.Indices;
-        }
+        internal void SetBuiltMesh(VertexHelper vh) => m_Vertices = vh.Vertices;
     }
 
     public static class RectTransformUtility {

@@ -51,7 +51,6 @@ namespace UnityEngine.UI {
 
         protected override void OnEnable() {
             if (!Enabled.Contains(this)) Enabled.Add(this);
-            Canvas.RefreshAbove(transform);
             SetAllDirty();
         }
 

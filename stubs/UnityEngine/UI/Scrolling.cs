@@ -116,6 +116,11 @@ namespace UnityEngine.UI {
         float GetNormalizedPosition(int axis) {
             if (content == null) return 0f;
             var (cMin, cSize, vMin, vSize) = Extents(axis);
+            return NormalizedPosition(cMin, cSize, vMin, vSize);
+        }
+
+        /// <summary>How far the view is along the content: 0 at its start, 1 at its end (a short content: 1 when the view starts past it).</summary>
+        static float NormalizedPosition(float cMin, float cSize, float vMin, float vSize) {
             if (cSize <= vSize) return vMin > cMin ? 1f : 0f;
             return (vMin - cMin) / (cSize - vSize);
         }
@@ -178,9 +183,9 @@ namespace UnityEngine.UI {
             Clamp();
             var bar = m_VerticalScrollbar;
             if (bar == null) return;
-            var (_, cSize, _, vSize) = Extents(1);
+            var (cMin, cSize, vMin, vSize) = Extents(1);
             bar.size = cSize <= 0f ? 1f : Mathf.Clamp01(vSize / cSize);
-            bar.SetValueWithoutNotify(GetNormalizedPosition(1));
+            bar.SetValueWithoutNotify(NormalizedPosition(cMin, cSize, vMin, vSize));
             if (verticalScrollbarVisibility != ScrollbarVisibility.Permanent) {
                 var show = cSize > vSize + 0.01f;
                 if (bar.gameObject.activeSelf != show) bar.gameObject.SetActive(show);

@@ -1,4 +1,4 @@
-// Stand-in for uGUI's Selectable, Button and Toggle: interactable state, colour transitions and click events.
+// Stand-in for uGUI's Selectable and Button: interactable state, colour transitions and click events.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -126,23 +126,6 @@ namespace UnityEngine.UI {
         public virtual void OnPointerClick(PointerEventData eventData) {
             if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
             m_OnClick.Invoke();
-        }
-    }
-
-    public class Toggle : Selectable, IPointerClickHandler {
-        [Serializable]
-        public class ToggleEvent : UnityEvent<bool> { }
-
-        [SerializeField] bool m_IsOn;
-
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-
-        public bool isOn { get => m_IsOn; set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); } }
-
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
-
-        public virtual void OnPointerClick(PointerEventData eventData) {
-            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) isOn = !isOn;
         }
     }
 }

@@ -9,7 +9,6 @@ namespace StandIn {
     internal static class UiDriver {
         /// <summary>Called once a frame by the Engine after LateUpdate.</summary>
         internal static void Frame() {
-            foreach (var canvas in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None)) canvas.Refresh();
             Canvas.RaiseWillRender();
             Rebuild();
         }
@@ -23,7 +22,7 @@ namespace StandIn {
                 }
         }
 
-        /// <summary>Clicks the active uGUI object at this path (a Button, Toggle or pointer handler); false when none is.</summary>
+        /// <summary>Clicks the active uGUI object at this path (a Button or pointer handler); false when none is.</summary>
         internal static bool Press(string path) {
             var target = Find(path.Trim().Trim('/'));
             if (target == null) return false;
@@ -36,7 +35,7 @@ namespace StandIn {
         }
 
         static GameObject Find(string path) {
-            var active = Engine.SceneObjects().Where(go => go.activeInHierarchy).ToList();
+            var active = Engine.SceneObjects(activeOnly: true).ToList();
             return active.FirstOrDefault(go => PathOf(go.transform) == path)
                 ?? active.FirstOrDefault(go => PathOf(go.transform).EndsWith("/" + path));
         }
@@ -45,25 +44,20 @@ namespace StandIn {
 
         static Vector2 Centre(GameObject go) {
             if (!(go.transform is RectTransform rt)) return InputState.MousePosition;
-            var corners = new Vector3[4];
-            rt.GetWorldCorners(corners);
-            return (corners[0] + corners[2]) / 2f;
+            var r = rt.ScreenRect();
+            return new Vector2(r.center.x, Screen.height - r.center.y);
         }
 
         /// <summary>The active uGUI texts: path, text, screen rect (origin top-left).</summary>
         internal static IEnumerable<string> Describe() {
             var lines = new List<string>();
-            foreach (var go in Engine.SceneObjects()) {
-                if (!go.activeInHierarchy) continue;
+            foreach (var go in Engine.SceneObjects(activeOnly: true)) {
                 foreach (var text in go.GetComponents<TMPro.TMP_Text>()) {
                     if (!text.enabled || string.IsNullOrWhiteSpace(text.text)) continue;
                     var line = string.Join(" ", text.text.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries)).Trim();
                     if (line.Length > 60) line = line.Substring(0, 57) + "...";
-                    var corners = new Vector3[4];
-                    text.rectTransform.GetWorldCorners(corners);
-                    float x = Mathf.Min(corners[0].x, corners[2].x), top = Mathf.Max(corners[0].y, corners[2].y);
-                    float w = Mathf.Abs(corners[2].x - corners[0].x), h = Mathf.Abs(corners[2].y - corners[0].y);
-                    lines.Add($"{PathOf(go.transform)} \"{line}\" (x {Mathf.RoundToInt(x)}, y {Mathf.RoundToInt(Screen.height - top)}, w {Mathf.RoundToInt(w)}, h {Mathf.RoundToInt(h)})");
+                    var r = text.rectTransform.ScreenRect();
+                    lines.Add($"{PathOf(go.transform)} \"{line}\" (x {Mathf.RoundToInt(r.x)}, y {Mathf.RoundToInt(r.y)}, w {Mathf.RoundToInt(r.width)}, h {Mathf.RoundToInt(r.height)})");
                 }
             }
             return lines;

@@ -45,7 +45,6 @@ namespace UnityEngine.UI {
         }
 
         internal UIVertex[] Vertices => m_Verts.ToArray();
-        internal int[] Indices => m_Indices.ToArray();
     }
 
     public abstract class BaseMeshEffect : UIBehaviour, IMeshModifier {
