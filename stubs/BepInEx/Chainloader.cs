@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -16,16 +17,13 @@ namespace BepInEx.Bootstrap {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         /// <summary>
-        /// Sets Paths, finds every BaseUnityPlugin with [BepInPlugin] in the plug-in folder's assemblies, orders them
-        /// dependencies first, and starts each on its own GameObject (Awake runs then). A missing hard dependency skips it.
+        /// Finds every BaseUnityPlugin with [BepInPlugin] in the assemblies of Paths.PluginPath (the session sets and creates it),
+        /// orders them dependencies first, and starts each on its own GameObject (Awake runs then). A missing hard dependency skips it.
         /// </summary>
-        public static void Start(string gameFolder, bool dedicated) {
+        public static void Start() {
             PluginInfos.Clear();
-            // A new game process: no input action of an earlier session stays enabled.
-            UnityEngine.InputSystem.InputSystem.DisableAllEnabledActions();
-            Paths.SetPaths(gameFolder, dedicated);
+            ConfigFile.CloseAll();
             Directory.CreateDirectory(Paths.ConfigPath);
-            Directory.CreateDirectory(Paths.PluginPath);
             Log.LogInfo("Chainloader started");
             var found = new Dictionary<string, PluginInfo>();
             var types = new Dictionary<string, Type>();
@@ -63,7 +61,8 @@ namespace BepInEx.Bootstrap {
                 try {
                     var host = new GameObject(info.Metadata.Name);
                     Object.DontDestroyOnLoad(host);
-                    info.Instance = (BaseUnityPlugin)host.AddComponent(types[guid]);
+                    // The BaseUnityPlugin constructor takes this info from PluginInfos and sets its Instance.
+                    host.AddComponent(types[guid]);
                 }
                 catch (Exception e) {
                     PluginInfos.Remove(guid);

@@ -165,6 +165,14 @@ namespace BepInEx.Configuration {
             return entry;
         }
 
+        /// <summary>
+        /// A new game process: the files of an earlier session are no longer open, even while the garbage collector keeps them
+        /// (SetWhileRunning would otherwise set a setting of a dead session's file).
+        /// </summary>
+        internal static void CloseAll() {
+            lock (Open) Open.Clear();
+        }
+
         /// <summary>Sets a bound setting of any open file from its text, as a configuration manager does while the game runs.</summary>
         internal static string SetWhileRunning(string section, string key, string value) {
             lock (Open)

@@ -29,9 +29,8 @@ namespace BetterMap {
         }
 
         static void Add(Minimap map, Minimap.PinType type, string name) {
-            var icon = Sprite.Create(new Texture2D(32, 32) { name = name }, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f));
-            icon.name = name;
-            map.m_icons.Add(new Minimap.SpriteData { m_name = type, m_icon = icon });
+            // A transparent sprite named like the category.
+            map.m_icons.Add(new Minimap.SpriteData { m_name = type, m_icon = StandIn.GameUi.Art(name, new Color32(0, 0, 0, 0)) });
         }
     }
 }

@@ -53,11 +53,11 @@ namespace StandIn {
             Engine.Reset();
             Directory.CreateDirectory(options.DataDir);
             Engine.Configure(options.Dedicated, options.DataDir);
-            var plugins = Path.Combine(options.DataDir, "BepInEx", "plugins");
-            Directory.CreateDirectory(plugins);
+            BepInEx.Paths.SetPaths(options.DataDir, options.Dedicated);
+            Directory.CreateDirectory(BepInEx.Paths.PluginPath);
             var built = Path.Combine(AppContext.BaseDirectory, "PlayerMapLayers.dll");
-            if (File.Exists(built)) File.Copy(built, Path.Combine(plugins, "PlayerMapLayers.dll"), true);
-            BepInEx.Bootstrap.Chainloader.Start(options.DataDir, options.Dedicated);
+            if (File.Exists(built)) File.Copy(built, Path.Combine(BepInEx.Paths.PluginPath, "PlayerMapLayers.dll"), true);
+            BepInEx.Bootstrap.Chainloader.Start();
             World.Build(options);
             Engine.Frame();
             return new Session(options);

@@ -65,19 +65,7 @@ namespace TMPro {
         /// <summary>The size of the text laid out in this width: lines wrap at it unless wrapping is off.</summary>
         public Vector2 GetPreferredValues(string text, float width, float height) {
             var perLine = textWrappingMode == TextWrappingModes.NoWrap || float.IsInfinity(width) ? int.MaxValue : Math.Max(1, (int)(width / CharWidth));
-            var lines = 0;
-            var widest = 0;
-            foreach (var line in Visible(text).Split('\n')) {
-                var used = 0;
-                lines++;
-                foreach (var word in line.Split(' ')) {
-                    if (used > 0 && used + 1 + word.Length > perLine) { widest = Math.Max(widest, used); lines++; used = 0; }
-                    else if (used > 0) used++;
-                    used += word.Length;
-                    while (used > perLine) { widest = perLine; lines++; used -= perLine; }
-                }
-                widest = Math.Max(widest, used);
-            }
+            var (lines, widest) = StandIn.TextWrap.Wrap(Visible(text).Split('\n'), perLine);
             return new Vector2(widest * CharWidth, text.Length == 0 ? 0f : lines * LineHeight);
         }
 

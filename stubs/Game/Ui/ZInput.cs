@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using StandIn;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 public class ZInput {
     public static ZInput instance { get; private set; }
@@ -44,7 +45,17 @@ public class ZInput {
             else ButtonAction.ApplyBindingOverride(newPath);
         }
 
-        internal KeyCode Key => KeyOf(GetActionPath(true));
+        string _keyPath;
+        KeyCode _key;
+
+        /// <summary>The key of the binding in effect, resolved again only when the binding changed.</summary>
+        internal KeyCode Key {
+            get {
+                var path = GetActionPath(true);
+                if (path != _keyPath) { _keyPath = path; _key = KeyOf(path); }
+                return _key;
+            }
+        }
     }
 
     /// <summary>Creates the game's input with its default buttons, then loads the saved bindings.</summary>
@@ -95,11 +106,11 @@ public class ZInput {
 
     public static bool GetButtonDown(string name) { var key = Key(name); return key != KeyCode.None && InputState.Down.Contains(key); }
 
-    public static bool GetKey(KeyCode key, bool logWarning = true) => InputState.Held.Contains(key);
+    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => InputState.Down.Contains(key);
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
 
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => InputState.Up.Contains(key);
+    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static float GetMouseScrollWheel() => InputState.Scroll.y;
@@ -110,19 +121,15 @@ public class ZInput {
 
     public static bool IsTouchActive() => false;
 
-    /// <summary>The key a binding or control path names ("&lt;Keyboard&gt;/c", "/Keyboard/j", "&lt;Mouse&gt;/leftButton"); None for other devices.</summary>
+    /// <summary>The key a binding or control path names ("&lt;Keyboard&gt;/c", "/Keyboard/j", "&lt;Mouse&gt;/leftButton"): its Keyboard or Mouse control's; None for other devices.</summary>
     internal static KeyCode KeyOf(string path) {
         if (string.IsNullOrEmpty(path)) return KeyCode.None;
         path = path.TrimStart('/');
         var slash = path.IndexOf('/');
-        var device = slash < 0 ? "" : path.Substring(0, slash).Trim('<', '>');
-        var name = path.Substring(slash + 1);
-        if (device.Equals("Mouse", StringComparison.OrdinalIgnoreCase))
-            return name switch { "leftButton" => KeyCode.Mouse0, "rightButton" => KeyCode.Mouse1, "middleButton" => KeyCode.Mouse2, _ => KeyCode.None };
-        if (!device.Equals("Keyboard", StringComparison.OrdinalIgnoreCase)) return KeyCode.None;
-        if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
-        if (name.StartsWith("numpad", StringComparison.OrdinalIgnoreCase)) name = "Keypad" + name.Substring(6);
-        name = name switch { "enter" => "Return", "leftCtrl" => "LeftControl", "rightCtrl" => "RightControl", _ => name };
-        return Enum.TryParse<KeyCode>(name, true, out var key) ? key : KeyCode.None;
+        if (slash < 0) return KeyCode.None;
+        var device = path.Substring(0, slash).Trim('<', '>');
+        InputDevice keyboardOrMouse = device.Equals("Keyboard", StringComparison.OrdinalIgnoreCase) ? Keyboard.current
+            : device.Equals("Mouse", StringComparison.OrdinalIgnoreCase) ? Mouse.current : null;
+        return (keyboardOrMouse?.TryGetChildControl(path.Substring(slash + 1)) as ButtonControl)?.Code ?? KeyCode.None;
     }
 }

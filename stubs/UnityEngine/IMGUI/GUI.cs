@@ -99,30 +99,46 @@ namespace UnityEngine {
 
         /// <summary>A button's events: press over it takes hotControl, release over it clicks; a click queued by its text (or image name) clicks too.</summary>
         static bool Clickable(Rect position, GUIContent content, int id, string kind, bool? on) {
-            var e = Event.current;
             var text = string.IsNullOrEmpty(content.text) && content.image != null ? content.image.name : content.text;
             if (GuiDriver.TakeQueuedClick(text)) {
                 if (!enabled) return false;
-                e.Use();
+                Event.current.Use();
                 return true;
             }
-            switch (e.GetTypeForControl(id)) {
-                case EventType.MouseDown:
-                    if (enabled && GuiDriver.Hit(position)) { GUIUtility.hotControl = id; e.Use(); }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) e.Use();
-                    break;
+            switch (MouseEventOf(id, position, enabled)) {
                 case EventType.MouseUp:
-                    if (GUIUtility.hotControl != id) break;
-                    GUIUtility.hotControl = 0;
-                    e.Use();
                     return enabled && GuiDriver.Hit(position);
                 case EventType.Repaint:
                     GuiDriver.Record(kind, text, position, on);
                     break;
             }
             return false;
+        }
+
+        /// <summary>
+        /// The event as this control sees it, its mouse events already used: a press over the rect (when pressable) takes
+        /// hotControl, drags go to the control holding it, a release frees it. Mouse events it does not own are Ignore.
+        /// </summary>
+        static EventType MouseEventOf(int id, Rect position, bool pressable) {
+            var e = Event.current;
+            var type = e.GetTypeForControl(id);
+            switch (type) {
+                case EventType.MouseDown:
+                    if (!pressable || !GuiDriver.Hit(position)) return EventType.Ignore;
+                    GUIUtility.hotControl = id;
+                    break;
+                case EventType.MouseDrag:
+                    if (GUIUtility.hotControl != id) return EventType.Ignore;
+                    break;
+                case EventType.MouseUp:
+                    if (GUIUtility.hotControl != id) return EventType.Ignore;
+                    GUIUtility.hotControl = 0;
+                    break;
+                default:
+                    return type;
+            }
+            e.Use();
+            return type;
         }
 
         public static void DrawTexture(Rect position, Texture image) {
@@ -138,20 +154,10 @@ namespace UnityEngine {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) {
             var id = GUIUtility.GetControlID(SliderHint, FocusType.Passive);
-            var e = Event.current;
-            switch (e.GetTypeForControl(id)) {
+            switch (MouseEventOf(id, position, enabled)) {
                 case EventType.MouseDown:
-                    if (!enabled || !GuiDriver.Hit(position)) break;
-                    GUIUtility.hotControl = id;
-                    e.Use();
-                    return SliderValue(position, leftValue, rightValue, e);
                 case EventType.MouseDrag:
-                    if (GUIUtility.hotControl != id) break;
-                    e.Use();
-                    return SliderValue(position, leftValue, rightValue, e);
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id) { GUIUtility.hotControl = 0; e.Use(); }
-                    break;
+                    return SliderValue(position, leftValue, rightValue, Event.current);
                 case EventType.Repaint:
                     GuiDriver.Record("Slider", value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), position);
                     break;
@@ -218,17 +224,12 @@ namespace UnityEngine {
 
         /// <summary>A press inside this rect of the window, then mouse drags, move the window.</summary>
         public static void DragWindow(Rect position) {
-            var id = GUIUtility.GetControlID(DragHint, FocusType.Passive);
-            var e = Event.current;
-            switch (e.GetTypeForControl(id)) {
+            switch (MouseEventOf(GUIUtility.GetControlID(DragHint, FocusType.Passive), position, true)) {
                 case EventType.MouseDown:
-                    if (GuiDriver.Hit(position)) { GUIUtility.hotControl = id; GuiDriver.StartWindowDrag(); e.Use(); }
+                    GuiDriver.StartWindowDrag();
                     break;
                 case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) { GuiDriver.DragWindow(); e.Use(); }
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id) { GUIUtility.hotControl = 0; e.Use(); }
+                    GuiDriver.DragWindow();
                     break;
             }
         }

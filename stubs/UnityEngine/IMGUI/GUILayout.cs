@@ -22,6 +22,8 @@ namespace UnityEngine {
         internal bool? ExpandWidth, ExpandHeight;
         internal bool StretchWidth, StretchHeight;
         internal Rect Rect = new Rect(0f, 0f, 1f, 1f);
+        /// <summary>The size CalcWidth measured; CalcHeight keeps its height unless the style wraps words.</summary>
+        Vector2 _measured;
 
         internal LayoutEntry(GUIStyle style, GUIContent content, GUILayoutOption[] options) {
             Style = style;
@@ -39,13 +41,13 @@ namespace UnityEngine {
         internal RectOffset Padding => Style?.padding ?? NoMargin;
 
         internal virtual void CalcWidth() {
-            var size = Content != null ? Style.CalcSize(Content) : new Vector2(BaseWidth, BaseHeight);
-            MinWidth = Width ?? (Style != null && Style.wordWrap ? Mathf.Min(size.x, 80f) : size.x);
+            _measured = Content != null ? Style.CalcSize(Content) : new Vector2(BaseWidth, BaseHeight);
+            MinWidth = Width ?? (Style != null && Style.wordWrap ? Mathf.Min(_measured.x, 80f) : _measured.x);
             StretchWidth = ExpandWidth ?? (Width == null && Style != null && Style.stretchWidth && Style.fixedWidth <= 0f);
         }
 
         internal virtual void CalcHeight() {
-            MinHeight = Height ?? (Content != null ? Style.CalcHeight(Content, Rect.width) : BaseHeight);
+            MinHeight = Height ?? (Content != null && Style.wordWrap ? Style.CalcHeight(Content, Rect.width) : _measured.y);
             StretchHeight = ExpandHeight ?? (Height == null && Style != null && Style.stretchHeight);
         }
 
@@ -144,7 +146,7 @@ namespace UnityEngine {
 
     /// <summary>A scroll view: the outer rect in its group, and a vertical content group laid out in the view's own coordinates.</summary>
     internal sealed class ScrollGroup : LayoutEntry {
-        const float Bar = 16f;
+        internal const float Bar = 16f;
         internal readonly LayoutGroup Inner = new LayoutGroup(true, null, null);
 
         internal ScrollGroup(GUIStyle style, GUILayoutOption[] options) : base(style, null, options) { }
@@ -339,7 +341,7 @@ namespace UnityEngine {
             if (Wheel.TryGetValue(id, out var wheel)) { scrollPosition += wheel; Wheel.Remove(id); }
             var view = scroll.View;
             if (!GUILayoutUtility.Measuring) {
-                scrollPosition.x = Mathf.Clamp(scrollPosition.x, 0f, Mathf.Max(0f, scroll.Inner.Rect.width + 16f - view.width));
+                scrollPosition.x = Mathf.Clamp(scrollPosition.x, 0f, Mathf.Max(0f, scroll.Inner.Rect.width + ScrollGroup.Bar - view.width));
                 scrollPosition.y = Mathf.Clamp(scrollPosition.y, 0f, Mathf.Max(0f, scroll.Inner.Rect.height - view.height));
             }
             GuiDriver.PushClip(view, scrollPosition);

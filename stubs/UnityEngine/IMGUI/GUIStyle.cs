@@ -1,4 +1,4 @@
-// Stand-in for Unity's IMGUI styles (GUISkin, GUIStyle, RectOffset, Font): style state and text measurement from the text.
+// Stand-in for Unity's IMGUI styles (GUISkin, GUIStyle, RectOffset, Font): style state and text measurement from the text, with the word wrapping TMP_Text shares.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,19 +125,7 @@ namespace UnityEngine {
         public float CalcHeight(GUIContent content, float width) {
             if (!wordWrap || fixedHeight > 0f || content?.image != null) return CalcSize(content).y;
             var perLine = Math.Max(1, (int)((width - padding.horizontal) / CharWidth));
-            var count = 0;
-            foreach (var line in Lines(content)) {
-                var used = 0;
-                count++;
-                foreach (var word in line.Split(' ')) {
-                    var length = word.Length;
-                    if (used > 0 && used + 1 + length > perLine) { count++; used = 0; }
-                    else if (used > 0) used++;
-                    used += length;
-                    while (used > perLine) { count++; used -= perLine; }
-                }
-            }
-            return count * LineHeight + padding.vertical;
+            return StandIn.TextWrap.Wrap(Lines(content), perLine).Lines * LineHeight + padding.vertical;
         }
 
         /// <summary>Draws the style in the Repaint pass: recorded like a box.</summary>
@@ -221,6 +209,31 @@ namespace UnityEngine {
             style.padding = padding;
             style.margin = margin;
             style.alignment = alignment;
+        }
+    }
+}
+
+namespace StandIn {
+    /// <summary>Word wrapping in characters, shared by GUIStyle.CalcHeight and TMP_Text.GetPreferredValues.</summary>
+    internal static class TextWrap {
+        /// <summary>
+        /// Lays the lines out at most perLine characters wide, breaking at spaces and cutting words longer than a line:
+        /// how many lines that makes and how many characters the widest has.
+        /// </summary>
+        internal static (int Lines, int Widest) Wrap(IEnumerable<string> lines, int perLine) {
+            int count = 0, widest = 0;
+            foreach (var line in lines) {
+                var used = 0;
+                count++;
+                foreach (var word in line.Split(' ')) {
+                    if (used > 0 && used + 1 + word.Length > perLine) { widest = Math.Max(widest, used); count++; used = 0; }
+                    else if (used > 0) used++;
+                    used += word.Length;
+                    while (used > perLine) { widest = perLine; count++; used -= perLine; }
+                }
+                widest = Math.Max(widest, used);
+            }
+            return (count, widest);
         }
     }
 }

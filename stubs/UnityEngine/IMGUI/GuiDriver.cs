@@ -30,11 +30,12 @@ namespace StandIn {
         static List<Control> _last = new List<Control>(), _drawing;
         static readonly Dictionary<MonoBehaviour, int> Depths = new Dictionary<MonoBehaviour, int>();
         static readonly Dictionary<int, int> Hints = new Dictionary<int, int>();
+        /// <summary>Buttons and Toggles the running OnGUI has met in this pass, by text.</summary>
+        static readonly Dictionary<string, int> Clickables = new Dictionary<string, int>();
         static readonly List<Clip> Clips = new List<Clip>();
         static readonly Stack<WindowState> Windows = new Stack<WindowState>();
         static (MonoBehaviour Owner, string Text, int Ordinal)? _queued;
         static MonoBehaviour _owner;
-        static int _clickCount;
         static int? _ownerDepth;
         static Vector2 _dragMouse, _dragWindow;
 
@@ -93,9 +94,9 @@ namespace StandIn {
                 if (!owner || !owner.isActiveAndEnabled || e.m_type == EventType.Layout && !owner.useGUILayout) continue;
                 CurrentEvent = e;
                 _owner = owner;
-                _clickCount = 0;
                 _ownerDepth = null;
                 Hints.Clear();
+                Clickables.Clear();
                 Clips.Clear();
                 Windows.Clear();
                 GUI.skin = null;
@@ -186,15 +187,22 @@ namespace StandIn {
             _drawing.Add(new Control {
                 Kind = kind, Text = text ?? "", Screen = screen, On = on, Disabled = !GUI.enabled, Owner = _owner,
                 Clipped = Visible != null && !Visible.Value.Overlaps(new Rect(rect.position + Offset, rect.size)),
-                Ordinal = clickable ? _drawing.Count(c => c.Owner == _owner && (c.Kind == "Button" || c.Kind == "Toggle") && c.Text == (text ?? "")) : 0
+                Ordinal = clickable ? NextClickable(text ?? "") : 0
             });
+        }
+
+        /// <summary>Which Button or Toggle with this text of the running OnGUI this one is in the pass (0 for the first), counted once per control.</summary>
+        static int NextClickable(string text) {
+            Clickables.TryGetValue(text, out var n);
+            Clickables[text] = n + 1;
+            return n;
         }
 
         /// <summary>In the pass of a click queued by text: true for the Button or Toggle it was queued on (counted like the recording).</summary>
         internal static bool TakeQueuedClick(string text) {
             _ownerDepth ??= GUI.depth;
             if (CurrentEvent?.m_queuedClick != true || _queued is not { } q || q.Owner != _owner || q.Text != (text ?? "")) return false;
-            if (_clickCount++ != q.Ordinal) return false;
+            if (NextClickable(q.Text) != q.Ordinal) return false;
             _queued = null;
             return true;
         }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System actions: InputAction with its bindings and overrides, the enabled-action list and interactive rebinding.
+// Stand-in for Unity's Input System actions: InputAction with its bindings and overrides, an always empty enabled-action list and interactive rebinding.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,12 +32,6 @@ namespace UnityEngine.InputSystem {
 
         internal void AddBinding(string path) => _bindings.Add(new InputBinding(path));
 
-        public void Enable() {
-            if (!InputSystem.Enabled.Contains(this)) InputSystem.Enabled.Add(this);
-        }
-
-        public void Disable() => InputSystem.Enabled.Remove(this);
-
         internal void SetOverride(int index, string path) {
             var binding = _bindings[index];
             binding.overridePath = path;
@@ -48,13 +42,8 @@ namespace UnityEngine.InputSystem {
     }
 
     public static class InputSystem {
-        internal static readonly List<InputAction> Enabled = new List<InputAction>();
-
-        public static List<InputAction> ListEnabledActions() => new List<InputAction>(Enabled);
-
-        public static void DisableAllEnabledActions() {
-            foreach (var action in Enabled.ToArray()) action.Disable();
-        }
+        /// <summary>None: no action is ever enabled here (ZInput reads its buttons from StandIn.InputState).</summary>
+        public static List<InputAction> ListEnabledActions() => new List<InputAction>();
     }
 
     public static class InputActionRebindingExtensions {

@@ -129,6 +129,9 @@ namespace UnityEngine.InputSystem.Controls {
             Codes = codes;
         }
 
+        /// <summary>The key or mouse button the control reads (the first, for shift: LeftShift).</summary>
+        internal KeyCode Code => Codes[0];
+
         public bool isPressed => Codes.Any(InputState.Held.Contains);
         public bool wasPressedThisFrame => Codes.Any(InputState.Down.Contains) && !Codes.Any(c => InputState.Held.Contains(c) && !InputState.Down.Contains(c));
         public bool wasReleasedThisFrame => Codes.Any(InputState.Up.Contains) && !isPressed;
