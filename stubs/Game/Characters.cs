@@ -1,5 +1,4 @@
 // Stand-in for the game's characters: Character, Humanoid, Player (foods, gauges, crafting checks), PlayerController, HitData.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -175,10 +174,10 @@ public class Player : Humanoid {
 
     public void SetLocalPlayer() => m_localPlayer = this;
 
-    /// <summary>Names the character; its id is derived from the name, the same in every process.</summary>
+    /// <summary>Names the character; its id is a hash of the name: the same in every process, and other than the session uid of that name.</summary>
     public void SetPlayerID(string playerName) {
         m_playerName = playerName;
-        m_playerID = Math.Abs((long)Utils.StableHash(playerName)) + 1;
+        m_playerID = StandIn.Network.Hash64("character of " + playerName);
     }
 
     public string GetPlayerName() => m_playerName;
@@ -284,9 +283,8 @@ public class Player : Humanoid {
 
     protected override void OnDamaged(HitData hit) => AddAdrenaline(2f);
 
-    /// <summary>Whether the player's own controls act: not dead, no menu, inventory, console or large map open.</summary>
-    bool TakeInput() => !IsDead() && !Menu.IsActive() && !InventoryGui.IsVisible() && !Console.IsVisible() && !Minimap.InTextInput() &&
-        !(Minimap.instance && Minimap.instance.m_mode == Minimap.MapMode.Large);
+    /// <summary>Whether the player's own controls act: not dead, no menu, inventory, console or large map open, no pin being named.</summary>
+    bool TakeInput() => !IsDead() && !GameCamera.ScreenOpen() && !Minimap.InTextInput();
 
     /// <summary>Each frame: meals burn down, status effects run, stamina and eitr refill, adrenaline fades, a station left behind is let go.</summary>
     public new void Update() {

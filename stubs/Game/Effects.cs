@@ -50,7 +50,7 @@ public class StatusEffect : ScriptableObject {
     }
 
     /// <summary>A hash of the asset name that is the same in every process.</summary>
-    public int NameHash() => Utils.StableHash(name);
+    public int NameHash() => StandIn.Network.Hash(name);
 
     public StatusEffect Clone() => (StatusEffect)CopyAsset();
 }

@@ -83,15 +83,6 @@ public static class Utils {
         float dx = v1.x - v0.x, dz = v1.z - v0.z;
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
-
-    /// <summary>A string hash that is the same in every process.</summary>
-    internal static int StableHash(string text) {
-        unchecked {
-            var hash = 5381;
-            foreach (var c in text) hash = hash * 33 ^ c;
-            return hash;
-        }
-    }
 }
 
 /// <summary>The mist of the mistlands hides what lies farther than m_viewDistance.</summary>
@@ -134,10 +125,13 @@ public class GameCamera : MonoBehaviour {
         transform.rotation = Quaternion.LookRotation(forward);
     }
 
+    /// <summary>Whether a screen that takes the mouse is open: a menu, the inventory, the console or the large map (the player's controls rest then).</summary>
+    internal static bool ScreenOpen() => Menu.IsActive() || InventoryGui.IsVisible() || Console.IsVisible() || Minimap.IsOpen();
+
     /// <summary>The cursor is free while a menu, the inventory, the console or the large map is open, otherwise locked and hidden.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMouseCapture() {
-        var free = Menu.IsActive() || InventoryGui.IsVisible() || Console.IsVisible() || Minimap.instance && Minimap.instance.m_mode == Minimap.MapMode.Large;
+        var free = ScreenOpen();
         ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         if (free) ZCursor.Show(); else ZCursor.Hide();
     }

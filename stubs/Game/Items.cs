@@ -79,7 +79,7 @@ public class ItemDrop : MonoBehaviour {
     }
 }
 
-/// <summary>A grid of item stacks (the player's bag, a chest).</summary>
+/// <summary>A grid of item stacks (the player's bag, a chest): each stack has a slot of its own inside the grid.</summary>
 public class Inventory {
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
@@ -110,10 +110,7 @@ public class Inventory {
     /// <summary>Adds a stack: tops up partial stacks of the same kind, then takes empty slots; false when it does not fit.</summary>
     public bool AddItem(ItemDrop.ItemData item) {
         var space = m_inventory.Where(i => i.IsSameType(item)).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
-        var free = 0;
-        for (var y = 0; y < m_height; y++)
-            for (var x = 0; x < m_width; x++)
-                if (GetItemAt(x, y) == null) free++;
+        var free = m_width * m_height - m_inventory.Count;
         if (space + free * item.m_shared.m_maxStackSize < item.m_stack) return false;
         var left = item.m_stack;
         foreach (var stack in m_inventory.Where(i => i.IsSameType(item) && i.m_stack < i.m_shared.m_maxStackSize)) {
@@ -152,7 +149,7 @@ public class Inventory {
         item.m_pickedUp = pickedUp;
         item.m_worldLevel = worldLevelBased ? Game.m_worldLevel : 0;
         if (merge || position.x < 0 || GetItemAt(position.x, position.y) != null) return AddItem(item) ? item : null;
-        if (position.x >= m_width || position.y >= m_height) return null;
+        if (position.x >= m_width || position.y < 0 || position.y >= m_height) return null;
         item.m_gridPos = position;
         m_inventory.Add(item);
         Changed();

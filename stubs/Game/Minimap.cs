@@ -69,9 +69,7 @@ public class Minimap : MonoBehaviour {
         m_explored = new BitArray(m_textureSize * m_textureSize);
         m_exploredOthers = new BitArray(m_textureSize * m_textureSize);
         m_fogTexture = new Texture2D(m_textureSize, m_textureSize, TextureFormat.RGBA32, false) { name = "_Fog", wrapMode = TextureWrapMode.Clamp };
-        var clear = new Color32[m_textureSize * m_textureSize];
-        for (var i = 0; i < clear.Length; i++) clear[i] = new Color32(255, 255, 255, 255);
-        m_fogTexture.SetPixels32(clear);
+        m_fogTexture.Fill(new Color32(255, 255, 255, 255));
         m_visibleIconTypes = new bool[Enum.GetValues(typeof(PinType)).Length];
         for (var i = 0; i < m_visibleIconTypes.Length; i++) m_visibleIconTypes[i] = true;
     }
@@ -97,6 +95,9 @@ public class Minimap : MonoBehaviour {
         SelectIcon(PinType.Icon0);
         SetMapMode(MapMode.Small);
     }
+
+    /// <summary>Whether the large map is open.</summary>
+    public static bool IsOpen() => instance && instance.m_mode == MapMode.Large;
 
     public static bool InTextInput() => instance && instance.m_namePin != null;
 
@@ -238,9 +239,7 @@ public class Minimap : MonoBehaviour {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemovePin(PinData pin) {
-        if (pin.m_uiElement) Destroy(pin.m_uiElement.gameObject);
-        pin.m_uiElement = null;
-        pin.m_iconElement = null;
+        DestroyElement(pin);
         m_pins.Remove(pin);
         if (m_namePin == pin) m_namePin = null;
     }
@@ -288,12 +287,7 @@ public class Minimap : MonoBehaviour {
             var type = (int)pin.m_type;
             var shared = pin.m_ownerID != 0L && (!Player.m_localPlayer || pin.m_ownerID != Player.m_localPlayer.GetPlayerID());
             var shown = root && (m_showSharedMapData || !shared) && type >= 0 && type < m_visibleIconTypes.Length && m_visibleIconTypes[type] && x >= 0f && x <= 1f && y >= 0f && y <= 1f;
-            if (pin.m_uiElement && (!shown || pin.m_uiElement.parent != root)) {
-                Destroy(pin.m_uiElement.gameObject);
-                pin.m_uiElement = null;
-                pin.m_iconElement = null;
-                pin.m_nameElement = null;
-            }
+            if (pin.m_uiElement && (!shown || pin.m_uiElement.parent != root)) DestroyElement(pin);
             if (!shown) continue;
             if (!pin.m_uiElement) CreatePinElement(pin, root);
             pin.m_uiElement.anchoredPosition = new Vector2(x * size.x, y * size.y);
@@ -301,6 +295,14 @@ public class Minimap : MonoBehaviour {
             pin.m_iconElement.color = pin.m_checked ? new Color(0.7f, 0.7f, 0.7f, 0.8f) : Color.white;
             pin.m_nameElement.text = Localization.instance.Localize(pin.m_name);
         }
+    }
+
+    /// <summary>Destroys a pin's UI element and forgets its parts.</summary>
+    static void DestroyElement(PinData pin) {
+        if (pin.m_uiElement) Destroy(pin.m_uiElement.gameObject);
+        pin.m_uiElement = null;
+        pin.m_iconElement = null;
+        pin.m_nameElement = null;
     }
 
     static void CreatePinElement(PinData pin, RectTransform root) {

@@ -15,7 +15,7 @@ public class Container : MonoBehaviour {
     ZNetView m_nview;
     Piece m_piece;
     uint m_lastRevision = uint.MaxValue;
-    bool m_loading, m_inUse;
+    bool m_loading;
 
     void Awake() {
         m_nview = GetComponent<ZNetView>();
@@ -34,8 +34,8 @@ public class Container : MonoBehaviour {
     }
 
     public Inventory GetInventory() => m_inventory;
-    public bool IsInUse() => m_inUse;
-    public void SetInUse(bool inUse) => m_inUse = inUse;
+    /// <summary>Whether someone has the chest open: never in the stand-in (the inventory screen does not mark it).</summary>
+    public bool IsInUse() => false;
     public bool IsOwner() => m_nview && m_nview.IsOwner();
 
     /// <summary>Public chests open for everyone, the others for their builder.</summary>
@@ -93,7 +93,6 @@ public class PrivateArea : MonoBehaviour {
 
     public float m_radius = 32f;
     public bool m_enabledByDefault = true;
-    readonly List<long> m_permitted = new List<long>();
     Piece m_piece;
 
     void Awake() {
@@ -107,9 +106,8 @@ public class PrivateArea : MonoBehaviour {
 
     bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
 
-    bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
-
-    public void AddPermitted(long playerID) { if (!m_permitted.Contains(playerID)) m_permitted.Add(playerID); }
+    /// <summary>Whether the player is on the ward's permitted list: the stand-in's wards have none (the mod asks through reflection).</summary>
+    bool IsPermitted(long playerID) => false;
 
     /// <summary>Whether the local player may act at a point: no enabled ward there that they neither built nor are permitted in.</summary>
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) {

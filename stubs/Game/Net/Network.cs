@@ -372,14 +372,8 @@ namespace StandIn {
         /// <summary>A player's account id, as a platform would give it.</summary>
         static string AccountOf(string name) => "Steam_" + (ulong)Hash64("account of " + name);
 
-        /// <summary>A stable 32-bit hash of a name (prefabs, ZDO keys).</summary>
-        internal static int Hash(string text) {
-            unchecked {
-                var hash = 2166136261u;
-                foreach (var c in text) { hash ^= c; hash *= 16777619u; }
-                return (int)hash;
-            }
-        }
+        /// <summary>A stable 32-bit hash of a name (prefabs, ZDO keys, status effects): the FNV-1a of Animator.StringToHash.</summary>
+        internal static int Hash(string text) => Animator.StringToHash(text);
 
         /// <summary>A stable, positive, non-zero 64-bit hash (uids).</summary>
         internal static long Hash64(string text) {

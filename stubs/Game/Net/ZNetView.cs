@@ -9,6 +9,7 @@ public class ZNetView : MonoBehaviour {
     Dictionary<string, RoutedMethod> m_functions = new Dictionary<string, RoutedMethod>();
 
     void Awake() {
+        // Instantiate copies the fields as they are: a copy gets an RPC table of its own here.
         m_functions = new Dictionary<string, RoutedMethod>();
         if (ZDOMan.instance == null || !ZNetScene.instance) return;
         m_zdo = ZDOMan.instance.CreateFor(this);

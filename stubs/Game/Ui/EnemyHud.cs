@@ -24,16 +24,14 @@ public class EnemyHud : MonoBehaviour {
         var player = Player.m_localPlayer;
         var camera = Utils.GetMainCamera();
         foreach (var character in Character.GetAllCharacters()) {
-            if (!player || character == player || character.IsDead() || m_huds.ContainsKey(character) ||
-                Vector3.Distance(character.transform.position, player.transform.position) > m_maxShowDistance) continue;
+            if (OutOfSight(player, character) || character == player || m_huds.ContainsKey(character)) continue;
             var gui = Instantiate(character.IsBoss() ? m_baseHudBoss : m_baseHud, m_hudRoot.transform, false);
             gui.SetActive(true);
             m_huds.Add(character, new HudData { m_character = character, m_gui = gui, m_name = gui.transform.Find("Name").GetComponent<TMP_Text>() });
         }
         foreach (var hud in new List<HudData>(m_huds.Values)) {
             var character = hud.m_character;
-            if (!player || !character || character.IsDead() ||
-                Vector3.Distance(character.transform.position, player.transform.position) > m_maxShowDistance) {
+            if (OutOfSight(player, character)) {
                 Destroy(hud.m_gui);
                 m_huds.Remove(character);
                 continue;
@@ -44,6 +42,10 @@ public class EnemyHud : MonoBehaviour {
             hud.m_gui.transform.position = new Vector3(screen.x, screen.y, 0f);
         }
     }
+
+    /// <summary>A creature without a label: no local player, or the creature gone, dead or farther from the player than m_maxShowDistance.</summary>
+    bool OutOfSight(Player player, Character character) => !player || !character || character.IsDead() ||
+        Vector3.Distance(character.transform.position, player.transform.position) > m_maxShowDistance;
 }
 
 public class MessageHud : MonoBehaviour {

@@ -105,8 +105,9 @@ namespace StandIn {
             return rect;
         }
 
-        static RectTransform Stretch(string name, Transform parent, float left = 0, float bottom = 0, float right = 0, float top = 0) {
-            var rect = Rect(name, parent, Vector2.zero, new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
+        /// <summary>A rect filling its parent, inset by the margins; its pivot at the centre unless given.</summary>
+        internal static RectTransform Stretch(string name, Transform parent, float left = 0, float bottom = 0, float right = 0, float top = 0, Vector2? pivot = null) {
+            var rect = Rect(name, parent, Vector2.zero, pivot ?? new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);
             rect.anchorMax = Vector2.one;
             rect.offsetMin = new Vector2(left, bottom);
             rect.offsetMax = new Vector2(-right, -top);
@@ -131,7 +132,8 @@ namespace StandIn {
             return label;
         }
 
-        static TMP_Text Label(string name, Transform parent, Vector2 anchor, Vector2 pivot, Vector2 position, Vector2 size, float fontSize,
+        /// <summary>An empty text of the game's font and colour on a new rect.</summary>
+        internal static TMP_Text Label(string name, Transform parent, Vector2 anchor, Vector2 pivot, Vector2 position, Vector2 size, float fontSize,
             TextAlignmentOptions alignment = TextAlignmentOptions.MidlineLeft) =>
             Text(Rect(name, parent, anchor, pivot, position, size), "", fontSize, alignment);
 

@@ -130,9 +130,7 @@ public class InventoryGui : MonoBehaviour {
         if (!m_tabCraft.gameObject.activeSelf) { m_tabCraft.interactable = true; m_tabUpgrade.interactable = false; }
         var recipes = new List<Recipe>();
         player.GetAvailableRecipes(ref recipes);
-        if (!InCraftTab())
-            recipes = recipes.Where(r => player.GetInventory().GetAllItems().Any(i => i.m_shared.m_name == r.m_item.m_itemData.m_shared.m_name &&
-                                                                                   i.m_quality < i.m_shared.m_maxQuality)).ToList();
+        if (!InCraftTab()) recipes = recipes.Where(r => Upgradable(player, r) != null).ToList();
         UpdateRecipeList(recipes);
         if (focusView && !m_selectedRecipe.Recipe && m_availableRecipes.Count > 0) SetRecipe(0, true);
     }
@@ -182,8 +180,8 @@ public class InventoryGui : MonoBehaviour {
     public void UpdateRecipe(Player player, float dt) {
         var recipe = m_selectedRecipe.Recipe;
         var item = recipe ? recipe.m_item.m_itemData : null;
-        var quality = recipe && !InCraftTab() ? Upgradable(player, recipe)?.m_quality + 1 ?? 1 : 1;
-        var amount = InCraftTab() && (m_touchMultiCrafting || ZInput.GetButton("AltPlace")) ? m_multiCraftAmount : 1;
+        var quality = recipe ? CraftQuality(player, recipe, out _) ?? 1 : 1;
+        var amount = CraftAmount(MultiCraftWanted());
         m_recipeIcon.enabled = recipe;
         m_recipeIcon.sprite = item == null ? null : item.m_shared.m_icons.ElementAtOrDefault(m_selectedVariant);
         m_recipeName.text = recipe ? Localization.instance.Localize(item.m_shared.m_name) : "";
@@ -218,18 +216,32 @@ public class InventoryGui : MonoBehaviour {
         var player = Player.m_localPlayer;
         var recipe = m_selectedRecipe.Recipe;
         if (!player || !recipe || m_craftTimer >= 0f) return;
-        m_multiCrafting = InCraftTab() && (m_touchMultiCrafting || ZInput.GetButton("AltPlace"));
-        var amount = m_multiCrafting ? m_multiCraftAmount : 1;
-        var quality = InCraftTab() ? 1 : Upgradable(player, recipe)?.m_quality + 1 ?? 0;
+        m_multiCrafting = MultiCraftWanted();
+        var amount = CraftAmount(m_multiCrafting);
+        var quality = CraftQuality(player, recipe, out _) ?? 0;
         if (quality == 0 || !player.RequiredCraftingStation(recipe, quality, true) ||
             !player.NoCostCheat() && !player.HaveRequirements(recipe, false, quality, amount)) return;
         m_craftRecipe = recipe;
         m_craftTimer = 0f;
     }
 
+    /// <summary>The carried item of the recipe's kind with the lowest quality below its maximum; null when none can be upgraded.</summary>
     ItemDrop.ItemData Upgradable(Player player, Recipe recipe) => player.GetInventory().GetAllItems()
         .Where(i => i.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && i.m_quality < i.m_shared.m_maxQuality)
         .OrderBy(i => i.m_quality).FirstOrDefault();
+
+    /// <summary>The quality the recipe makes: 1 in the craft tab, else one above the item to upgrade (null when there is none).</summary>
+    int? CraftQuality(Player player, Recipe recipe, out ItemDrop.ItemData upgrade) {
+        upgrade = null;
+        if (InCraftTab()) return 1;
+        upgrade = Upgradable(player, recipe);
+        return upgrade?.m_quality + 1;
+    }
+
+    /// <summary>Multi-crafting: in the craft tab, with AltPlace held (or the touch toggle on).</summary>
+    bool MultiCraftWanted() => InCraftTab() && (m_touchMultiCrafting || ZInput.GetButton("AltPlace"));
+
+    int CraftAmount(bool multiCrafting) => multiCrafting ? m_multiCraftAmount : 1;
 
     /// <summary>Takes the requirements from the player's inventory, then adds the crafted stack (or raises the upgraded item's quality).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -237,9 +249,8 @@ public class InventoryGui : MonoBehaviour {
         var recipe = m_craftRecipe;
         if (!recipe) return;
         var inventory = player.GetInventory();
-        var upgrade = InCraftTab() ? null : Upgradable(player, recipe);
-        var quality = upgrade?.m_quality + 1 ?? 1;
-        var amount = m_multiCrafting ? m_multiCraftAmount : 1;
+        var quality = CraftQuality(player, recipe, out var upgrade) ?? 1;
+        var amount = CraftAmount(m_multiCrafting);
         if (!InCraftTab() && upgrade == null || !player.NoCostCheat() && !player.HaveRequirements(recipe, false, quality, amount)) return;
         var extra = 0;
         if (!player.NoCostCheat())

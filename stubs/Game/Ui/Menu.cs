@@ -26,8 +26,7 @@ public class Menu : MonoBehaviour {
     void Update() {
         if (ZInput.GetKeyDown(KeyCode.Escape)) {
             if (IsActive()) Hide();
-            else if (Player.m_localPlayer && !InventoryGui.IsVisible() && !Hud.IsPieceSelectionVisible() && !Console.IsVisible() &&
-                     !(Minimap.instance && Minimap.instance.m_mode == Minimap.MapMode.Large)) Show();
+            else if (Player.m_localPlayer && !InventoryGui.IsVisible() && !Hud.IsPieceSelectionVisible() && !Console.IsVisible() && !Minimap.IsOpen()) Show();
         }
         if (IsActive()) UpdateNavigation();
     }

@@ -108,7 +108,6 @@ namespace StandIn {
             var hammer = Item(db, "Hammer", "hammer", ItemDrop.ItemData.ItemType.Tool, new Color32(170, 150, 120, 255));
             var pieces = Prefab("_HammerPieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
             hammer.m_itemData.m_shared.m_buildPieces = pieces;
-            hammer.m_itemData.m_shared.m_skillType = Skills.SkillType.None;
             hammer.m_itemData.m_shared.m_attack = new Attack { m_skillHitType = DestructibleType.None };
             var workbench = Prefab("piece_workbench", typeof(Piece), typeof(CraftingStation));
             workbench.GetComponent<Piece>().m_name = workbench.GetComponent<CraftingStation>().m_name = "$piece_workbench";
@@ -210,24 +209,23 @@ namespace StandIn {
 
         /// <summary>The minimap under the game's canvas, after the HUD: the small map at the top right, the large map over the screen with its symbol row.</summary>
         static void BuildMinimap() {
-            var font = GameUi.Root.GetComponentInChildren<TMP_Text>(true)?.font;
-            var go = new GameObject("Minimap", typeof(RectTransform));
+            var root = GameUi.Stretch("Minimap", GameUi.Root);
+            var go = root.gameObject;
             go.SetActive(false);
-            var root = Stretch(go.transform as RectTransform, GameUi.Root);
             var hud = GameUi.Root.Find("Hud");
             root.SetSiblingIndex(hud ? hud.GetSiblingIndex() + 1 : 0);
             var map = go.AddComponent<Minimap>();
             var small = GameUi.Rect("small", root, Vector2.one, Vector2.one, new Vector2(-20f, -20f), new Vector2(220f, 220f));
             map.m_smallRoot = small.gameObject;
             map.m_mapImageSmall = MapImage(small, 0f, out map.m_pinRootSmall);
-            map.m_biomeNameSmall = Text(GameUi.Rect("biome", small, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(220f, 24f)), font);
-            var large = Stretch(GameUi.Rect("large", root, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), root);
+            map.m_biomeNameSmall = BiomeName(GameUi.Label("biome", small, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(220f, 24f), 18, TextAlignmentOptions.Center));
+            var large = GameUi.Stretch("large", root, pivot: Vector2.zero);
             map.m_largeRoot = large.gameObject;
             map.m_mapImageLarge = MapImage(large, 60f, out map.m_pinRootLarge);
-            map.m_biomeNameLarge = Text(GameUi.Rect("biome", large, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(400f, 30f)), font);
+            map.m_biomeNameLarge = BiomeName(GameUi.Label("biome", large, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(400f, 30f), 18, TextAlignmentOptions.Center));
             var row = GameUi.Rect("IconPanel", large, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(70f, 0f), new Vector2(60f, 280f));
             row.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.5f);
-            Stretch(GameUi.Rect("Bkg", row, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), row).gameObject.AddComponent<Image>().color = new Color(0.2f, 0.15f, 0.1f, 0.8f);
+            GameUi.Stretch("Bkg", row, pivot: Vector2.zero).gameObject.AddComponent<Image>().color = new Color(0.2f, 0.15f, 0.1f, 0.8f);
             GameUi.Rect("iconhints", row, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(60f, 40f));
             var types = new[] { Minimap.PinType.Icon0, Minimap.PinType.Icon1, Minimap.PinType.Icon2, Minimap.PinType.Icon3, Minimap.PinType.Icon4,
                 Minimap.PinType.Death, Minimap.PinType.Boss, Minimap.PinType.Ping };
@@ -240,7 +238,7 @@ namespace StandIn {
                 var button = GameUi.Rect(types[i].ToString(), row, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -8f - 34f * i), new Vector2(30f, 30f));
                 button.gameObject.AddComponent<Image>().sprite = icon;
                 button.gameObject.AddComponent<Button>();
-                selected[i] = Stretch(GameUi.Rect("selected", button, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), button).gameObject.AddComponent<Image>();
+                selected[i] = GameUi.Stretch("selected", button, pivot: Vector2.zero).gameObject.AddComponent<Image>();
                 selected[i].raycastTarget = false;
             }
             foreach (var (type, color) in new[] { (Minimap.PinType.Bed, new Color32(120, 160, 220, 255)), (Minimap.PinType.Shout, new Color32(250, 250, 250, 255)),
@@ -254,28 +252,17 @@ namespace StandIn {
         }
 
         static RawImage MapImage(RectTransform parent, float margin, out RectTransform pinRoot) {
-            var rect = Stretch(GameUi.Rect("map", parent, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), parent, margin);
+            var rect = GameUi.Stretch("map", parent, margin, margin, margin, margin, Vector2.zero);
             var image = rect.gameObject.AddComponent<RawImage>();
-            pinRoot = Stretch(GameUi.Rect("pin_root", rect, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero), rect);
+            pinRoot = GameUi.Stretch("pin_root", rect, pivot: Vector2.zero);
             return image;
         }
 
-        static RectTransform Stretch(RectTransform rect, Transform parent, float margin = 0f) {
-            if (rect.parent != parent) rect.SetParent(parent, false);
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.one;
-            rect.offsetMin = Vector2.one * margin;
-            rect.offsetMax = -Vector2.one * margin;
-            return rect;
-        }
-
-        static TMP_Text Text(RectTransform rect, TMP_FontAsset font) {
-            var text = rect.gameObject.AddComponent<TextMeshProUGUI>();
-            text.font = font;
-            text.fontSize = 18;
-            text.alignment = TextAlignmentOptions.Center;
-            text.raycastTarget = false;
-            return text;
+        /// <summary>A biome name over the map: white, and not catching the pointer.</summary>
+        static TMP_Text BiomeName(TMP_Text label) {
+            label.color = Color.white;
+            label.raycastTarget = false;
+            return label;
         }
     }
 }
