@@ -83,6 +83,8 @@ internal sealed class CharacterWindow : MonoBehaviour
         _dragging = false;
         if (!open)
         {
+            // Closing ends a key capture; the old key stays.
+            _listening = false;
             _release = Time.frameCount;
             _screen = default;
         }
@@ -109,12 +111,13 @@ internal sealed class CharacterWindow : MonoBehaviour
     }
 
     /// <summary>
-    /// A chevron tab just outside the top-right corner of the inventory's player panel.
+    /// A chevron tab just outside the top-right corner of the inventory's info panel, the rightmost,
+    /// where no other panel covers it; the docked sheet opens past it.
     /// </summary>
     private CharacterTabGraphic Tab(InventoryGui gui)
     {
         var rect = (RectTransform)new GameObject("PML Character sheet", typeof(RectTransform)).transform;
-        rect.SetParent(gui.m_player, false);
+        rect.SetParent(gui.m_info, false);
         rect.anchorMin = rect.anchorMax = Vector2.one;
         rect.pivot = new Vector2(0f, 1f);
         rect.anchoredPosition = new Vector2(2f, -10f);

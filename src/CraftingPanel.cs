@@ -27,7 +27,7 @@ internal sealed class NativePanelTitleDrag : MonoBehaviour, IBeginDragHandler, I
     public void OnBeginDrag(PointerEventData e)
     {
         _start = Panel.ScreenRect();
-        _press = e.position;
+        _press = e.pressPosition;
         _preview = HudPlacement.Anchor(_start);
         _drag = this;
     }

@@ -1358,6 +1358,7 @@ sealed class CraftingWindow : MonoBehaviour
     _scroll = GUILayout.BeginScrollView(_scroll);
     if (control.Open)
     {
+      control.DrawOptions();
       CraftProjects.DrawSource();
     }
 

@@ -798,7 +798,8 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       if (!adding && SelectionFrame(out Rect frame))
       {
         Rect handle = Handle(frame);
-        for (int i = 0; i < GripCount; ++i)
+        // Side grips (5, 4) first: on a short handle the corners would cover them.
+        for (int i = GripCount - 1; i >= 0; --i)
           if (Grip(handle, i, Mathf.Clamp(17f * WindowControls.Editor.Scale, 12f, 24f)).Contains(e.mousePosition)) { grip = i; break; }
       }
       if (grip < 0)

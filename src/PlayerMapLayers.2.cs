@@ -284,8 +284,8 @@ namespace PlayerMapLayers
                     selected.type = map.m_selectedIcon0.type;
                     selected.raycastTarget = false;
                     selected.enabled = false;
-                    // Gray marks a symbol that is currently filtered out.
-                    icon.color = Landmarks.Visible(map)[(int)mark.Type] ? Color.white : Color.gray;
+                    filter.Icon = icon;
+                    filter.Tint(map);
                     var name = Text(pin, "Name", 12);
                     Box(name.rectTransform, 32, 1, 80, 34);
                     _marks.Add((mark, group, pin, selected, name));
@@ -441,11 +441,14 @@ namespace PlayerMapLayers
     {
         internal Landmark Mark;
         internal MapPinPalette Palette;
+        internal Image Icon;
         public void OnPointerEnter(PointerEventData e) => Palette.Hover(Mark);
         public void OnPointerExit(PointerEventData e) => Palette.Hover(null);
         /// <summary>
         /// Only the right button toggles the filter, leaving left clicks to the tile's Button.
         /// </summary>
-        public void OnPointerClick(PointerEventData e) { if (e.button == PointerEventData.InputButton.Right && Landmarks.CanPlace) Landmarks.ToggleFilter(Minimap.instance, Mark.Type); }
+        public void OnPointerClick(PointerEventData e) { if (e.button == PointerEventData.InputButton.Right && Landmarks.CanPlace) { Landmarks.ToggleFilter(Minimap.instance, Mark.Type); Tint(Minimap.instance); } }
+        /// <summary>Gray marks a symbol that is currently filtered out.</summary>
+        internal void Tint(Minimap map) => Icon.color = Landmarks.Visible(map)[(int)Mark.Type] ? Color.white : Color.gray;
     }
 }

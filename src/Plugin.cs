@@ -12,12 +12,12 @@ namespace PlayerMapLayers {
     // Optional compatibility dependencies: they define deterministic initialization
     // order without making any adjacent mod mandatory. Each subsystem additionally
     // detects its optional peers individually before use.
-    [BepInDependency("ellavex.simpleaccesscontrol", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("zephyrfit.simpleaccesscontrol", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("chazman.RunicCrafting", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("TastyChickenLegs.RecyclePlus", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(RelatedMenuThemes.Vikings, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(RelatedMenuThemes.Containers, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("Ellavex.Worldcraft", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(HammerMenuTheme.ValhAllCraft, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("Azumatt.FirstPersonMode", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin {
         public const string PluginGuid = "ellavex.playermaplayers", PluginName = "Player Map Layers", PluginVersion = "0.3.32";

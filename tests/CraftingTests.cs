@@ -43,7 +43,8 @@ namespace PlayerMapLayers.Tests {
         /// <summary>The craft list for the selected recipes, open on its tab.</summary>
         static void List(Game game, params string[] recipes) {
             foreach (var recipe in recipes) game.Run("press ListRoot/" + recipe, "press PML Recipe search/Favorite");
-            game.Run("press PML Projects tab", "frame 40");
+            game.Click(Game.Drawn(game.Show(), "PML Projects tab/Caption").center);
+            game.Run("frame 40");
         }
 
         [Fact]
@@ -74,7 +75,8 @@ namespace PlayerMapLayers.Tests {
             game.Run("click Equipped item skills", "click PML_Gear", "key C");
             Assert.DoesNotContain(Sheet, game.Show());
 
-            game.Run("key Tab", "press PML Character sheet");
+            game.Run("key Tab");
+            game.Click(Game.On(InventoryGui.instance.m_info.Find("PML Character sheet")).center);
             var docked = Game.Drawn(game.Show(), Sheet);
             var corners = new Vector3[4];
             InventoryGui.instance.m_player.GetWorldCorners(corners);
@@ -110,8 +112,11 @@ namespace PlayerMapLayers.Tests {
             game.Run("key Escape");
             Assert.False(InventoryGui.IsVisible());
 
+            // Closing the sheet while it waits for a key ends the capture and keeps the old key.
+            game.Run("key C", "click PML_Gear", "click C", "key Escape", "key C");
+            Assert.Contains("Button \"C\"", game.Show());
             // A sheet key the inventory also reads opens the sheet, not the inventory.
-            game.Run("key C", "click PML_Gear", "click C", "key Tab", "key Escape", "key Escape");
+            game.Run("click C", "key Tab", "key Escape", "key Escape");
             Assert.Equal(KeyCode.Tab, NavigationSettings.SheetKey.Value);
             Assert.False(InventoryGui.IsVisible());
             game.Run("key Tab");
@@ -321,14 +326,15 @@ namespace PlayerMapLayers.Tests {
             using var game = Bench();
             var crafting = InventoryGui.instance.m_crafting;
             var before = crafting.position;
-            // The drag begins past the threshold, at the first move, and follows the pointer from there.
+            // The panel follows the pointer from the press, though the drag begins past the threshold.
             Drag(game, 540f, 172f, 80f, 82f);
-            var moved = before + new Vector3(40f, -41f, 0f);
+            var moved = before + new Vector3(80f, -82f, 0f);
             Assert.Equal(moved, crafting.position);
             var preferences = Game.Preferences(game.Folder);
             Assert.Contains("Positions = craft=", File.ReadAllText(preferences));
 
             game.Run("press PML Projects tab", "press Page/Settings", "frame 2");
+            Assert.Contains("Label \"Edge softness\"", game.Show());
             var window = Game.Drawn(game.Show(), "Window of CraftingWindow");
             Assert.Equal(-1f, CraftProjects.ProjectsX.Value);
             Drag(game, window.x + 100f, window.y + 10f, 120f, 125f);

@@ -56,6 +56,13 @@ namespace PlayerMapLayers.Tests {
             return new Rect(F(1), F(2), F(3), F(4));
         }
 
+        /// <summary>A transform's screen rect in GUI pixels (origin top-left).</summary>
+        public static Rect On(Transform t) {
+            var c = new Vector3[4];
+            ((RectTransform)t).GetWorldCorners(c);
+            return Rect.MinMaxRect(c[0].x, Screen.height - c[2].y, c[2].x, Screen.height - c[0].y);
+        }
+
         /// <summary>Drags with the left button from one point to another (GUI pixels), through their midpoint.</summary>
         public void Drag(Vector2 from, Vector2 to) {
             var mid = (from + to) / 2f;

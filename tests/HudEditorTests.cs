@@ -9,13 +9,6 @@ using Xunit;
 
 namespace PlayerMapLayers.Tests {
     public class HudEditorTests {
-        /// <summary>A transform's screen rect in GUI pixels (origin top-left).</summary>
-        static Rect On(Transform t) {
-            var c = new Vector3[4];
-            ((RectTransform)t).GetWorldCorners(c);
-            return Rect.MinMaxRect(c[0].x, Screen.height - c[2].y, c[2].x, Screen.height - c[0].y);
-        }
-
         static void Drag(Game game, Vector2 from, Vector2 to, bool alt = false) {
             if (alt) game.Run("hold LeftAlt");
             game.Drag(from, to);
@@ -100,33 +93,39 @@ namespace PlayerMapLayers.Tests {
             using var game = new Game();
             game.Run("frame 5");
             OpenFromPauseMenu(game);
-            var health = On(Health);
+            var health = Game.On(Health);
             Drag(game, health.center, health.center + new Vector2(300, -290), alt: true);
             var moved = Pair("GaugeCenters", "health");
             Assert.Equal((health.center.x + 300) / 1920f, moved[0], 4);
             Assert.Equal((health.center.y - 290) / 1080f, moved[1], 4);
-            Near(health.center + new Vector2(300, -290), On(Health).center);
+            Near(health.center + new Vector2(300, -290), Game.On(Health).center);
             // The top-right corner scales about the bottom-left one: (50, -28) on 250x140 is x1.2.
-            health = On(Health);
+            health = Game.On(Health);
             Drag(game, new Vector2(health.xMax - 5, health.yMin + 5), new Vector2(health.xMax + 45, health.yMin - 23));
             Assert.Equal("health=1.2,1", Pref("ElementAppearance"));
-            Assert.Equal(300f, On(Health).width, 1);
-            Assert.Equal(health.yMax, On(Health).yMax, 1);
+            Assert.Equal(300f, Game.On(Health).width, 1);
+            Assert.Equal(health.yMax, Game.On(Health).yMax, 1);
             // Left Ctrl adds the hotbar to the group; the column is centred on the hotbar.
-            var hotbar = On(Hud.instance.m_rootObject.transform.Find("HotKeyBar"));
+            var hotbar = Game.On(Hud.instance.m_rootObject.transform.Find("HotKeyBar"));
             game.Run("hold LeftControl");
             Click(game, hotbar.center);
             game.Run("release LeftControl");
             Assert.Contains("Box \"2 selected elements\"", game.Show());
             game.Run("click Align in a column", "frame");
-            Assert.Equal(hotbar.center.x, On(Health).center.x, 1);
+            Assert.Equal(hotbar.center.x, Game.On(Health).center.x, 1);
             // Dragging either member moves both.
-            health = On(Health);
+            health = Game.On(Health);
             Drag(game, hotbar.center, hotbar.center + new Vector2(100, 200), alt: true);
-            Near(health.center + new Vector2(100, 200), On(Health).center);
-            Near(hotbar.position + new Vector2(100, 200), On(Hud.instance.m_rootObject.transform.Find("HotKeyBar")).position);
+            Near(health.center + new Vector2(100, 200), Game.On(Health).center);
+            Near(hotbar.position + new Vector2(100, 200), Game.On(Hud.instance.m_rootObject.transform.Find("HotKeyBar")).position);
             Assert.Equal((hotbar.center.x + 100) / 1920f, Pair("GaugeCenters", "health")[0], 4);
             Assert.Equal(new[] { 120f / (1920 - 560), 220f / (1080 - 70) }, Pair("Positions", "hotbar"), new FloatEq());
+            // The side handle of the 20 px stamina bar widens it (+100 on 320) and leaves its scale.
+            var stamina = Game.On(Hud.instance.m_rootObject.transform.Find("staminapanel"));
+            Click(game, stamina.center);
+            Drag(game, new Vector2(stamina.xMax - 5, stamina.center.y), new Vector2(stamina.xMax + 95, stamina.center.y));
+            Assert.Equal(1.3125f, HudPlacement.StaminaWidth.Value, 4);
+            Assert.DoesNotContain("stamina", Pref("ElementAppearance"));
             Assert.Empty(Engine.Errors);
         }
 
@@ -135,22 +134,22 @@ namespace PlayerMapLayers.Tests {
             using var game = new Game();
             game.Run("frame 5");
             OpenFromPauseMenu(game);
-            var start = On(Health);
+            var start = Game.On(Health);
             // 17 px left puts the left edge 3 px from the screen edge: it snaps to 0.
             Drag(game, start.center, start.center - new Vector2(17, 0));
-            Assert.Equal(0f, On(Health).x, 2);
-            Drag(game, On(Health).center, On(Health).center + new Vector2(3, 0), alt: true);
-            Assert.Equal(3f, On(Health).x, 2);
+            Assert.Equal(0f, Game.On(Health).x, 2);
+            Drag(game, Game.On(Health).center, Game.On(Health).center + new Vector2(3, 0), alt: true);
+            Assert.Equal(3f, Game.On(Health).x, 2);
             // A gauge stops with its centre on the screen edge, another element with its edge.
-            Drag(game, On(Health).center, On(Health).center - new Vector2(1000, 0), alt: true);
-            Assert.Equal(0f, On(Health).center.x, 2);
+            Drag(game, Game.On(Health).center, Game.On(Health).center - new Vector2(1000, 0), alt: true);
+            Assert.Equal(0f, Game.On(Health).center.x, 2);
             Assert.Equal(0f, Pair("GaugeCenters", "health")[0]);
             var hotbar = Hud.instance.m_rootObject.transform.Find("HotKeyBar");
-            Drag(game, On(hotbar).center, On(hotbar).center + new Vector2(0, -1000), alt: true);
-            Assert.Equal(0f, On(hotbar).y, 2);
+            Drag(game, Game.On(hotbar).center, Game.On(hotbar).center + new Vector2(0, -1000), alt: true);
+            Assert.Equal(0f, Game.On(hotbar).y, 2);
             Assert.Equal(0f, Pair("Positions", "hotbar")[1]);
             // A corner pulled far scales to 2.5 at most.
-            var health = On(Health);
+            var health = Game.On(Health);
             Click(game, health.center);
             Drag(game, new Vector2(health.xMax - 5, health.yMin + 5), new Vector2(health.xMax + 995, health.yMin - 555));
             Assert.Equal("health=2.5,1", Pref("ElementAppearance"));
@@ -163,7 +162,7 @@ namespace PlayerMapLayers.Tests {
             Rect native;
             using (var game = new Game(folder: folder)) {
                 game.Run("frame 5");
-                native = On(Health);
+                native = Game.On(Health);
                 OpenFromPauseMenu(game);
                 Drag(game, native.center, native.center + new Vector2(400, -300), alt: true);
                 HudPlacement.SetAppearance("health", new Vector2(1f, .5f));
@@ -172,20 +171,20 @@ namespace PlayerMapLayers.Tests {
             using (var game = new Game(folder: folder)) {
                 game.Run("frame 3");
                 var placed = native.center + new Vector2(400, -300);
-                Near(placed, On(Health).center);
+                Near(placed, Game.On(Health).center);
                 Assert.Equal(.5f, Health.GetComponent<CanvasGroup>().alpha);
                 Assert.Contains($"healthText \"25\" (x {native.x + 460}", game.Show());
                 // The game moving the panel is undone next frame, and becomes what is restored.
                 ((RectTransform)Health).anchoredPosition = new Vector2(40, 40);
                 game.Run("frame");
-                Near(placed, On(Health).center);
+                Near(placed, Game.On(Health).center);
                 NavigationSettings.HudLayout.Value = false;
                 game.Run("frame");
                 Assert.Equal(new Vector2(40, 40), ((RectTransform)Health).anchoredPosition);
                 Assert.False(Health.GetComponent<CanvasGroup>());
                 NavigationSettings.HudLayout.Value = true;
                 game.Run("frame");
-                Near(placed, On(Health).center);
+                Near(placed, Game.On(Health).center);
                 Plugin.Enabled.Value = false;
                 game.Run("frame");
                 Assert.Equal(new Vector2(40, 40), ((RectTransform)Health).anchoredPosition);
@@ -223,7 +222,7 @@ namespace PlayerMapLayers.Tests {
 
             // A click on a build piece does not reach it while the editor is open.
             game.Run("equip Hammer", "build", "press PML scale settings", "frame");
-            var piece = On(Hud.instance.m_buildUi.m_pieceContent.GetChild(0));
+            var piece = Game.On(Hud.instance.m_buildUi.m_pieceContent.GetChild(0));
             Click(game, piece.center);
             Assert.Null(Hud.instance.m_buildUi.m_selectedPiece);
             game.Run("click Done", "frame");

@@ -162,7 +162,7 @@ namespace PlayerMapLayers.Tests {
             var gold = tab.color;
 
             game.Run("mouse 700 265", "down 0", "mouse 720 275", "mouse 800 300", "up 0", "frame 3");
-            Assert.Contains("SelectionWindow/PML hammer title/Label \"Hammer\" (x 688, y 275", game.Show());
+            Assert.Contains("SelectionWindow/PML hammer title/Label \"Hammer\" (x 708, y 285", game.Show());
 
             NavigationSettings.MenuTheme.Value = PanelTheme.Pine;
             game.Run("frame 2");

@@ -350,6 +350,8 @@ namespace PlayerMapLayers.Tests {
             Press(game, "Pin tar/Name", button: 1);
             Assert.False(Pins.Single(p => p.m_name == "Tarpit").m_uiElement);
             Assert.True(Pins.Single(p => p.m_name == "Plain").m_uiElement);
+            var tar = UnityEngine.Object.FindObjectsByType<MapPinFilterClick>(FindObjectsSortMode.None).Single(f => f.name == "Pin tar");
+            Assert.Equal(Color.gray, tar.transform.Find("Icon").GetComponent<Image>().color);
 
             game.Run("table write");
             var table = UnityEngine.Resources.FindObjectsOfTypeAll<MapTable>()[0].GetComponent<ZNetView>().GetZDO().GetByteArray("data");

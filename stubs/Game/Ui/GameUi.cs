@@ -307,7 +307,7 @@ namespace StandIn {
 
             var crafting = gui.m_crafting = Rect("Crafting", root, new Vector2(0, 1), new Vector2(0, 1), new Vector2(60, -120), new Vector2(620, 680));
             Image(Stretch("Bkg", crafting), s_crafting, Color.white);
-            var tabs = Rect("TabsButtons", crafting, new Vector2(0, 1), new Vector2(0, 1), new Vector2(16, -8), new Vector2(400, 40));
+            var tabs = Rect("TabsButtons", crafting, new Vector2(0, 1), new Vector2(0, 0), new Vector2(16, 2), new Vector2(400, 40));
             gui.m_tabCraft = Button("Craft", tabs, "Craft", new Vector2(0, 1), new Vector2(0, 1), Vector2.zero, new Vector2(130, 40));
             gui.m_tabUpgrade = Button("Upgrade", tabs, "Upgrade", new Vector2(0, 1), new Vector2(0, 1), new Vector2(136, 0), new Vector2(130, 40));
             gui.m_tabCraft.interactable = false;
