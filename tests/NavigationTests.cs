@@ -39,6 +39,13 @@ namespace PlayerMapLayers.Tests {
         static List<Minimap.PinData> Pins => Landmarks.Pins(Minimap.instance);
         static List<Minimap.PinData> Overlay => Pins.Where(PinBridge.IsOverlay).ToList();
 
+        /// <summary>The screen rects of the shapes without text drawn last frame, which `show` only counts.</summary>
+        static IEnumerable<Rect> Shapes() {
+            object Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+            var last = (System.Collections.IEnumerable)typeof(Session).Assembly.GetType("StandIn.GuiDriver").GetField("_last", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return last.Cast<object>().Where(c => (string)Field(c, "Text") == "").Select(c => (Rect)Field(c, "Screen"));
+        }
+
         // J11 across processes: a dedicated server and Astrid run as children; this process is Bjorn.
         [Fact]
         public void TickedPinsSynchronizedByOnePlayerReachTheOthersAsHaloedTemporaryPinsThatTheFiltersHide() {
@@ -153,6 +160,9 @@ namespace PlayerMapLayers.Tests {
             shown = game.Show();
             Assert.Matches("Label \"E\" \\(x 9[4-7]\\d", shown);
             foreach (var text in new[] { "Label \"◆\"", "Label \"Waypoint\"", "Label \"2/2\"" }) Assert.Contains(text, shown);
+            // The stop behind turns the marker sideways at the strip's left end, on the strip.
+            var strip = NavigationHud.InstrumentRect("compass");
+            Assert.Contains(Shapes(), r => Mathf.Abs(r.height - 9f) < .1f && r.width < 1.1f && strip.Contains(r.center) && r.center.x < strip.x + 20f);
             Assert.Matches("Label \"64\\d m\"", shown);
             CompassRoute.Clear();
             game.Run("frame 2");

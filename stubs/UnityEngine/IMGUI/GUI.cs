@@ -45,9 +45,9 @@ namespace UnityEngine {
 
         public static int GetControlID(int hint, FocusType focus) => GuiDriver.NextId(hint);
 
-        /// <summary>Rotates GUI.matrix by the angle (degrees) around a point of the current GUI space.</summary>
+        /// <summary>Puts a rotation by the angle (degrees) in front of GUI.matrix, around a point of GUI clip space unclipped to the screen (GUI.matrix not applied).</summary>
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint) {
-            Vector3 pivot = GUI.matrix.MultiplyPoint(pivotPoint + GuiDriver.Offset);
+            Vector3 pivot = pivotPoint + GuiDriver.Offset;
             GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.Euler(0f, 0f, angle)) * Matrix4x4.Translate(-pivot) * GUI.matrix;
         }
     }
