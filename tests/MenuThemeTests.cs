@@ -105,6 +105,9 @@ namespace PlayerMapLayers.Tests {
             Color32 pixel = painted.texture.GetPixel(16, 16);
             Assert.True(pixel.g > pixel.r && pixel.g > pixel.b && pixel.a == 240, pixel.ToString());
             Assert.Equal("woodpanel_playerinventory", NativeMenuTheme.OriginalSprite(painted).name);
+            var caption = Ui("Menu/MenuRoot/Menu/Continue/Text").GetComponent<TMP_Text>();
+            game.Run("frame 2");
+            Assert.Equal((Color)WindowAppearance.Ink(Pine), caption.color);
 
             game.Run("key Escape", "key Tab");
             var scrollbar = "Inventory_screen/root/Crafting/RecipeList/scrollbar";
@@ -117,6 +120,7 @@ namespace PlayerMapLayers.Tests {
             Assert.Equal("woodpanel_playerinventory", panel.sprite.name);
             Assert.Equal("crafting_panel_bkg", Img("Inventory_screen/root/Crafting/Bkg").sprite.name);
             Assert.Equal(Color.white, Img(scrollbar + "/Sliding Area/Handle").color);
+            Assert.Equal(new Color(1f, .75f, .3f), caption.color);
             Assert.False(painted);
             Assert.Empty(Engine.Errors);
         }
@@ -165,7 +169,8 @@ namespace PlayerMapLayers.Tests {
             Assert.Contains("SelectionWindow/PML hammer title/Label \"Hammer\" (x 688, y 275", game.Show());
 
             NavigationSettings.MenuTheme.Value = PanelTheme.Pine;
-            game.Run("frame 2");
+            // The tabs' labels take their colours when the tabs' states change.
+            game.Run("frame 2", "press Tabs/Crafting", "press Tabs/Misc");
             Assert.Equal(Rgb(WindowAppearance.Body(Pine), 0.97f), title.GetComponent<Image>().color);
             Assert.Equal(WindowAppearance.Foreground(Pine), tab.color);
             Assert.Equal((Color)WindowAppearance.Ink(Pine), Ui("Hud/hudroot/BuildUIV2/bar/SelectionWindow/TabContainer/Tabs/Misc/Text").GetComponent<TMP_Text>().color);
@@ -175,7 +180,7 @@ namespace PlayerMapLayers.Tests {
             Assert.Contains("Box \"Build menu\"", game.Show());
 
             NavigationSettings.MenuTheme.Value = PanelTheme.Original;
-            game.Run("frame 2");
+            game.Run("frame 2", "press Tabs/Crafting", "press Tabs/Misc");
             Assert.Equal(new Color(.115f, .1f, .085f, .97f), title.GetComponent<Image>().color);
             Assert.Equal(gold, tab.color);
             Assert.Empty(Engine.Errors);
