@@ -277,9 +277,15 @@ namespace PlayerMapLayers.Tests {
             Assert.Contains("TopLeft: Crafted 1/1", Messages(game));
             Assert.Equal(2, Count(Chest.GetInventory(), "Bronze"));
 
-            // A chest owned elsewhere waits for its owner's reply; a stale one is ignored, a refusal stops.
+            // A chest another player has open is left alone.
             game.Run("chest Bronze 10");
             var view = Chest.GetComponent<ZNetView>();
+            view.GetZDO().Set("inUse", true);
+            game.Run("frame 40");
+            Assert.False(button.interactable);
+            view.GetZDO().Set("inUse", false);
+
+            // A chest owned elsewhere waits for its owner's reply; a stale one is ignored, a refusal stops.
             view.GetZDO().SetOwner(42L);
             game.Run("frame 40", "press craftButton", "frame 5");
             Assert.True(CraftQueue.Busy);

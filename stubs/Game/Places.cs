@@ -34,8 +34,9 @@ public class Container : MonoBehaviour {
     }
 
     public Inventory GetInventory() => m_inventory;
-    /// <summary>Whether someone has the chest open: never in the stand-in (the inventory screen does not mark it).</summary>
-    public bool IsInUse() => false;
+    /// <summary>Whether a player has the chest open: the "inUse" value of its ZDO, which the inventory screen sets while it shows the chest.</summary>
+    public bool IsInUse() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool("inUse");
+    public void SetInUse(bool inUse) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("inUse", inUse); }
     public bool IsOwner() => m_nview && m_nview.IsOwner();
 
     /// <summary>Public chests open for everyone, the others for their builder.</summary>

@@ -86,6 +86,7 @@ public class InventoryGui : MonoBehaviour {
 
     public void Show(Container container) {
         m_currentContainer = container;
+        if (container) container.SetInUse(true);
         m_container.gameObject.SetActive(container);
         if (container) m_containerName.text = Localization.instance.Localize(container.GetInventory().GetName());
         m_inventoryRoot.gameObject.SetActive(true);
@@ -96,6 +97,7 @@ public class InventoryGui : MonoBehaviour {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hide() {
         m_inventoryRoot.gameObject.SetActive(false);
+        if (m_currentContainer) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_craftTimer = -1f;
     }
