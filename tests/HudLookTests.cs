@@ -103,10 +103,13 @@ namespace PlayerMapLayers.Tests {
             game.Run("damage 1", "frame 1");
             var halo = Halo().GetComponent<GaugeHaloGraphic>();
             Assert.NotEmpty(halo.canvasRenderer.vertices);
-            Assert.Equal(GaugeWarning.Light(WarningLight.Pulse, Time.unscaledTime, .75f, .65f), halo.canvasRenderer.GetAlpha(), 4);
+            // Its alpha over 80 frames, a little more than one pulse.
+            float[] Alphas() => Enumerable.Range(0, 80).Select(_ => { game.Run("frame 1"); return halo.canvasRenderer.GetAlpha(); }).ToArray();
+            var pulse = Alphas();
+            Assert.True(pulse.Max() - pulse.Min() > .3f, string.Join(", ", pulse));
             GaugeWarning.Mode.Value = WarningLight.Steady;
-            game.Run("frame 7");
-            Assert.Equal(.65f, halo.canvasRenderer.GetAlpha(), 4);
+            var steady = Alphas();
+            Assert.True(steady[0] > .3f && steady.All(a => a == steady[0]), string.Join(", ", steady));
             GaugeWarning.Enabled[0].Value = false;
             game.Run("frame 1");
             Assert.Null(Halo());

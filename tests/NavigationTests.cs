@@ -162,12 +162,16 @@ namespace PlayerMapLayers.Tests {
         [Fact]
         public void ClockIsAnAnalogDialOrADigitalReadoutByTheme() {
             using var game = Start();
-            game.Run("time 6", "frame 2");
-            var morning = game.Show();
-            Assert.Contains("Texture \"PML_solar\"", morning);
-            game.Run("time 12", "frame 2");
-            string Hand(string shown) => Regex.Match(shown, "PML_clock_hand.*").Value;
-            Assert.NotEqual(Hand(morning), Hand(game.Show()));
+            // The hand turns once a day around the dial's centre: down at midnight, up at noon.
+            float Turn(string time) {
+                var shown = game.Run(time, "frame 2", "show");
+                var dial = Game.Drawn(shown, "Texture \"PML_solar\"");
+                var hand = Game.Drawn(shown, "Texture \"PML_clock_hand\"");
+                Assert.True(hand.height > 3 * hand.width && Mathf.Abs(hand.center.x - dial.center.x) < 1f, shown);
+                return hand.center.y - dial.center.y;
+            }
+            Assert.True(Turn("time 0") > 10f);
+            Assert.True(Turn("time 12") < -10f);
             NavigationSettings.ClockTheme.Value = NavigationTheme.Thor;
             game.Run("frame 2");
             Assert.Contains("Texture \"PML_dial_thor\"", game.Show());

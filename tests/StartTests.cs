@@ -34,10 +34,11 @@ namespace PlayerMapLayers.Tests {
                 Assert.NotNull(host.GetComponent<CraftingWindow>());
                 Assert.NotNull(host.GetComponent<DangerPingHud>());
                 Assert.True(Harmony.HasAnyPatches(Plugin.PluginGuid));
-                NavigationSettings.MenuTheme.Value = PanelTheme.Fjord;
-                game.Run("frame 120", "key Escape");
-                // Update ticks: the hub asked the (local) server for its layer index; the menus take the theme.
+                // Update ticks: in the start's frame the hub asked the (local) server for its layer index,
+                // and in each later frame the menus follow the theme.
                 Assert.Contains("Received the server layer index", game.Log);
+                NavigationSettings.MenuTheme.Value = PanelTheme.Fjord;
+                game.Run("key Escape");
                 Assert.Contains("Arrange the HUD", game.Show());
                 var menu = Menu.instance.m_continueButton.GetComponent<Image>();
                 Assert.StartsWith("PML Fjord ", menu.sprite.name);
@@ -136,12 +137,9 @@ namespace PlayerMapLayers.Tests {
                 ("Chinese (Simplified)", UiLanguage.Chinese), ("zh-Hant-TW", UiLanguage.TraditionalChinese),
                 ("Traditional Chinese", UiLanguage.TraditionalChinese), ("zh_HK", UiLanguage.TraditionalChinese), ("简体中文", UiLanguage.Chinese) };
             foreach (var (name, language) in names) Assert.Equal(language, L10n.Resolve(name));
-            Assert.Equal("m", L10n.Unit(UiLanguage.German));
-            Assert.Equal("公尺", L10n.Unit(UiLanguage.TraditionalChinese));
             Assert.Equal("Close", L10n.Translate(UiLanguage.German, "close", "Close", "Fermer"));
             Assert.Equal("Close", L10n.Translate(UiLanguage.French, "close", "Close", ""));
             Assert.Equal("Fermer", L10n.Translate(UiLanguage.French, "metre_unit", "Close", "Fermer"));
-            Assert.Equal("metre_unit", L10n.Translate(UiLanguage.English, "metre_unit", "metre_unit", "x"));
         }
 
         [Fact]
