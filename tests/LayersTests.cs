@@ -172,37 +172,6 @@ namespace PlayerMapLayers.Tests {
         }
 
         [Fact]
-        public void J8_ServerStoreRevisesOnlyOnChangeAndRefusesOversizeAndUnknownLayers() {
-            string folder;
-            using (var game = new Game()) {
-                folder = game.Folder;
-                game.Run("explore 0 0 300", "table write", "table write");
-                Assert.Equal(1, Stored("Ragnar").Revision);
-                game.Run("explore 600 0 100", "table write");
-                Assert.Equal(2, Stored("Ragnar").Revision);
-                // Each account has its own layer.
-                AddExplorer(42, "Bjorn", "", 0, 0, 100);
-                Assert.Equal(2, LayerStore.List().Select(d => d.AccountUuid).Distinct().Count());
-                Assert.NotEqual(Stored("Ragnar").ColorHex, Stored("Bjorn").ColorHex);
-
-                Plugin.MaximumLayerSizeKb.Value = 512;
-                game.Run("explore 900 0 100", "table write");
-                Assert.Equal("Layer exceeds the server size limit.", ClientState.Status);
-                Plugin.MaximumLayerSizeKb.Value = 4096;
-                Assert.Equal(2, Stored("Ragnar").Revision);
-
-                NetworkHub.RequestLayer(Guid.NewGuid().ToString());
-                Assert.Equal("Server rejected the request · Layer not found.", ClientState.Status);
-            }
-            // Another world keeps its own layers.
-            using (var game = new Game(new SessionOptions { World = "Other" }, folder)) {
-                Assert.Empty(LayerStore.List());
-                game.Run("explore 0 0 100", "table write");
-                Assert.Equal(1, Stored("Ragnar").Revision);
-            }
-        }
-
-        [Fact]
         public void J9_EachSelectedExplorerIsTintedInTheirColourAndTheSettingsApply() {
             using var game = new Game();
             Plugin.ExplorationTintSaturation.Value = 1f;
@@ -245,31 +214,6 @@ namespace PlayerMapLayers.Tests {
             public int GetHashCode(Color32 c) => 0;
         }
 
-        static void OpenIdentity(Game game) => game.Run("key M", "frame 2", "click Navigation", "frame 2", "click Settings", "frame 2",
-            "click Map and pins   ›", "frame 2", "click ▶  My identity", "frame 2");
-
-        [Fact]
-        public void J10_ChosenColourAndEmblemAreUploadedAndTheServerDecides() {
-            using var game = new Game();
-            game.Run("explore 0 0 300", "table write");
-            OpenIdentity(game);
-            game.Run("click Orange", "frame 2", "click >", "frame 2");
-            Assert.Equal("#E69F00", Stored("Ragnar").ColorHex);
-            Assert.Equal("Raven", Stored("Ragnar").Emblem);
-            Assert.Contains("Button \"✓ Orange\"", game.Show());
-
-            // Without identity changes the server keeps what it had, and so does the client.
-            Plugin.AllowIdentityChanges.Value = false;
-            game.Run("click Green", "frame 2", "click >", "frame 2");
-            Assert.Equal("#E69F00", Stored("Ragnar").ColorHex);
-            Assert.Equal("Raven", Stored("Ragnar").Emblem);
-            Assert.Equal("#E69F00", Plugin.PreferredColor.Value);
-            Assert.Equal("Raven", Plugin.PreferredEmblem.Value);
-            Assert.Contains("Button \"✓ Orange\"", game.Show());
-            Assert.Contains("PreferredColor = #E69F00", File.ReadAllText(Game.Preferences(game.Folder)));
-            Assert.Empty(Engine.Errors);
-        }
-
         /// <summary>Runs the server's frames (and has the client run its own) until the condition holds.</summary>
         static void Until(Game server, Child client, Func<bool> condition, string what, bool serverRuns = true) {
             var deadline = DateTime.UtcNow.AddSeconds(60);
@@ -282,36 +226,57 @@ namespace PlayerMapLayers.Tests {
         }
 
         [Fact]
-        public void DedicatedServerStoresAJoiningClientsLayerAndIdentityAndRefusesOversize() {
-            using var server = new Game(new SessionOptions { ServerPort = 27210 });
-            using var client = new Child("--join 27210 --name Astrid");
-            Until(server, client, () => client.Output.Contains("Received the server layer index with 0"), "the client's join");
+        public void J8_J10_DedicatedServerStoresEachAccountsLayerPerWorldDecidesItsIdentityAndRefusesOversizeOrUnknownLayers() {
+            string folder;
+            using (var server = new Game(new SessionOptions { ServerPort = 27210 })) {
+                folder = server.Folder;
+                using var client = new Child("--join 27210 --name Astrid");
+                Until(server, client, () => client.Output.Contains("Received the server layer index with 0"), "the client's join");
 
-            client.Send("explore 0 0 300", "table write");
-            Until(server, client, () => client.Output.Contains("Received the server layer index with 1"), "the index after the write");
-            Assert.Equal(1, Stored("Astrid").Revision);
-            Assert.Equal(1961, ExplorationLayerData.CountExplored(LayerStore.Get(Stored("Astrid").AccountUuid).MapData));
-            client.Send("table write", "explore 600 0 100", "table write");
-            Until(server, client, () => Stored("Astrid").Revision == 2, "the second revision");
+                client.Send("explore 0 0 300", "table write");
+                Until(server, client, () => client.Output.Contains("Received the server layer index with 1"), "the index after the write");
+                Assert.Equal(1, Stored("Astrid").Revision);
+                Assert.Equal(1961, ExplorationLayerData.CountExplored(LayerStore.Get(Stored("Astrid").AccountUuid).MapData));
+                // Another account gets its own layer and colour; the same map again is no new revision.
+                LayerStore.Upsert(42, "Bjorn", "", "Wolf", ExplorationLayerData.Encode(Disc(-2000, 0, 200)));
+                Assert.NotEqual(Stored("Astrid").ColorHex, Stored("Bjorn").ColorHex);
+                client.Send("table write");
+                Until(server, client, () => client.Output.Contains("Received the server layer index with 2"), "the index after the same write");
+                Assert.Equal(1, Stored("Astrid").Revision);
+                client.Send("explore 600 0 100", "table write");
+                Until(server, client, () => Stored("Astrid").Revision == 2, "the second revision");
 
-            Plugin.AllowIdentityChanges.Value = false;
-            var preferences = Game.Preferences(client.Folder);
-            client.Send("key M", "frame 2", "click Navigation", "frame 2", "click Settings", "frame 2", "click Map and pins   ›", "frame 2",
-                "click ▶  My identity", "frame 2", "click Green", "frame 2");
-            Until(server, client, () => File.ReadAllText(preferences).Contains("PreferredColor = #009E73"), "the colour choice", false);
-            Until(server, client, () => File.ReadAllText(preferences).Contains("PreferredColor = #56B4E9"), "the refused colour");
-            Assert.Equal("#56B4E9", Stored("Astrid").ColorHex);
-            Plugin.AllowIdentityChanges.Value = true;
-            client.Send("click Orange", "frame 2");
-            Until(server, client, () => Stored("Astrid").ColorHex == "#E69F00", "the accepted colour");
-            Until(server, client, () => File.ReadAllText(preferences).Contains("PreferredColor = #E69F00"), "the client keeping it");
+                Plugin.AllowIdentityChanges.Value = false;
+                var preferences = Game.Preferences(client.Folder);
+                client.Send("key M", "frame 2", "click Navigation", "frame 2", "click Settings", "frame 2", "click Map and pins   ›", "frame 2",
+                    "click ▶  My identity", "frame 2", "click Green", "frame 2");
+                Until(server, client, () => File.ReadAllText(preferences).Contains("PreferredColor = #009E73"), "the colour choice", false);
+                Until(server, client, () => File.ReadAllText(preferences).Contains("PreferredColor = #56B4E9"), "the refused colour");
+                Assert.Equal("#56B4E9", Stored("Astrid").ColorHex);
+                Plugin.AllowIdentityChanges.Value = true;
+                client.Send("click Orange", "frame 2", "click >", "frame 2");
+                Until(server, client, () => (Stored("Astrid").ColorHex, Stored("Astrid").Emblem) == ("#E69F00", "Raven"), "the accepted colour and emblem");
+                Until(server, client, () => File.ReadAllText(preferences).Contains("PreferredEmblem = Raven"), "the client keeping them");
+                Assert.Contains("PreferredColor = #E69F00", File.ReadAllText(preferences));
+                Assert.Contains("Button \"✓ Orange\"", client.Run("show"));
 
-            Plugin.MaximumLayerSizeKb.Value = 512;
-            client.Send("table write");
-            Until(server, client, () => client.Output.Contains("Server rejected PlayerMapLayers request: Invalid uncompressed layer length"), "the refusal");
-            Plugin.MaximumLayerSizeKb.Value = 4096;
-            Assert.Equal(2, Stored("Astrid").Revision);
-            Assert.Empty(Engine.Errors);
+                // A layer the server lost is refused by name.
+                File.Delete(Directory.GetFiles(folder, Stored("Bjorn").AccountUuid + ".pml", SearchOption.AllDirectories).Single());
+                client.Send("click Exploration", "frame 2", "click Bjorn  [Wolf]", "frame 2");
+                Until(server, client, () => client.Output.Contains("Server rejected PlayerMapLayers request: Layer not found."), "the unknown layer");
+                Assert.Contains("Server rejected the request · Layer not found.", client.Run("frame 2", "show"));
+
+                // Past the server's size limit the server refuses; past the client's own, it is not sent.
+                Plugin.MaximumLayerSizeKb.Value = 512;
+                client.Send("table write");
+                Until(server, client, () => client.Output.Contains("Server rejected PlayerMapLayers request: Invalid uncompressed layer length"), "the refusal");
+                Plugin.MaximumLayerSizeKb.Value = 4096;
+                Assert.Contains("Layer exceeds the server size limit.", client.Run("config [Server] MaximumLayerSizeKb = 512", "table write", "frame 2", "show"));
+                Assert.Empty(Engine.Errors);
+            }
+            // Another world keeps its own layers.
+            using (new Game(new SessionOptions { ServerPort = 27210, World = "Other" }, folder))
+                Assert.Empty(LayerStore.List());
         }
     }
 }
