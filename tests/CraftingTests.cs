@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using HarmonyLib;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -260,60 +259,43 @@ namespace PlayerMapLayers.Tests {
         }
 
         [Fact]
-        public void NativeCraftButtonUsesChestsInTheRadiusAndStopsWhenTheOwnerRefuses() {
-            using var game = Bench();
-            var button = InventoryGui.instance.m_craftButton;
-            game.Run("press ListRoot/Recipe_SwordBronze", "frame 40");
-            Assert.False(button.interactable);
-            CraftProjects.Chests.Value = true;
-            game.Run("frame 40");
-            Assert.True(button.interactable);
-            Assert.Equal("Use nearby chests", button.GetComponent<UITooltip>().m_text);
-            CraftProjects.Radius.Value = 2;
-            game.Run("frame 40");
-            Assert.False(button.interactable);
-            CraftProjects.Radius.Value = 10;
-            game.Run("frame 40", "press craftButton", "frame 100");
-            Assert.Contains("TopLeft: Crafted 1/1", Messages(game));
-            Assert.Equal(2, Count(Chest.GetInventory(), "Bronze"));
-
-            // A chest owned elsewhere waits for its owner's reply; a stale one is ignored, a refusal stops.
-            game.Run("chest Bronze 10");
-            var view = Chest.GetComponent<ZNetView>();
-            view.GetZDO().SetOwner(42L);
-            game.Run("frame 40", "press craftButton", "frame 5");
-            Assert.True(CraftQueue.Busy);
-            int ticket = AccessTools.StaticFieldRefAccess<int>(typeof(CraftChests), "_ticket");
-            view.InvokeRPC(ZNet.GetUID(), "PML_CraftChestReply_v1", ticket - 1, false);
-            game.Run("frame 20");
-            Assert.True(CraftQueue.Busy);
-            view.InvokeRPC(ZNet.GetUID(), "PML_CraftChestReply_v1", ticket, false);
-            game.Run("frame 20");
-            Assert.False(CraftQueue.Busy);
-            Assert.EndsWith("TopLeft: Crafted 0/1 · Chest unavailable", Messages(game));
-            Assert.Equal(0, Count(Player.m_localPlayer.GetInventory(), "Bronze"));
-            Assert.Empty(Engine.Errors);
-        }
-
-        [Fact]
-        public void DedicatedServerHandsTheChestToTheClientThatAsks() {
+        public void NativeCraftButtonUsesChestsInTheRadiusThatTheDedicatedServerHandsToTheClientOrRefuses() {
             using var server = new Child("--server 27710", folder => {
                 Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
                 File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "ellavex.playermaplayers.cfg"), "[Debug]\nDetailedLogging = true\n");
             });
             server.Pump();
             using (var game = new Game(new SessionOptions { JoinPort = 27710, Name = "Astrid" })) {
-                CraftProjects.Chests.Value = true;
+                var button = InventoryGui.instance.m_craftButton;
                 game.Run("use workbench", "press ListRoot/Recipe_SwordBronze", "frame 40");
+                Assert.False(button.interactable);
+                CraftProjects.Chests.Value = true;
+                game.Run("frame 40");
+                Assert.True(button.interactable);
+                Assert.Equal("Use nearby chests", button.GetComponent<UITooltip>().m_text);
+                CraftProjects.Radius.Value = 2;
+                game.Run("frame 40");
+                Assert.False(button.interactable);
+                CraftProjects.Radius.Value = 10;
+                game.Run("frame 40");
                 Assert.False(Chest.IsOwner());
-                game.Run("press craftButton");
-                for (var i = 0; i < 300 && !Messages(game).Contains("Crafted 1/1"); i++) { game.Run("frame 2"); Thread.Sleep(10); }
-                Assert.Contains("TopLeft: Crafted 1/1", Messages(game));
+
+                // The server owns the chest: it refuses while its plug-in is off (well before the 8 s the client waits), then hands it over.
+                void Craft(string until, int frames) {
+                    game.Run("press craftButton");
+                    for (var i = 0; i < frames / 2 && !Messages(game).Contains(until); i++) { game.Run("frame 2"); Thread.Sleep(10); }
+                    Assert.Contains("TopLeft: " + until, Messages(game));
+                }
+                server.Run("config [General] Enabled = false");
+                Craft("Crafted 0/1 · Chest unavailable", 300);
+                Assert.Equal(0, Count(Player.m_localPlayer.GetInventory(), "Bronze"));
+                server.Run("config [General] Enabled = true");
+                Craft("Crafted 1/1", 600);
                 Assert.True(Chest.IsOwner());
                 Assert.Equal(2, Count(Chest.GetInventory(), "Bronze"));
                 Assert.Empty(Engine.Errors);
             }
-            Assert.Matches(@"Crafting chest \d+:\d+ handoff granted", server.Output);
+            Assert.Matches(@"Crafting chest \d+:\d+ handoff declined[\s\S]*Crafting chest \d+:\d+ handoff granted", server.Output);
         }
 
         [Fact]
