@@ -79,40 +79,7 @@ namespace PlayerMapLayers.Tests {
         }
 
         [Fact]
-        public void ReceivedAlertsAreOnePerAuthorNearbyTurnToLastSeenAndExpire() {
-            using var game = new Game();
-            game.Run("frame 10", "aim creature");
-            var me = Player.m_localPlayer.transform.position;
-            var creature = Creature.GetCenterPoint();
-            var sample = new DangerSample { Remaining = 7f, Body = new Vector2(.5f, .75f) };
-            DangerPingHud.Receive(1L, DangerPhase.Tracking, me + Vector3.forward * 101f, creature, "$enemy_greyling", sample);
-            Assert.DoesNotContain(Marked, game.Run("frame 2", "show"));
-            DangerPingHud.Receive(1L, DangerPhase.Tracking, me, creature, "$enemy_greyling", sample);
-            var shown = game.Run("frame 2", "show");
-            Assert.Contains(Marked, shown);
-            Assert.DoesNotContain("BaseHud(Clone)/Name", shown);
-            Assert.Contains("Label \"Greyling · Last seen\"", game.Run("frame 45", "show"));
-            Assert.DoesNotContain("Label \"Greyling", game.Run("frame 180", "show"));
-
-            DangerPingHud.Receive(1L, DangerPhase.Tracking, me, creature, "$enemy_greyling", sample);
-            DangerPingHud.Receive(1L, DangerPhase.Approx, me, me + Vector3.forward * 20f, "", sample);
-            shown = game.Run("frame 2", "show");
-            Assert.Contains("Label \"Danger\"", shown);
-            Assert.DoesNotContain(Marked, shown);
-            DangerPingHud.Receive(2L, DangerPhase.Tracking, me, creature, "$enemy_greyling", sample);
-            Assert.Contains(Marked, game.Run("frame 2", "show"));
-            shown = game.Run("goto 0 -150", "frame 2", "show");
-            Assert.DoesNotContain(Marked, shown);
-            Assert.DoesNotContain("Label \"Danger\"", shown);
-
-            Assert.True(DangerAlert.Valid(0, 7f, "") && DangerAlert.Valid(2, 3f, "x"));
-            Assert.False(DangerAlert.Valid(0, 1f, "x") || DangerAlert.Valid(1, 1f, "") || DangerAlert.Valid(2, 3.5f, "x") ||
-                         DangerAlert.Valid(1, 0f, "x") || DangerAlert.Valid(3, 1f, "x") || DangerAlert.Valid(1, 1f, new string('x', 65)));
-            Assert.Empty(Engine.Errors);
-        }
-
-        [Fact]
-        public void TheDedicatedServerRelaysAnAlertToPlayersWithin100Metres() {
+        public void TheDedicatedServerRelaysAlertsToPlayersWithin100MetresWhoKeepOnePerAuthorUntilLastSeenExpiryOrDistance() {
             const int port = 27810;
             using var server = new Child($"--server {port}");
             Assert.Contains("Player Map Layers network RPCs registered.", server.Output);
@@ -130,17 +97,38 @@ namespace PlayerMapLayers.Tests {
             server.Drain();
             Assert.Contains("peer connected: Bjorn", server.Output);
 
-            Assert.Contains(Marked, astrid.Run("key LeftAlt", "key LeftAlt", "show"));
-            server.Drain();
-            var shown = game.Run("wait 5", "frame 2", "show");
+            // Astrid marks, and Bjorn sees what the server relays; Astrid runs no frames in between.
+            string Relayed(string aim, string mark) {
+                Assert.Contains(mark, astrid.Run(aim, "key LeftAlt", "key LeftAlt", "show"));
+                server.Drain();
+                return game.Run("wait 5", "frame 2", "show");
+            }
+            var shown = Relayed("aim creature", Marked);
             Assert.Contains(Marked, shown);
             Assert.Contains("Texture \"PML_target_triangle\"", shown);
+            Assert.DoesNotContain("BaseHud(Clone)/Name", shown);
+            Assert.Contains("Label \"Greyling · Last seen\"", game.Run("frame 45", "show"));
+            // Her stick on the ground replaces her marker, and it expires.
+            shown = Relayed("aim 3 20", "Label \"Danger\"");
+            Assert.Contains("Label \"Danger\"", shown);
+            Assert.DoesNotContain("Label \"Greyling", shown);
+            Assert.DoesNotContain("Label \"Danger\"", game.Run("frame 420", "show"));
+            // Walking more than 100 m from where she stood drops her alert, for good.
+            Assert.Contains(Marked, Relayed("aim creature", Marked));
+            Assert.DoesNotContain(Marked, game.Run("goto 0 -150", "frame 2", "show"));
+            Assert.DoesNotContain(Marked, game.Run("goto 5 -5", "frame 2", "show"));
 
+            // Farther than 100 m, the server sends nothing.
             game.Run("goto 300 0", "frame 40");
             server.Drain();
             Assert.Contains(Marked, astrid.Run("key LeftAlt", "key LeftAlt", "show"));
             server.Drain();
             Assert.StartsWith("no message", game.Run("wait 2"));
+
+            // The server and the receivers drop alerts that no client sends.
+            Assert.True(DangerAlert.Valid(0, 7f, "") && DangerAlert.Valid(2, 3f, "x"));
+            Assert.False(DangerAlert.Valid(0, 1f, "x") || DangerAlert.Valid(1, 1f, "") || DangerAlert.Valid(2, 3.5f, "x") ||
+                         DangerAlert.Valid(1, 0f, "x") || DangerAlert.Valid(3, 1f, "x") || DangerAlert.Valid(1, 1f, new string('x', 65)));
             Assert.Empty(Engine.Errors);
         }
     }
