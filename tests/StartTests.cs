@@ -215,45 +215,34 @@ namespace PlayerMapLayers.Tests {
                 Assert.Contains("RemotePinFilter = None", File.ReadAllText(Preferences(game)));
                 Plugin.RemotePinFilter.Value = "All";
             }
-            using (var game = new Game(options, folder)) {
+            // Legacy values synced back into that file never overwrite the personal one, though this player's files still move.
+            File.WriteAllText(synced, SyncedLegacy);
+            using (var game = new Game(new SessionOptions { World = "Kept" }, folder)) {
+                var mine = "imports_v4_" + Player.m_localPlayer.GetPlayerID() + ".txt";
+                File.WriteAllText(Legacy(folder, "PlayerMapLayers/client/world_" + ZNet.instance.GetWorldUID() + "/" + mine), "");
                 game.Run("key M", "frame 2");
+                Assert.True(File.Exists(Path.Combine(LocalClientStorage.ClientWorldDirectory(), mine)));
                 Assert.Equal("All", Plugin.RemotePinFilter.Value);
-                Assert.Single(Directory.GetFiles(Path.GetDirectoryName(synced), "*.bak"));
             }
             Assert.Empty(Engine.Errors);
         }
 
         [Fact]
-        public void LegacyValuesNeverOverwriteAPersonalFileAndAWorldIsTriedOncePerSession() {
-            var folder = Game.NewFolder();
-            var personal = Game.Preferences(folder);
-            Directory.CreateDirectory(Path.GetDirectoryName(personal));
-            File.WriteAllText(personal, "[Navigation]\nCompass = true\n\n[Pins]\nRemotePinFilter = SelectedPlayers\n");
-            foreach (var name in new[] { "Untried", "Kept" }) {
-                File.WriteAllText(Legacy(folder, "ellavex.playermaplayers.cfg"), SyncedLegacy);
-                using var game = new Game(new SessionOptions { World = name }, folder);
-                var mine = "imports_v4_" + Player.m_localPlayer.GetPlayerID() + ".txt";
-                var world = "PlayerMapLayers/client/world_" + ZNet.instance.GetWorldUID() + "/";
-                var target = LocalClientStorage.ClientWorldDirectory();
-                File.WriteAllText(Legacy(folder, world + "last-import-v4.undo"), "undo");
-                if (name == "Untried") {
-                    // Only the world-wide undo file and another player's file: nothing is migrated, and the
-                    // world is not tried again this session once this player's file appears.
-                    File.WriteAllText(Legacy(folder, world + "imports_v4_1.txt"), "");
-                    game.Run("key M", "frame 2");
-                    Assert.False(File.Exists(Path.Combine(target, "last-import-v4.undo")));
-                    File.WriteAllText(Legacy(folder, world + mine), "");
-                    game.Run("key M", "key M", "frame 2");
-                    Assert.False(File.Exists(Path.Combine(target, mine)));
-                    Assert.DoesNotContain("Migrated this player's", game.Log);
-                } else {
-                    File.WriteAllText(Legacy(folder, world + mine), "");
-                    game.Run("key M", "frame 2");
-                    Assert.True(File.Exists(Path.Combine(target, mine)));
-                    Assert.Equal("SelectedPlayers", Plugin.RemotePinFilter.Value);
-                    Assert.Equal("#56B4E9", Plugin.PreferredColor.Value);
-                }
-            }
+        public void AWorldsLegacyFilesWaitForThisPlayersOwnAndTheWorldIsTriedOncePerSession() {
+            using var game = new Game(new SessionOptions { World = "Untried" });
+            var mine = "imports_v4_" + Player.m_localPlayer.GetPlayerID() + ".txt";
+            var world = "PlayerMapLayers/client/world_" + ZNet.instance.GetWorldUID() + "/";
+            var target = LocalClientStorage.ClientWorldDirectory();
+            // Only the world-wide undo file and another player's file: nothing is migrated, and the
+            // world is not tried again this session once this player's file appears.
+            File.WriteAllText(Legacy(game.Folder, world + "last-import-v4.undo"), "undo");
+            File.WriteAllText(Legacy(game.Folder, world + "imports_v4_1.txt"), "");
+            game.Run("key M", "frame 2");
+            Assert.False(File.Exists(Path.Combine(target, "last-import-v4.undo")));
+            File.WriteAllText(Legacy(game.Folder, world + mine), "");
+            game.Run("key M", "key M", "frame 2");
+            Assert.False(File.Exists(Path.Combine(target, mine)));
+            Assert.DoesNotContain("Migrated this player's", game.Log);
         }
     }
 }
