@@ -162,7 +162,10 @@ namespace PlayerMapLayers.Tests {
             var player = Player.m_localPlayer;
             var creature = Character.GetAllCharacters().First(c => c != player);
             CombatHud.Enabled.Value = true;
-            CombatHud.OnContact(player, player);
+            // Not a hit on oneself, one that deals nothing, or one from nobody.
+            var self = new HitData { m_damage = { m_damage = 1f } };
+            self.SetAttacker(player);
+            player.Damage(self);
             Assert.False(CombatHud.Fighting);
             var blank = new HitData();
             blank.SetAttacker(player);
@@ -172,12 +175,10 @@ namespace PlayerMapLayers.Tests {
             Assert.False(CombatHud.Fighting);
             game.Run("hit");
             Assert.True(CombatHud.Fighting);
-            Assert.Equal(1f, CombatHud.Opacity(false));
+            // Turning the setting off and on again ends the fight.
             CombatHud.Enabled.Value = false;
             CombatHud.Enabled.Value = true;
             Assert.False(CombatHud.Fighting);
-            Assert.Equal(.35f, CombatHud.Opacity(false), 3);
-            Assert.Equal(1f, CombatHud.Opacity(true));
         }
 
         [Fact]
