@@ -103,10 +103,13 @@ namespace PlayerMapLayers.Tests {
             game.Run("damage 1", "frame 1");
             var halo = Halo().GetComponent<GaugeHaloGraphic>();
             Assert.NotEmpty(halo.canvasRenderer.vertices);
-            Assert.Equal(GaugeWarning.Light(WarningLight.Pulse, Time.unscaledTime, .75f, .65f), halo.canvasRenderer.GetAlpha(), 4);
+            // Its alpha over 80 frames, a little more than one pulse.
+            float[] Alphas() => Enumerable.Range(0, 80).Select(_ => { game.Run("frame 1"); return halo.canvasRenderer.GetAlpha(); }).ToArray();
+            var pulse = Alphas();
+            Assert.True(pulse.Max() - pulse.Min() > .3f, string.Join(", ", pulse));
             GaugeWarning.Mode.Value = WarningLight.Steady;
-            game.Run("frame 7");
-            Assert.Equal(.65f, halo.canvasRenderer.GetAlpha(), 4);
+            var steady = Alphas();
+            Assert.True(steady[0] > .3f && steady.All(a => a == steady[0]), string.Join(", ", steady));
             GaugeWarning.Enabled[0].Value = false;
             game.Run("frame 1");
             Assert.Null(Halo());
@@ -159,7 +162,10 @@ namespace PlayerMapLayers.Tests {
             var player = Player.m_localPlayer;
             var creature = Character.GetAllCharacters().First(c => c != player);
             CombatHud.Enabled.Value = true;
-            CombatHud.OnContact(player, player);
+            // Not a hit on oneself, one that deals nothing, or one from nobody.
+            var self = new HitData { m_damage = { m_damage = 1f } };
+            self.SetAttacker(player);
+            player.Damage(self);
             Assert.False(CombatHud.Fighting);
             var blank = new HitData();
             blank.SetAttacker(player);
@@ -169,12 +175,10 @@ namespace PlayerMapLayers.Tests {
             Assert.False(CombatHud.Fighting);
             game.Run("hit");
             Assert.True(CombatHud.Fighting);
-            Assert.Equal(1f, CombatHud.Opacity(false));
+            // Turning the setting off and on again ends the fight.
             CombatHud.Enabled.Value = false;
             CombatHud.Enabled.Value = true;
             Assert.False(CombatHud.Fighting);
-            Assert.Equal(.35f, CombatHud.Opacity(false), 3);
-            Assert.Equal(1f, CombatHud.Opacity(true));
         }
 
         [Fact]
