@@ -162,7 +162,7 @@ namespace PlayerMapLayers {
 			Vector2 pivot = new Vector2(marker, 34f);
 			Matrix4x4 panel = GUI.matrix;
 			// RotateAroundPivot takes its pivot in screen space, so the pivot goes through the compass's matrix.
-			GUIUtility.RotateAroundPivot(edge ? (angle > 0 ? 90 : -90) : 0, GUI.matrix.MultiplyPoint(pivot));
+			GUIUtility.RotateAroundPivot(edge ? (angle > 0 ? 90 : -90) : 0, panel.MultiplyPoint(pivot));
 			for (int o = 0; o < 5; o++) {
 				Fill(new Rect(marker - o, 32 + o, 2 * o + 1, 1f), style.Accent);
 			}
