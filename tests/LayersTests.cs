@@ -238,7 +238,7 @@ namespace PlayerMapLayers.Tests {
                 Assert.Equal(1, Stored("Astrid").Revision);
                 Assert.Equal(1961, ExplorationLayerData.CountExplored(LayerStore.Get(Stored("Astrid").AccountUuid).MapData));
                 // Another account gets its own layer and colour; the same map again is no new revision.
-                LayerStore.Upsert(42, "Bjorn", "", "Wolf", ExplorationLayerData.Encode(Disc(-2000, 0, 200)));
+                AddExplorer(42, "Bjorn", "", -2000, 0, 200);
                 Assert.NotEqual(Stored("Astrid").ColorHex, Stored("Bjorn").ColorHex);
                 client.Send("table write");
                 Until(server, client, () => client.Output.Contains("Received the server layer index with 2"), "the index after the same write");
