@@ -222,7 +222,8 @@ namespace PlayerMapLayers.Tests {
         [Fact]
         public void CraftAllMovesMissingMaterialsFromTheChestAndCraftsEveryBatch() {
             using var game = Bench(chests: true);
-            game.Run("chest Bronze 10");
+            // The chest, left for the workbench, is no longer in use.
+            game.Run("chest Bronze 10", "use chest", "use workbench");
             List(game, "Recipe_SwordBronze", "Recipe_Hammer");
             game.Run("press Rows/Favorite/Plus", "frame 40");
             Assert.Equal("20 / 16|14 / 4|25 / 2|50 / 7", Texts("Rows/Available"));

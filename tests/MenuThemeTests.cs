@@ -159,30 +159,40 @@ namespace PlayerMapLayers.Tests {
         [Fact]
         public void HammerMenuHasAThemedTitleBarThatDragsAndAGearThatOpensTheEditor() {
             using var game = new Game();
+            Color Tab(string name) => Ui("Hud/hudroot/BuildUIV2/bar/SelectionWindow/TabContainer/Tabs/" + name + "/Text").GetComponent<TMP_Text>().color;
+            // The selected Misc tab takes the disabled colour, the others the idle one, with no click.
+            void Tabs(Color idle, Color selected) {
+                Assert.Equal(selected, Tab("Misc"));
+                foreach (var name in new[] { "Crafting", "Building", "Furniture" }) Assert.Equal(idle, Tab(name));
+            }
+            var (gold, grey) = (new Color(1f, .75f, .3f), new Color(.5f, .5f, .5f));
+
+            // Pine kept from an earlier session, before the menu first opens.
+            NavigationSettings.MenuTheme.Value = PanelTheme.Pine;
             game.Run("equip Hammer", "build", "frame");
+            Tabs(WindowAppearance.Foreground(Pine), WindowAppearance.Ink(Pine));
+            NavigationSettings.MenuTheme.Value = PanelTheme.Original;
+            game.Run("frame 2");
+            Tabs(gold, grey);
             Assert.Contains("SelectionWindow/PML hammer title/Label \"Hammer\" (x 608, y 250", game.Show());
             var title = Ui("Hud/hudroot/BuildUIV2/bar/SelectionWindow/PML hammer title");
-            var tab = Ui("Hud/hudroot/BuildUIV2/bar/SelectionWindow/TabContainer/Tabs/Crafting/Text").GetComponent<TMP_Text>();
-            var gold = tab.color;
 
             game.Run("mouse 700 265", "down 0", "mouse 720 275", "mouse 800 300", "up 0", "frame 3");
             Assert.Contains("SelectionWindow/PML hammer title/Label \"Hammer\" (x 708, y 285", game.Show());
 
             NavigationSettings.MenuTheme.Value = PanelTheme.Pine;
-            // The tabs' labels take their colours when the tabs' states change.
-            game.Run("frame 2", "press Tabs/Crafting", "press Tabs/Misc");
+            game.Run("frame 2");
             Assert.Equal(Rgb(WindowAppearance.Body(Pine), 0.97f), title.GetComponent<Image>().color);
-            Assert.Equal(WindowAppearance.Foreground(Pine), tab.color);
-            Assert.Equal((Color)WindowAppearance.Ink(Pine), Ui("Hud/hudroot/BuildUIV2/bar/SelectionWindow/TabContainer/Tabs/Misc/Text").GetComponent<TMP_Text>().color);
+            Tabs(WindowAppearance.Foreground(Pine), WindowAppearance.Ink(Pine));
 
             game.Run("press PML scale settings", "frame");
             Assert.True(HudLayoutEditor.Active);
             Assert.Contains("Box \"Build menu\"", game.Show());
 
             NavigationSettings.MenuTheme.Value = PanelTheme.Original;
-            game.Run("frame 2", "press Tabs/Crafting", "press Tabs/Misc");
+            game.Run("frame 2");
             Assert.Equal(new Color(.115f, .1f, .085f, .97f), title.GetComponent<Image>().color);
-            Assert.Equal(gold, tab.color);
+            Tabs(gold, grey);
             Assert.Empty(Engine.Errors);
         }
 

@@ -21,7 +21,8 @@ public class BuildUi : MonoBehaviour {
         SelectTab(m_tabs[0]);
     }
 
-    public bool IsVisible() => m_bar.activeSelf;
+    /// <summary>The menu's object is active only while the menu is open.</summary>
+    public bool IsVisible() => gameObject.activeSelf;
 
     /// <summary>Opens the menu on the local player's build tool: one button per piece of its table.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -43,11 +44,11 @@ public class BuildUi : MonoBehaviour {
             m_buttons.Add(button);
         }
         m_pieceContent.sizeDelta = new Vector2(m_pieceContent.sizeDelta.x, (m_buttons.Count + m_columns - 1) / m_columns * m_buttonSize);
-        m_bar.SetActive(true);
+        gameObject.SetActive(true);
         foreach (var button in m_buttons) button.UpdateRequirements();
     }
 
-    public void Hide() => m_bar.SetActive(false);
+    public void Hide() => gameObject.SetActive(false);
 
     void SelectPiece(Piece piece) {
         m_selectedPiece = piece;
@@ -58,8 +59,8 @@ public class BuildUi : MonoBehaviour {
         foreach (var tab in m_tabs) tab.interactable = tab != selected;
     }
 
-    /// <summary>The build key (right mouse) opens the menu while a build tool is held; it or Escape closes it.</summary>
-    void Update() {
+    /// <summary>The build key (right mouse) opens the menu while a build tool is held; it or Escape closes it. The Hud calls it each frame, since the closed menu's object is inactive.</summary>
+    internal void UpdateBuildMenu() {
         if (IsVisible()) {
             if (ZInput.GetButtonDown("BuildMenu") || ZInput.GetKeyDown(KeyCode.Escape) || !Player.m_localPlayer || !Player.m_localPlayer.GetBuildTool()) Hide();
         } else if (ZInput.GetButtonDown("BuildMenu") && Player.m_localPlayer && Player.m_localPlayer.GetBuildTool() && !InventoryGui.IsVisible() && !Menu.IsActive()) {

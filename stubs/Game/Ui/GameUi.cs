@@ -137,13 +137,13 @@ namespace StandIn {
             TextAlignmentOptions alignment = TextAlignmentOptions.MidlineLeft) =>
             Text(Rect(name, parent, anchor, pivot, position, size), "", fontSize, alignment);
 
-        /// <summary>A game button: sliced image, label, text colour and sounds.</summary>
-        static Button Button(string name, Transform parent, string caption, Vector2 anchor, Vector2 pivot, Vector2 position, Vector2 size) {
+        /// <summary>A game button: sliced image, label, text colour (unless textColor is false) and sounds.</summary>
+        static Button Button(string name, Transform parent, string caption, Vector2 anchor, Vector2 pivot, Vector2 position, Vector2 size, bool textColor = true) {
             var rect = Rect(name, parent, anchor, pivot, position, size);
             var button = rect.gameObject.AddComponent<Button>();
             button.targetGraphic = Image(rect, s_button, Color.white);
             Text(Stretch("Text", rect), caption, 18, TextAlignmentOptions.Center).color = new Color(1f, 0.75f, 0.3f);
-            rect.gameObject.AddComponent<ButtonTextColor>();
+            if (textColor) rect.gameObject.AddComponent<ButtonTextColor>();
             rect.gameObject.AddComponent<ButtonSfx>();
             return button;
         }
@@ -223,7 +223,6 @@ namespace StandIn {
             var menu = hud.m_buildUi = menuObject.gameObject.AddComponent<BuildUi>();
             var bar = Rect("bar", menuObject, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(720, 520));
             menu.m_bar = bar.gameObject;
-            bar.gameObject.SetActive(false);
             var window = Stretch("SelectionWindow", bar);
             Image(Stretch("Bkg", window), s_wood, Color.white);
             var tabs = Stretch("Tabs", Rect("TabContainer", window, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(720, 44)));
@@ -244,6 +243,8 @@ namespace StandIn {
             menu.m_pieceButtonPrefab.m_icon = Image(Stretch("Piece Icon", button, 6, 6, 6, 6), null, Color.white);
             menu.m_pieceButtonPrefab.m_selected = Image(Stretch("Selected", button), null, new Color(1f, 0.8f, 0.3f, 0.4f)).gameObject;
             menu.m_pieceButtonPrefab.m_selected.SetActive(false);
+
+            menuObject.gameObject.SetActive(false);
 
             hud.m_buildHud = Stretch("BuildHud", root).gameObject;
             var info = Rect("SelectedInfo", hud.m_buildHud.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0, -20), new Vector2(420, 110));
@@ -371,9 +372,9 @@ namespace StandIn {
             var panel = Rect("Menu", root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(360, 320));
             Image(panel, s_wood, Color.white);
             var center = new Vector2(0.5f, 1f);
-            menu.m_continueButton = Button("Continue", panel, "Continue", center, center, new Vector2(0, -30), new Vector2(300, 50));
-            menu.m_settingsButton = Button("Settings", panel, "Settings", center, center, new Vector2(0, -90), new Vector2(300, 50));
-            menu.m_logoutButton = Button("Logout", panel, "Logout", center, center, new Vector2(0, -150), new Vector2(300, 50));
+            menu.m_continueButton = Button("Continue", panel, "Continue", center, center, new Vector2(0, -30), new Vector2(300, 50), false);
+            menu.m_settingsButton = Button("Settings", panel, "Settings", center, center, new Vector2(0, -90), new Vector2(300, 50), false);
+            menu.m_logoutButton = Button("Logout", panel, "Logout", center, center, new Vector2(0, -150), new Vector2(300, 50), false);
             root.gameObject.SetActive(false);
         }
 

@@ -47,6 +47,7 @@ public class Hud : MonoBehaviour {
         if (ZInput.GetKeyDown(KeyCode.F3) && ZInput.GetKey(KeyCode.LeftControl)) s_userHidden = !s_userHidden;
         var player = Player.m_localPlayer;
         m_rootObject.SetActive(player && !s_userHidden);
+        m_buildUi.UpdateBuildMenu();
         if (!player) return;
         Bar(m_healthBarFast, m_healthBarSlow, m_healthText, player.GetHealth(), player.GetMaxHealth());
         Bar(m_staminaBar2Fast, m_staminaBar2Slow, m_staminaText, player.GetStamina(), player.GetMaxStamina());

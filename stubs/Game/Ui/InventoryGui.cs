@@ -85,6 +85,7 @@ public class InventoryGui : MonoBehaviour {
         text.text = string.Join("\n", inventory.GetAllItems().Select(i => Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack));
 
     public void Show(Container container) {
+        if (m_currentContainer && m_currentContainer != container) m_currentContainer.SetInUse(false);
         m_currentContainer = container;
         if (container) container.SetInUse(true);
         m_container.gameObject.SetActive(container);

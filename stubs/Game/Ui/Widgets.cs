@@ -44,14 +44,13 @@ public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
     }
 }
 
-/// <summary>Recolours a button's label when the button's interactable state changes: its default colour, or the disabled colour while not interactable.</summary>
+/// <summary>Colours a button's label each frame with its default colour, or the disabled colour while the button is not interactable.</summary>
 public class ButtonTextColor : MonoBehaviour {
     public Color m_disabledColor = new Color(0.5f, 0.5f, 0.5f, 1f);
     Color m_defaultColor;
     Color m_defaultMeshColor;
     Button m_button;
     TMP_Text m_textMesh;
-    bool m_interactable = true;
 
     void Awake() {
         m_button = GetComponent<Button>();
@@ -61,10 +60,8 @@ public class ButtonTextColor : MonoBehaviour {
 
     void LateUpdate() {
         if (!m_textMesh) return;
-        var interactable = !m_button || m_button.IsInteractable();
-        if (interactable == m_interactable) return;
-        m_interactable = interactable;
-        m_textMesh.color = interactable ? m_defaultMeshColor : m_disabledColor;
+        var color = m_button && !m_button.IsInteractable() ? m_disabledColor : m_defaultMeshColor;
+        if (m_textMesh.color != color) m_textMesh.color = color;
     }
 }
 
