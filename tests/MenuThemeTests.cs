@@ -114,6 +114,8 @@ namespace PlayerMapLayers.Tests {
             Assert.Equal((Color)WindowAppearance.Body(Pine), Img(scrollbar).color);
             Assert.Equal((Color)WindowAppearance.Ink(Pine), Img(scrollbar + "/Sliding Area/Handle").color);
             Assert.Equal("PML Pine crafting_panel_bkg", Img("Inventory_screen/root/Crafting/Bkg").sprite.name);
+            var craft = Ui("Inventory_screen/root/Crafting/craftButton/Text").GetComponent<TMP_Text>();
+            Assert.Equal((Color)WindowAppearance.Ink(Pine), craft.color);
 
             NavigationSettings.MenuTheme.Value = PanelTheme.Original;
             game.Run("frame");
@@ -121,6 +123,7 @@ namespace PlayerMapLayers.Tests {
             Assert.Equal("crafting_panel_bkg", Img("Inventory_screen/root/Crafting/Bkg").sprite.name);
             Assert.Equal(Color.white, Img(scrollbar + "/Sliding Area/Handle").color);
             Assert.Equal(new Color(1f, .75f, .3f), caption.color);
+            Assert.Equal(new Color(1f, .75f, .3f), craft.color);
             Assert.False(painted);
             Assert.Empty(Engine.Errors);
         }

@@ -137,13 +137,13 @@ namespace StandIn {
             TextAlignmentOptions alignment = TextAlignmentOptions.MidlineLeft) =>
             Text(Rect(name, parent, anchor, pivot, position, size), "", fontSize, alignment);
 
-        /// <summary>A game button: sliced image, label, text colour (unless textColor is false) and sounds.</summary>
-        static Button Button(string name, Transform parent, string caption, Vector2 anchor, Vector2 pivot, Vector2 position, Vector2 size, bool textColor = true) {
+        /// <summary>A game button: sliced image, label, text colour and sounds.</summary>
+        static Button Button(string name, Transform parent, string caption, Vector2 anchor, Vector2 pivot, Vector2 position, Vector2 size) {
             var rect = Rect(name, parent, anchor, pivot, position, size);
             var button = rect.gameObject.AddComponent<Button>();
             button.targetGraphic = Image(rect, s_button, Color.white);
             Text(Stretch("Text", rect), caption, 18, TextAlignmentOptions.Center).color = new Color(1f, 0.75f, 0.3f);
-            if (textColor) rect.gameObject.AddComponent<ButtonTextColor>();
+            rect.gameObject.AddComponent<ButtonTextColor>();
             rect.gameObject.AddComponent<ButtonSfx>();
             return button;
         }
@@ -372,9 +372,9 @@ namespace StandIn {
             var panel = Rect("Menu", root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(360, 320));
             Image(panel, s_wood, Color.white);
             var center = new Vector2(0.5f, 1f);
-            menu.m_continueButton = Button("Continue", panel, "Continue", center, center, new Vector2(0, -30), new Vector2(300, 50), false);
-            menu.m_settingsButton = Button("Settings", panel, "Settings", center, center, new Vector2(0, -90), new Vector2(300, 50), false);
-            menu.m_logoutButton = Button("Logout", panel, "Logout", center, center, new Vector2(0, -150), new Vector2(300, 50), false);
+            menu.m_continueButton = Button("Continue", panel, "Continue", center, center, new Vector2(0, -30), new Vector2(300, 50));
+            menu.m_settingsButton = Button("Settings", panel, "Settings", center, center, new Vector2(0, -90), new Vector2(300, 50));
+            menu.m_logoutButton = Button("Logout", panel, "Logout", center, center, new Vector2(0, -150), new Vector2(300, 50));
             root.gameObject.SetActive(false);
         }
 

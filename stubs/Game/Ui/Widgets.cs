@@ -44,24 +44,27 @@ public class UITooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
     }
 }
 
-/// <summary>Colours a button's label each frame with its default colour, or the disabled colour while the button is not interactable.</summary>
+/// <summary>Recolours a button's label when the colour it applies changes (the button's interactable state, or its colour fields): its default colour, or the disabled colour while not interactable.</summary>
 public class ButtonTextColor : MonoBehaviour {
     public Color m_disabledColor = new Color(0.5f, 0.5f, 0.5f, 1f);
     Color m_defaultColor;
     Color m_defaultMeshColor;
     Button m_button;
     TMP_Text m_textMesh;
+    Color m_applied;
 
     void Awake() {
         m_button = GetComponent<Button>();
         m_textMesh = GetComponentInChildren<TMP_Text>(true);
-        if (m_textMesh) m_defaultColor = m_defaultMeshColor = m_textMesh.color;
+        if (m_textMesh) m_defaultColor = m_defaultMeshColor = m_applied = m_textMesh.color;
     }
 
     void LateUpdate() {
         if (!m_textMesh) return;
         var color = m_button && !m_button.IsInteractable() ? m_disabledColor : m_defaultMeshColor;
-        if (m_textMesh.color != color) m_textMesh.color = color;
+        if (color == m_applied) return;
+        m_applied = color;
+        m_textMesh.color = color;
     }
 }
 
