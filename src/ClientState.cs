@@ -519,6 +519,9 @@ namespace PlayerMapLayers
                 return;
             }
 
+            // The undo point is written just before the import records its layers, so the records
+            // made since then are the ones undone.
+            var undoneSince = File.GetLastWriteTimeUtc(UndoPath()).Ticks;
             if (MapBridge.UndoImport(_undoExploration))
             {
                 MapBridge.EndPreview();
@@ -526,6 +529,13 @@ namespace PlayerMapLayers
                 IsPreviewing = false;
                 ExplorationTintOverlay.Clear();
                 DeleteUndoFile();
+                foreach (var record in Imports.Values.Where(x => x.ImportedUtcTicks >= undoneSince).ToList())
+                {
+                    Imports.Remove(record.AccountUuid);
+                }
+                // As after an import, the panel's baseline moves to the state now on the map.
+                _explorationBeforePanel = MapBridge.CaptureExplorationState();
+                SaveImports();
                 SetStatus("import_undone");
             }
         }

@@ -783,10 +783,11 @@ sealed class CraftingWindow : MonoBehaviour
     CraftQueue.Tick();
     InventoryGui gui = InventoryGui.instance;
     // A different InventoryGui instance tears everything down; the next frame attaches to the new
-    // one.
-    if (!CraftProjects.Active || !gui || _gui && _gui != gui)
+    // one. "is not null" also counts references the engine has destroyed since, so leaving the
+    // world still clears what was built there.
+    if (!CraftProjects.Active || !gui || _gui is not null && _gui != gui)
     {
-      if (_strip || _gui)
+      if (_strip is not null || _gui is not null)
       {
         Clear();
       }

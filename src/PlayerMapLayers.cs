@@ -335,6 +335,8 @@ internal static class RecycleAppearance
             _hit.enabled = false;
             Object.Destroy(_hit);
         }
+        // Forgetting the label makes the next Apply find the bin again and add a new forwarder.
+        _label = null;
     }
 }
 

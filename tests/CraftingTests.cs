@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -168,6 +169,16 @@ namespace PlayerMapLayers.Tests {
             game.Run("use workbench", "frame 2");
             Assert.Equal("", CraftingWindow.Search);
             Assert.Equal(6, Recipes(game).Split(',').Length);
+
+            // Leaving the world destroys the inventory screen and the map; the next screen gets its
+            // own strip, with the list moved down to make room for it.
+            UnityEngine.Object.Destroy(GameUi.Root.gameObject);
+            game.Run("frame 2");
+            GameUi.Build(game.Session.Options);
+            typeof(World).GetMethod("BuildMinimap", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            game.Run("use workbench", "frame 2", "press PML Recipe search/Search", "type BRONZE", "frame 2");
+            Assert.Equal("Recipe_SwordBronze", Recipes(game));
+            Assert.Equal(-88f, ((RectTransform)InventoryGui.instance.m_crafting.Find("RecipeList")).offsetMax.y);
             Assert.Empty(Engine.Errors);
         }
 

@@ -168,6 +168,8 @@ namespace PlayerMapLayers.Tests {
             Assert.Equal(0, Count(true));
             Assert.Equal(own, Count(false));
             Assert.False(ClientState.CanUndo);
+            // The undone layer is no longer recorded as applied.
+            Assert.Equal("", File.ReadAllText(imports));
             Assert.Empty(Engine.Errors);
         }
 
