@@ -71,7 +71,7 @@ internal static class ExplorationTintOverlay {
                     layer.Descriptor.AccountUuid, layer.Descriptor.ColorHex), Saturation())).ToArray();
             // FindIndex yields -1 when this account is absent, and Paint then skips the
             // shared-table pass.
-            int table = layers.FindIndex(x => x.Descriptor.AccountUuid == "00000000-0000-0000-0000-000000000001");
+            int table = layers.FindIndex(x => x.Descriptor.AccountUuid == ClientState.TablePreviewUuid);
             // Opacity fractions become alpha bytes, so 0.08 x 255 = 20.4 rounds to 20.
             var pixels = Paint(datasets, colors, table,
                 (byte)Math.Round(SingleOpacity() * 255),
