@@ -223,8 +223,8 @@ namespace PlayerMapLayers
             if (!Ready) return;
             // Taking 501 is enough to detect going over the 500 limit without enumerating a longer
             // sequence. A null sequence is sent as an empty pin list.
-            var submitted = (pins ?? Enumerable.Empty<SharedPin>()).Take(501).ToList();
-            if (submitted.Count > 500) { ClientState.SetStatus("too_many_pins"); return; }
+            var submitted = (pins ?? Enumerable.Empty<SharedPin>()).Take(PinStore.MaximumPinsPerPlayer + 1).ToList();
+            if (submitted.Count > PinStore.MaximumPinsPerPlayer) { ClientState.SetStatus("too_many_pins"); return; }
             try
             {
                 ZPackage package = new ZPackage();
@@ -304,7 +304,7 @@ namespace PlayerMapLayers
                 int count = package.ReadInt();
                 // The 500 cap matches the client check in SubmitPins. This exact message text is
                 // mapped to too_many_pins in OnError.
-                if (count < 0 || count > 500) throw new InvalidDataException("Invalid shared-pin count.");
+                if (count < 0 || count > PinStore.MaximumPinsPerPlayer) throw new InvalidDataException("Invalid shared-pin count.");
                 var pins = new List<SharedPin>(count);
                 for (int i = 0; i < count; i++) pins.Add(ReadPin(package, false));
                 PinStore.Replace(sender, name, color, emblem, pins);
