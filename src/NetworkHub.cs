@@ -170,8 +170,7 @@ namespace PlayerMapLayers
         internal static void RequestIndex()
         {
             if (!Ready) return;
-            ZPackage package = NewPackage();
-            InvokeServer(RpcRequestIndex, package);
+            InvokeServer(RpcRequestIndex, NewPackage());
         }
 
         internal static void SubmitLayer(byte[] mapData)
