@@ -26,7 +26,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
     private bool _stylesUseParchment;
     private GUISkin _styledSkin;
     private string _appearance = "compass";
-    private int _lastEditFrame = -1;
+    private int _consumedClickFrame = -1;
     private Section _section;
     private float _mapKeyOpenDeadline;
     private bool _largeMapWasOpen;
@@ -83,7 +83,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
 
     internal static void ConsumeMapClick()
     {
-        if (_instance) _instance._lastEditFrame = Time.frameCount;
+        if (_instance) _instance._consumedClickFrame = Time.frameCount;
     }
 
     private void OnDestroy()
@@ -105,7 +105,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
         if (_instance._pinPalette.Contains(mouse)) return true;
         // One captured mouse-down owns the whole drag. Automatic row scrolling can move
         // the pointer across lower UI, but must not retarget that drag to the native map.
-        if (NavigationHud.Captures(mouse) || _instance._lastEditFrame == Time.frameCount)
+        if (NavigationHud.Captures(mouse) || _instance._consumedClickFrame == Time.frameCount)
         {
             return true;
         }
@@ -235,7 +235,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
                 {
                     // Marks this frame as consumed so the same click is not also handled by the
                     // native map.
-                    _lastEditFrame = Time.frameCount;
+                    _consumedClickFrame = Time.frameCount;
                     _panelVisible = true;
                     // Guide is modal and owns its own activation. Do not create a second
                     // read-only browser handoff behind it.
@@ -343,7 +343,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
 
     private void Collapse()
     {
-        _lastEditFrame = Time.frameCount;
+        _consumedClickFrame = Time.frameCount;
         _panelVisible = false;
     }
 
