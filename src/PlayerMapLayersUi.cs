@@ -571,7 +571,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
     }
 
     private bool _identityExpanded;
-    private bool _shareAppearance;
+    private bool _pinAppearanceExpanded;
 
     private void DrawIdentity()
     {
@@ -752,10 +752,10 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
 
         GUILayout.Label(L10n.T("my_shareable_pins"), _titleStyle);
         GUILayout.Label(L10n.T("private_by_default"), _smallStyle);
-        if (GUILayout.Button((_shareAppearance ? "− " : "+ ") + L10n.Pick(
+        if (GUILayout.Button((_pinAppearanceExpanded ? "− " : "+ ") + L10n.Pick(
                 "Pin appearance", "Apparence des repères")))
-            _shareAppearance = !_shareAppearance;
-        if (_shareAppearance)
+            _pinAppearanceExpanded = !_pinAppearanceExpanded;
+        if (_pinAppearanceExpanded)
         {
             bool haloEnabled = GUILayout.Toggle(
                 ClientState.ShowAuthorPinHalos, L10n.T("author_pin_halos"));
@@ -778,7 +778,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
             // "unnamed" text when the pin type has no landmark.
             bool selected = ClientState.IsLocalPinShared(pin.PinId), next = GUILayout.Toggle(selected, string.IsNullOrWhiteSpace(pin.Name) ? landmark?.Label ?? L10n.T("unnamed_pin") : pin.Name, GUILayout.ExpandWidth(true));
             if (next != selected) ClientState.ToggleLocalPinShared(pin.PinId);
-            if (_shareAppearance)
+            if (_pinAppearanceExpanded)
             {
                 if (GUILayout.Button("<", GUILayout.Width(26f))) ClientState.CycleLocalPinIcon(pin.PinId, -1);
                 float iconLabelWidth = Mathf.Clamp(_window.width * 0.27f, 76f, 155f);
