@@ -16,7 +16,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
     private readonly MapPinPalette _pinPalette = new MapPinPalette();
     private static PlayerMapLayersUi _instance;
     private Vector2 _contentScroll;
-    private Vector2 _scroll;
+    private Vector2 _layerScroll;
     private Vector2 _localPinScroll;
     private Vector2 _ownerScroll;
     private GUIStyle _titleStyle;
@@ -607,7 +607,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
     {
         IReadOnlyList<LayerDescriptor> layers = ClientState.Descriptors;
         GUILayout.Label(L10n.Pick("Check explorers to combine their maps. Shared ground is neutral.", "Coche les explorateurs à afficher. Les zones explorées en commun restent neutres."), _smallStyle);
-        _scroll = GUILayout.BeginScrollView(_scroll, GUI.skin.box, GUILayout.Height(_layerListHeight));
+        _layerScroll = GUILayout.BeginScrollView(_layerScroll, GUI.skin.box, GUILayout.Height(_layerListHeight));
         if (layers.Count == 0) GUILayout.Label(L10n.T("empty"), _smallStyle);
         foreach (LayerDescriptor descriptor in layers.ToArray()) DrawLayer(descriptor);
         GUILayout.EndScrollView();
