@@ -224,7 +224,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
             // The Route page grows by 34 per remaining waypoint (Count - Next) from a base of 218,
             // clamped to 253..530. With 3 remaining it is 218 + 102 = 320. Every other page uses
             // 530. Both are still limited to the screen height below.
-            float routeHeight = _page == Page.Route ? Mathf.Clamp((int)(218 + 34 * (CompassRoute.Count - CompassRoute.Next)), 284 - 31, 530) : 530;
+            float routeHeight = _page == Page.Route ? Mathf.Clamp(218 + 34 * (CompassRoute.Count - CompassRoute.Next), 284 - 31, 530) : 530;
             _window.height = Mathf.Min(routeHeight, logicalHeight - 12f);
             // With the full 530 height this gives 169.6. A short screen never goes below 88.
             _layerListHeight = Mathf.Clamp(_window.height * 0.32f, 88f, 180f);
