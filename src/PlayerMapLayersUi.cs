@@ -510,7 +510,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
             : clock ? NavigationSettings.ClockScale : NavigationSettings.CompassScale;
         ConfigEntry<float> transparency = altimeter ? NavigationSettings.AltimeterTransparency
             : clock ? NavigationSettings.ClockTransparency : NavigationSettings.CompassTransparency;
-        DrawScale(scale, L10n.Pick("Scale", "Échelle"), 0.5f, 2.5f, null);
+        DrawScale(scale, L10n.Pick("Scale", "Échelle"), NavigationSettings.MinScale, NavigationSettings.MaxScale, null);
         DrawScale(transparency, L10n.Pick("Transparency", "Transparence"), 0f, 1f, null);
         if (altimeter)
         {
