@@ -343,8 +343,7 @@ namespace PlayerMapLayers
         /// </summary>
         private static Exception Unwrap(Exception exception)
         {
-            var reflection = exception as TargetInvocationException;
-            return reflection != null && exception.InnerException != null ? exception.InnerException : exception;
+            return exception is TargetInvocationException && exception.InnerException != null ? exception.InnerException : exception;
         }
     }
 }
