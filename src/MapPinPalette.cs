@@ -148,8 +148,8 @@ namespace PlayerMapLayers
             if (canvas.width <= 0 || canvas.height <= 0 || map.width <= 0 || map.height <= 0) return;
             // Screen pixels per canvas unit; a 1920-pixel map rect over a 1280-unit canvas gives
             // 1.5.
-            var unitsPerPixel = map.width / canvas.width;
-            var verticalUnitsPerPixel = map.height / canvas.height;
+            var pixelsPerUnit = map.width / canvas.width;
+            var verticalPixelsPerUnit = map.height / canvas.height;
             // Clamping to the screen makes the fit and position use only the visible part of the
             // map rect.
             var canvasLeft = Mathf.Max(0f, map.xMin);
@@ -160,14 +160,14 @@ namespace PlayerMapLayers
             // are (1280-16)/246 = 5.1 and (720-40)/268 = 2.5, so the configured scale wins unless
             // it exceeds 2.5.
             var fit = Mathf.Min(WindowControls.Map.Scale,
-                ((canvasRight - canvasLeft) / unitsPerPixel - 16) / panel.sizeDelta.x,
-                ((canvasTop - canvasBottom) / verticalUnitsPerPixel - 40) / panel.sizeDelta.y);
+                ((canvasRight - canvasLeft) / pixelsPerUnit - 16) / panel.sizeDelta.x,
+                ((canvasTop - canvasBottom) / verticalPixelsPerUnit - 40) / panel.sizeDelta.y);
             // The 0.1 floor keeps the scale positive when the margins exceed the visible area.
             panel.localScale = Vector3.one * Mathf.Max(0.1f, fit);
             // When the map overhangs the right screen edge the panel is pulled left; map.xMax 2000
             // on a 1920 screen gives (1920-2000)/1.5-8 = -61.3.
-            panel.anchoredPosition = new Vector2((canvasRight - map.xMax) / unitsPerPixel - 8,
-                                                (map.center.y - (canvasBottom + canvasTop) * 0.5f) / verticalUnitsPerPixel);
+            panel.anchoredPosition = new Vector2((canvasRight - map.xMax) / pixelsPerUnit - 8,
+                                                (map.center.y - (canvasBottom + canvasTop) * 0.5f) / verticalPixelsPerUnit);
         }
 
         /// <summary>Shows the hint for the hovered landmark, or the general placement hint.</summary>
