@@ -152,22 +152,22 @@ namespace PlayerMapLayers
             var verticalPixelsPerUnit = map.height / canvas.height;
             // Clamping to the screen makes the fit and position use only the visible part of the
             // map rect.
-            var canvasLeft = Mathf.Max(0f, map.xMin);
-            var canvasRight = Mathf.Min(map.xMax, Screen.width);
-            var canvasBottom = Mathf.Max(0f, map.yMin);
-            var canvasTop = Mathf.Min(map.yMax, Screen.height);
+            var visibleLeft = Mathf.Max(0f, map.xMin);
+            var visibleRight = Mathf.Min(map.xMax, Screen.width);
+            var visibleBottom = Mathf.Max(0f, map.yMin);
+            var visibleTop = Mathf.Min(map.yMax, Screen.height);
             // With 1.5 pixels per unit, a 1920x1080 visible area and a 246x268 panel, the limits
             // are (1280-16)/246 = 5.1 and (720-40)/268 = 2.5, so the configured scale wins unless
             // it exceeds 2.5.
             var fit = Mathf.Min(WindowControls.Map.Scale,
-                ((canvasRight - canvasLeft) / pixelsPerUnit - 16) / panel.sizeDelta.x,
-                ((canvasTop - canvasBottom) / verticalPixelsPerUnit - 40) / panel.sizeDelta.y);
+                ((visibleRight - visibleLeft) / pixelsPerUnit - 16) / panel.sizeDelta.x,
+                ((visibleTop - visibleBottom) / verticalPixelsPerUnit - 40) / panel.sizeDelta.y);
             // The 0.1 floor keeps the scale positive when the margins exceed the visible area.
             panel.localScale = Vector3.one * Mathf.Max(0.1f, fit);
             // When the map overhangs the right screen edge the panel is pulled left; map.xMax 2000
             // on a 1920 screen gives (1920-2000)/1.5-8 = -61.3.
-            panel.anchoredPosition = new Vector2((canvasRight - map.xMax) / pixelsPerUnit - 8,
-                                                (map.center.y - (canvasBottom + canvasTop) * 0.5f) / verticalPixelsPerUnit);
+            panel.anchoredPosition = new Vector2((visibleRight - map.xMax) / pixelsPerUnit - 8,
+                                                (map.center.y - (visibleBottom + visibleTop) * 0.5f) / verticalPixelsPerUnit);
         }
 
         /// <summary>Shows the hint for the hovered landmark, or the general placement hint.</summary>
