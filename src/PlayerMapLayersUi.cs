@@ -16,7 +16,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
     private readonly MapPinPalette _pinPalette = new MapPinPalette();
     private static PlayerMapLayersUi _instance;
     private Vector2 _contentScroll;
-    private Vector2 _scroll;
+    private Vector2 _layerScroll;
     private Vector2 _localPinScroll;
     private Vector2 _ownerScroll;
     private GUIStyle _titleStyle;
@@ -26,7 +26,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
     private bool _stylesUseParchment;
     private GUISkin _styledSkin;
     private string _appearance = "compass";
-    private int _lastEditFrame = -1;
+    private int _consumedClickFrame = -1;
     private Section _section;
     private float _mapKeyOpenDeadline;
     private bool _largeMapWasOpen;
@@ -83,7 +83,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
 
     internal static void ConsumeMapClick()
     {
-        if (_instance) _instance._lastEditFrame = Time.frameCount;
+        if (_instance) _instance._consumedClickFrame = Time.frameCount;
     }
 
     private void OnDestroy()
@@ -105,7 +105,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
         if (_instance._pinPalette.Contains(mouse)) return true;
         // One captured mouse-down owns the whole drag. Automatic row scrolling can move
         // the pointer across lower UI, but must not retarget that drag to the native map.
-        if (NavigationHud.Captures(mouse) || _instance._lastEditFrame == Time.frameCount)
+        if (NavigationHud.Captures(mouse) || _instance._consumedClickFrame == Time.frameCount)
         {
             return true;
         }
@@ -224,7 +224,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
             // The Route page grows by 34 per remaining waypoint (Count - Next) from a base of 218,
             // clamped to 253..530. With 3 remaining it is 218 + 102 = 320. Every other page uses
             // 530. Both are still limited to the screen height below.
-            float routeHeight = _page == Page.Route ? Mathf.Clamp((int)(218 + 34 * (CompassRoute.Count - CompassRoute.Next)), 284 - 31, 530) : 530;
+            float routeHeight = _page == Page.Route ? Mathf.Clamp(218 + 34 * (CompassRoute.Count - CompassRoute.Next), 284 - 31, 530) : 530;
             _window.height = Mathf.Min(routeHeight, logicalHeight - 12f);
             // With the full 530 height this gives 169.6. A short screen never goes below 88.
             _layerListHeight = Mathf.Clamp(_window.height * 0.32f, 88f, 180f);
@@ -235,7 +235,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
                 {
                     // Marks this frame as consumed so the same click is not also handled by the
                     // native map.
-                    _lastEditFrame = Time.frameCount;
+                    _consumedClickFrame = Time.frameCount;
                     _panelVisible = true;
                     // Guide is modal and owns its own activation. Do not create a second
                     // read-only browser handoff behind it.
@@ -343,7 +343,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
 
     private void Collapse()
     {
-        _lastEditFrame = Time.frameCount;
+        _consumedClickFrame = Time.frameCount;
         _panelVisible = false;
     }
 
@@ -510,7 +510,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
             : clock ? NavigationSettings.ClockScale : NavigationSettings.CompassScale;
         ConfigEntry<float> transparency = altimeter ? NavigationSettings.AltimeterTransparency
             : clock ? NavigationSettings.ClockTransparency : NavigationSettings.CompassTransparency;
-        DrawScale(scale, L10n.Pick("Scale", "Échelle"), 0.5f, 2.5f, null);
+        DrawScale(scale, L10n.Pick("Scale", "Échelle"), NavigationSettings.MinScale, NavigationSettings.MaxScale, null);
         DrawScale(transparency, L10n.Pick("Transparency", "Transparence"), 0f, 1f, null);
         if (altimeter)
         {
@@ -571,7 +571,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
     }
 
     private bool _identityExpanded;
-    private bool _shareAppearance;
+    private bool _pinAppearanceExpanded;
 
     private void DrawIdentity()
     {
@@ -607,7 +607,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
     {
         IReadOnlyList<LayerDescriptor> layers = ClientState.Descriptors;
         GUILayout.Label(L10n.Pick("Check explorers to combine their maps. Shared ground is neutral.", "Coche les explorateurs à afficher. Les zones explorées en commun restent neutres."), _smallStyle);
-        _scroll = GUILayout.BeginScrollView(_scroll, GUI.skin.box, GUILayout.Height(_layerListHeight));
+        _layerScroll = GUILayout.BeginScrollView(_layerScroll, GUI.skin.box, GUILayout.Height(_layerListHeight));
         if (layers.Count == 0) GUILayout.Label(L10n.T("empty"), _smallStyle);
         foreach (LayerDescriptor descriptor in layers.ToArray()) DrawLayer(descriptor);
         GUILayout.EndScrollView();
@@ -752,10 +752,10 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
 
         GUILayout.Label(L10n.T("my_shareable_pins"), _titleStyle);
         GUILayout.Label(L10n.T("private_by_default"), _smallStyle);
-        if (GUILayout.Button((_shareAppearance ? "− " : "+ ") + L10n.Pick(
+        if (GUILayout.Button((_pinAppearanceExpanded ? "− " : "+ ") + L10n.Pick(
                 "Pin appearance", "Apparence des repères")))
-            _shareAppearance = !_shareAppearance;
-        if (_shareAppearance)
+            _pinAppearanceExpanded = !_pinAppearanceExpanded;
+        if (_pinAppearanceExpanded)
         {
             bool haloEnabled = GUILayout.Toggle(
                 ClientState.ShowAuthorPinHalos, L10n.T("author_pin_halos"));
@@ -778,7 +778,7 @@ internal sealed class PlayerMapLayersUi : MonoBehaviour
             // "unnamed" text when the pin type has no landmark.
             bool selected = ClientState.IsLocalPinShared(pin.PinId), next = GUILayout.Toggle(selected, string.IsNullOrWhiteSpace(pin.Name) ? landmark?.Label ?? L10n.T("unnamed_pin") : pin.Name, GUILayout.ExpandWidth(true));
             if (next != selected) ClientState.ToggleLocalPinShared(pin.PinId);
-            if (_shareAppearance)
+            if (_pinAppearanceExpanded)
             {
                 if (GUILayout.Button("<", GUILayout.Width(26f))) ClientState.CycleLocalPinIcon(pin.PinId, -1);
                 float iconLabelWidth = Mathf.Clamp(_window.width * 0.27f, 76f, 155f);
