@@ -162,10 +162,10 @@ internal sealed class MapRouteGraphic : HudStyleGraphic
         // Dashes are 4.5 px long every 11 px, matching MapRouteStyle.DashLength and DashPeriod.
         // The last dash is cut at the end point, and each outline is drawn before its ink so the
         // ink lies on top.
-        for(float start=0;start<length;start+=11)
+        for(float start=0;start<length;start+=MapRouteStyle.DashPeriod)
         {
             Vector2 a=_from+unit*start;
-            Vector2 b=_from+unit*Mathf.Min(start+4.5f,length);
+            Vector2 b=_from+unit*Mathf.Min(start+MapRouteStyle.DashLength,length);
             Line(mesh,a,b,_width+MapRouteStyle.OutlineExtra,outline);
             Line(mesh,a,b,_width,_ink);
         }
