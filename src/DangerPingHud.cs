@@ -193,7 +193,7 @@ internal sealed class DangerPingHud : MonoBehaviour
         var ray = cam.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
         // The camera's distance to the player is added so that the 100 m reach counts from the
         // player and not from a camera placed behind them.
-        var hits = Physics.RaycastAll(ray, 100f + Vector3.Distance(ray.origin, _player.transform.position), _aimMask, QueryTriggerInteraction.Ignore);
+        var hits = Physics.RaycastAll(ray, DangerAlert.Range + Vector3.Distance(ray.origin, _player.transform.position), _aimMask, QueryTriggerInteraction.Ignore);
         var best = float.PositiveInfinity;
         var hit = new RaycastHit();
         foreach (var candidate in hits)
@@ -222,7 +222,7 @@ internal sealed class DangerPingHud : MonoBehaviour
             _targetSize = TargetSize(target);
         }
         _own = new DangerAlert { Phase = target ? DangerPhase.Tracking : default, Point = point, Origin = _player.transform.position,
-            Name = target ? DisplayName(target) : "", Expires = now + 7f };
+            Name = target ? DisplayName(target) : "", Expires = now + DangerAlert.Lifetime };
         if (target) _own.Body = SizeFromPoint(target, point);
         _nextSample = now + DangerAlert.SampleInterval;
         DangerPingRelay.Send(_own, now);
