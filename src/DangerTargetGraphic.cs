@@ -63,7 +63,7 @@ internal sealed class DangerTargetGraphic
                 // pixels.
                 float size = Mathf.Clamp(Mathf.Max(radiusX, radiusY) * .28f, 12f * scale, 21f * scale);
                 // Age climbs from 0 as Expires nears and is held at 7, e.g. 2 s left gives 5.
-                float age = Mathf.Clamp(7f - (alert.Expires - now), 0f, 7f);
+                float age = Mathf.Clamp(DangerAlert.Lifetime - (alert.Expires - now), 0f, DangerAlert.Lifetime);
                 Orbit(feet, radiusX, radiusY, size, age, tint);
                 // The name goes above whichever is higher: the body top or the top arrow's outer
                 // edge.
