@@ -35,10 +35,10 @@ internal sealed class DangerTargetGraphic
             Vector2 body = DangerSample.ValidBody(alert.Body);
             // Screen pixels covered by one world unit sideways at the target's depth, used to turn
             // body width into pixels.
-            float half = Mathf.Abs(camera.WorldToScreenPoint(point + camera.transform.right).x - screen.x);
+            float pixelsPerUnit = Mathf.Abs(camera.WorldToScreenPoint(point + camera.transform.right).x - screen.x);
             float headY = Screen.height - camera.WorldToScreenPoint(point + Vector3.up * body.y).y;
             // Body width only adds height in proportion to how steeply the camera looks down.
-            float bodyTop = body.x * half * Mathf.Abs(camera.transform.forward.y);
+            float bodyTop = body.x * pixelsPerUnit * Mathf.Abs(camera.transform.forward.y);
             // The marker always clears at least 8 scaled pixels above the feet.
             float top = Mathf.Max(Mathf.Max(feet.y - headY, bodyTop), 8f * scale);
             if (style == DangerTargetStyle.Diamond)
@@ -57,7 +57,7 @@ internal sealed class DangerTargetGraphic
                 tint = Coral;
                 // Radii never exceed 42% of the screen, so a close creature cannot push the arrows
                 // far off-screen.
-                float radiusX = Mathf.Clamp(body.x * half + 4f * scale, 16f * scale, Screen.width * .42f);
+                float radiusX = Mathf.Clamp(body.x * pixelsPerUnit + 4f * scale, 16f * scale, Screen.width * .42f);
                 float radiusY = Mathf.Clamp(top + 4f * scale, 15f * scale, Screen.height * .42f);
                 // Arrow size follows 28% of the larger radius, kept between 12 and 21 scaled
                 // pixels.
