@@ -120,8 +120,8 @@ internal sealed class DangerTargetGraphic
             {
                 Vector2 offset = new Vector2(Mathf.Cos(phase) * radiusX * energy, Mathf.Sin(phase) * radiusY * energy);
                 Vector2 hub = centre + offset;
-                Vector2 outward = new Vector2(-offset.x, -offset.y);
-                GUIUtility.RotateAroundPivot(Mathf.Atan2(outward.y, outward.x) * Mathf.Rad2Deg - 90f, hub);
+                Vector2 inward = new Vector2(-offset.x, -offset.y);
+                GUIUtility.RotateAroundPivot(Mathf.Atan2(inward.y, inward.x) * Mathf.Rad2Deg - 90f, hub);
                 GUI.DrawTexture(Centred(hub, size), arrow);
                 // RotateAroundPivot compounds onto GUI.matrix, so each arrow starts again from the
                 // saved matrix.
