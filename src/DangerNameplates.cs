@@ -26,7 +26,7 @@ internal sealed class DangerNameplates
         if (drawing && EnemyHud.instance && (target || nearby.Count > 0) && Huds?.GetValue(EnemyHud.instance) is IDictionary huds)
         {
             if (target && !target.IsBoss() && own is { Phase: DangerPhase.Tracking })
-                Use(own, huds[(object)target]);
+                Use(own, huds[target]);
             // The HUD is keyed by the root Character, while DangerAlert stores
             // the matching child collider. Match the display name and a small
             // bounds tolerance; exact-point comparison is too fragile for larger
