@@ -176,9 +176,9 @@ internal sealed class InstrumentGaugeGraphic : HudStyleGraphic
 
     private void Arrange()
     {
-        var astrolabe = _model == GaugeModel.Talismans;
+        var talismans = _model == GaugeModel.Talismans;
         var flask = _model == GaugeModel.Flasks;
-        var size = astrolabe ? new Vector2(124f, 42f) : flask ? new Vector2(50f, 72f) : new Vector2(62f, 62f);
+        var size = talismans ? new Vector2(124f, 42f) : flask ? new Vector2(50f, 72f) : new Vector2(62f, 62f);
         var graphic = rectTransform;
         var parent = (RectTransform)graphic.parent;
         graphic.pivot = new Vector2(0.5f, 0.5f);
@@ -197,9 +197,9 @@ internal sealed class InstrumentGaugeGraphic : HudStyleGraphic
         var text = _number.rectTransform;
         text.anchorMin = text.anchorMax = new Vector2(0.5f, 0.5f);
         text.pivot = new Vector2(0.5f, 0.5f);
-        text.sizeDelta = new Vector2(astrolabe ? 42 : flask ? 35 : 36, astrolabe ? 16 : flask ? 17 : 19);
-        text.anchoredPosition = new Vector2(0, astrolabe ? -12 : flask ? -26 : -2);
-        _number.fontSizeMax = astrolabe ? 14 : flask ? 15 : 17;
+        text.sizeDelta = new Vector2(talismans ? 42 : flask ? 35 : 36, talismans ? 16 : flask ? 17 : 19);
+        text.anchoredPosition = new Vector2(0, talismans ? -12 : flask ? -26 : -2);
+        _number.fontSizeMax = talismans ? 14 : flask ? 15 : 17;
     }
 
     protected override void OnPopulateMesh(VertexHelper v)
