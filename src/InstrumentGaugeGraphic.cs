@@ -305,20 +305,20 @@ internal sealed class InstrumentGaugeGraphic : HudStyleGraphic
             return;
         }
 
-        var access = Alpha(Silver, 0.72f);
+        var detail = Alpha(Silver, 0.72f);
         switch (_resource)
         {
             case 0:
-                Line(v, center + new Vector2(-0.30f, 0.19f) * size, center + new Vector2(-0.17f, 0.29f) * size, 1f, access);
+                Line(v, center + new Vector2(-0.30f, 0.19f) * size, center + new Vector2(-0.17f, 0.29f) * size, 1f, detail);
                 break;
             case 1:
-                Line(v, center - new Vector2(0.23f, 0.23f) * size, center + new Vector2(0.24f, 0.27f) * size, 1f, access);
+                Line(v, center - new Vector2(0.23f, 0.23f) * size, center + new Vector2(0.24f, 0.27f) * size, 1f, detail);
                 break;
             case 2:
-                Line(v, center + Vector2.down * 0.34f * size, center + new Vector2(0.09f, 0.12f) * size, 1f, access);
+                Line(v, center + Vector2.down * 0.34f * size, center + new Vector2(0.09f, 0.12f) * size, 1f, detail);
                 break;
             default:
-                Line(v, center + new Vector2(0.04f, -0.29f) * size, center + new Vector2(0.18f, -0.08f) * size, 1f, access);
+                Line(v, center + new Vector2(0.04f, -0.29f) * size, center + new Vector2(0.18f, -0.08f) * size, 1f, detail);
                 break;
         }
     }
