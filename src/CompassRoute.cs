@@ -265,7 +265,7 @@ namespace PlayerMapLayers
         {
             if (!Gesture || ToWorld == null || Radius == null || !MapBridge.IsLargeMapOpen() ||
                 Minimap.InTextInput() || PlayerMapLayersUi.ShouldBlockMapMouseInput()) return false;
-            var screen = (Vector3)ToWorld.Invoke(map, new object[] { ZInput.pointerPosition });
+            var worldPoint = (Vector3)ToWorld.Invoke(map, new object[] { ZInput.pointerPosition });
             // Starts from the game's pin interaction radius, so only pins closer than that are
             // snapped to.
             float best = (float)Radius.Invoke(map, null);
@@ -276,12 +276,12 @@ namespace PlayerMapLayers
                 // to.
                 if ((candidate.m_save || PinBridge.IsOverlay(candidate)) && candidate.m_uiElement && candidate.m_uiElement.gameObject.activeInHierarchy)
                 {
-                    float distance = Distance(candidate.m_pos, screen);
+                    float distance = Distance(candidate.m_pos, worldPoint);
                     if (distance < best) { pin = candidate; best = distance; }
                 }
             }
             // Type -1 marks a free map point with no pin.
-            if (Append(pin != null ? pin.m_pos : screen, pin == null ? -1 : (int)pin.m_type, pin == null ? null : pin.m_name))
+            if (Append(pin != null ? pin.m_pos : worldPoint, pin == null ? -1 : (int)pin.m_type, pin == null ? null : pin.m_name))
                 Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft,
                     L10n.Pick("GPS waypoint added", "Étape GPS ajoutée") + " · " + Stops[Count - 1].Label, 0, null);
             // The click is consumed and its frame recorded even when no stop was added.
