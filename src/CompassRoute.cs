@@ -97,7 +97,7 @@ namespace PlayerMapLayers
                 // destination within the radius is cleared instead.
                 if (Distance(player.transform.position, done.Point) <= Arrival.Value) Skip();
             }
-            else if (Landmarks.Destination is Minimap.PinData route && Distance(player.transform.position, route.m_pos) <= Arrival.Value)
+            else if (Landmarks.Destination is Minimap.PinData destination && Distance(player.transform.position, destination.m_pos) <= Arrival.Value)
                 Landmarks.ClearDestination();
         }
 
