@@ -249,7 +249,7 @@ internal static class NavigationSettings
             LocalClientStorage.BackupBeforeUpgrade(path, "0.3.9");
         // Holds only the keys found under [Navigation], so a key of the same name in another
         // section does not count.
-        var keysByCategory = new System.Collections.Generic.HashSet<string>();
+        var navigationKeys = new System.Collections.Generic.HashSet<string>();
         bool inNavigation = false;
         foreach (var line in File.ReadLines(path))
         {
@@ -261,25 +261,25 @@ internal static class NavigationSettings
             {
                 int separator = trimmedLine.IndexOf('=');
                 // Lines without '=', or with '=' as the first character, add no key.
-                if (separator > 0) keysByCategory.Add(trimmedLine.Substring(0, separator).TrimEnd());
+                if (separator > 0) navigationKeys.Add(trimmedLine.Substring(0, separator).TrimEnd());
             }
         }
-        if (!keysByCategory.Contains("CartographyTable"))
+        if (!navigationKeys.Contains("CartographyTable"))
             LocalClientStorage.BackupBeforeUpgrade(path, "0.3.27");
-        if (!keysByCategory.Contains("AltimeterView") || !keysByCategory.Contains("CharacterSheet"))
+        if (!navigationKeys.Contains("AltimeterView") || !navigationKeys.Contains("CharacterSheet"))
             LocalClientStorage.BackupBeforeUpgrade(path, "0.3.8");
-        if (!keysByCategory.Contains("Altimeter") || !keysByCategory.Contains("HudLayout"))
+        if (!navigationKeys.Contains("Altimeter") || !navigationKeys.Contains("HudLayout"))
             LocalClientStorage.BackupBeforeUpgrade(path, "0.3.7");
-        if (!keysByCategory.Contains("DangerTargetSound"))
+        if (!navigationKeys.Contains("DangerTargetSound"))
             LocalClientStorage.BackupBeforeUpgrade(path, "0.3.6");
-        if (!keysByCategory.Contains("DangerTargetStyle"))
+        if (!navigationKeys.Contains("DangerTargetStyle"))
             LocalClientStorage.BackupBeforeUpgrade(path, "0.3.5");
-        if (!keysByCategory.Contains("DangerPings"))
+        if (!navigationKeys.Contains("DangerPings"))
             LocalClientStorage.BackupBeforeUpgrade(path, "0.3.4");
         // Without HudScale there is nothing to migrate. The 0.3.3 backup therefore happens only
         // for files that still carry HudScale.
-        if (!keysByCategory.Contains("HudScale")) return 1f;
-        if (!keysByCategory.Contains("CompassScale") || !keysByCategory.Contains("ClockScale"))
+        if (!navigationKeys.Contains("HudScale")) return 1f;
+        if (!navigationKeys.Contains("CompassScale") || !navigationKeys.Contains("ClockScale"))
             LocalClientStorage.BackupBeforeUpgrade(path, "0.3.3");
         // HudScale is bound so the old value can be read. AcceptableValueRange keeps it within .65
         // to 1.75.
