@@ -115,8 +115,8 @@ namespace PlayerMapLayers {
 			// and x is measured against the same unwrapped heading.
 			int first = Mathf.CeilToInt((heading - 60f) / step);
 			int last = Mathf.FloorToInt((heading + 60f) / step);
-			for (int degree = first; degree <= last; degree++) {
-				int mark = degree * step;
+			for (int index = first; index <= last; index++) {
+				int mark = index * step;
 				// The visible window is 120°, so one degree is span / 120 pixels; span 600 gives 5
 				// px per degree.
 				float x = center + (mark - heading) * span / 120f;
