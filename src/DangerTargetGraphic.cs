@@ -35,10 +35,10 @@ internal sealed class DangerTargetGraphic
             Vector2 body = DangerSample.ValidBody(alert.Body);
             // Screen pixels covered by one world unit sideways at the target's depth, used to turn
             // body width into pixels.
-            float half = Mathf.Abs(camera.WorldToScreenPoint(point + camera.transform.right).x - screen.x);
+            float pixelsPerUnit = Mathf.Abs(camera.WorldToScreenPoint(point + camera.transform.right).x - screen.x);
             float headY = Screen.height - camera.WorldToScreenPoint(point + Vector3.up * body.y).y;
             // Body width only adds height in proportion to how steeply the camera looks down.
-            float bodyTop = body.x * half * Mathf.Abs(camera.transform.forward.y);
+            float bodyTop = body.x * pixelsPerUnit * Mathf.Abs(camera.transform.forward.y);
             // The marker always clears at least 8 scaled pixels above the feet.
             float top = Mathf.Max(Mathf.Max(feet.y - headY, bodyTop), 8f * scale);
             if (style == DangerTargetStyle.Diamond)
@@ -57,13 +57,13 @@ internal sealed class DangerTargetGraphic
                 tint = Coral;
                 // Radii never exceed 42% of the screen, so a close creature cannot push the arrows
                 // far off-screen.
-                float radiusX = Mathf.Clamp(body.x * half + 4f * scale, 16f * scale, Screen.width * .42f);
+                float radiusX = Mathf.Clamp(body.x * pixelsPerUnit + 4f * scale, 16f * scale, Screen.width * .42f);
                 float radiusY = Mathf.Clamp(top + 4f * scale, 15f * scale, Screen.height * .42f);
                 // Arrow size follows 28% of the larger radius, kept between 12 and 21 scaled
                 // pixels.
                 float size = Mathf.Clamp(Mathf.Max(radiusX, radiusY) * .28f, 12f * scale, 21f * scale);
                 // Age climbs from 0 as Expires nears and is held at 7, e.g. 2 s left gives 5.
-                float age = Mathf.Clamp(7f - (alert.Expires - now), 0f, 7f);
+                float age = Mathf.Clamp(DangerAlert.Lifetime - (alert.Expires - now), 0f, DangerAlert.Lifetime);
                 Orbit(feet, radiusX, radiusY, size, age, tint);
                 // The name goes above whichever is higher: the body top or the top arrow's outer
                 // edge.
@@ -120,8 +120,8 @@ internal sealed class DangerTargetGraphic
             {
                 Vector2 offset = new Vector2(Mathf.Cos(phase) * radiusX * energy, Mathf.Sin(phase) * radiusY * energy);
                 Vector2 hub = centre + offset;
-                Vector2 outward = new Vector2(-offset.x, -offset.y);
-                GUIUtility.RotateAroundPivot(Mathf.Atan2(outward.y, outward.x) * Mathf.Rad2Deg - 90f, hub);
+                Vector2 inward = new Vector2(-offset.x, -offset.y);
+                GUIUtility.RotateAroundPivot(Mathf.Atan2(inward.y, inward.x) * Mathf.Rad2Deg - 90f, hub);
                 GUI.DrawTexture(Centred(hub, size), arrow);
                 // RotateAroundPivot compounds onto GUI.matrix, so each arrow starts again from the
                 // saved matrix.

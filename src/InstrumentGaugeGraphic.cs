@@ -176,9 +176,9 @@ internal sealed class InstrumentGaugeGraphic : HudStyleGraphic
 
     private void Arrange()
     {
-        var astrolabe = _model == GaugeModel.Talismans;
+        var talismans = _model == GaugeModel.Talismans;
         var flask = _model == GaugeModel.Flasks;
-        var size = astrolabe ? new Vector2(124f, 42f) : flask ? new Vector2(50f, 72f) : new Vector2(62f, 62f);
+        var size = talismans ? new Vector2(124f, 42f) : flask ? new Vector2(50f, 72f) : new Vector2(62f, 62f);
         var graphic = rectTransform;
         var parent = (RectTransform)graphic.parent;
         graphic.pivot = new Vector2(0.5f, 0.5f);
@@ -197,9 +197,9 @@ internal sealed class InstrumentGaugeGraphic : HudStyleGraphic
         var text = _number.rectTransform;
         text.anchorMin = text.anchorMax = new Vector2(0.5f, 0.5f);
         text.pivot = new Vector2(0.5f, 0.5f);
-        text.sizeDelta = new Vector2(astrolabe ? 42 : flask ? 35 : 36, astrolabe ? 16 : flask ? 17 : 19);
-        text.anchoredPosition = new Vector2(0, astrolabe ? -12 : flask ? -26 : -2);
-        _number.fontSizeMax = astrolabe ? 14 : flask ? 15 : 17;
+        text.sizeDelta = new Vector2(talismans ? 42 : flask ? 35 : 36, talismans ? 16 : flask ? 17 : 19);
+        text.anchoredPosition = new Vector2(0, talismans ? -12 : flask ? -26 : -2);
+        _number.fontSizeMax = talismans ? 14 : flask ? 15 : 17;
     }
 
     protected override void OnPopulateMesh(VertexHelper v)
@@ -305,20 +305,20 @@ internal sealed class InstrumentGaugeGraphic : HudStyleGraphic
             return;
         }
 
-        var access = Alpha(Silver, 0.72f);
+        var detail = Alpha(Silver, 0.72f);
         switch (_resource)
         {
             case 0:
-                Line(v, center + new Vector2(-0.30f, 0.19f) * size, center + new Vector2(-0.17f, 0.29f) * size, 1f, access);
+                Line(v, center + new Vector2(-0.30f, 0.19f) * size, center + new Vector2(-0.17f, 0.29f) * size, 1f, detail);
                 break;
             case 1:
-                Line(v, center - new Vector2(0.23f, 0.23f) * size, center + new Vector2(0.24f, 0.27f) * size, 1f, access);
+                Line(v, center - new Vector2(0.23f, 0.23f) * size, center + new Vector2(0.24f, 0.27f) * size, 1f, detail);
                 break;
             case 2:
-                Line(v, center + Vector2.down * 0.34f * size, center + new Vector2(0.09f, 0.12f) * size, 1f, access);
+                Line(v, center + Vector2.down * 0.34f * size, center + new Vector2(0.09f, 0.12f) * size, 1f, detail);
                 break;
             default:
-                Line(v, center + new Vector2(0.04f, -0.29f) * size, center + new Vector2(0.18f, -0.08f) * size, 1f, access);
+                Line(v, center + new Vector2(0.04f, -0.29f) * size, center + new Vector2(0.18f, -0.08f) * size, 1f, detail);
                 break;
         }
     }
