@@ -39,7 +39,7 @@ namespace PlayerMapLayers
             Body = body;
             // This relies on enum order. Dials from Odin onward keep their own style, and earlier
             // dials are retinted with this theme's metal colour.
-            Instruments = (int)dial >= (int)NavigationTheme.Odin
+            Instruments = dial >= NavigationTheme.Odin
                 ? InstrumentStyle.For(dial)
                 : new InstrumentStyle(InstrumentStyle.For(dial), metal);
         }
