@@ -119,7 +119,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
     Rect rect = ResizeGrip(_window.size);
     Event current = Event.current;
     // A fixed hint keeps this control ID separate from the one HandlePointer requests.
-    int id = GUIUtility.GetControlID(unchecked((int)0x504D57), FocusType.Passive);
+    int id = GUIUtility.GetControlID(0x504D57, FocusType.Passive);
     EventType type = current.GetTypeForControl(id);
     if (type == EventType.Repaint)
     {
@@ -787,7 +787,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
 
   private void HandlePointer(Rect panel, Event e)
   {
-    int id = GUIUtility.GetControlID(unchecked((int)0x504D4C), FocusType.Passive);
+    int id = GUIUtility.GetControlID(0x504D4C, FocusType.Passive);
     EventType type = e.GetTypeForControl(id);
     if (type == EventType.MouseDown && e.button == 0 && !panel.Contains(e.mousePosition))
     {
