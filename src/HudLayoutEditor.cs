@@ -156,7 +156,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
     }
     // The scale is capped so the 280x220 minimum window always fits on screen. A 1920x1080 screen
     // at scale 2 gives min(2, 6.86, 4.91) = 2 and a 960x540 desktop.
-    float scale = Mathf.Min(WindowControls.Editor.Scale, Screen.width / 280f, Screen.height / 220f);
+    float scale = Mathf.Min(WindowControls.Editor.Scale, Screen.width / MinimumWindow.x, Screen.height / MinimumWindow.y);
     Vector2 desktop = new(Screen.width / scale, Screen.height / scale);
     // The window grows toward the bottom-right only, so the room left is measured from its
     // starting position.
@@ -422,7 +422,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       // The selection overlay and HUD picking work in raw screen pixels. Only the window below is
       // drawn under the scale matrix.
       GUI.matrix = Matrix4x4.identity;
-      float scale = Mathf.Min(WindowControls.Editor.Scale, Mathf.Min(Screen.width / 280f, Screen.height / 220f));
+      float scale = Mathf.Min(WindowControls.Editor.Scale, Mathf.Min(Screen.width / MinimumWindow.x, Screen.height / MinimumWindow.y));
       float desktopWidth = Screen.width / scale, desktopHeight = Screen.height / scale;
       // During a resize the live size overrides the saved one.
       _window.size = _resizeControl != 0 ? _resizeSize :
