@@ -74,7 +74,7 @@ namespace PlayerMapLayers
             if (!SizesAndOpacity.TryGetValue(id, out Vector2 appearance)) appearance = Vector2.one;
             // Potions take their scale from meals; only their own opacity is used.
             if (id == "potions")
-                appearance.x = SizesAndOpacity.TryGetValue("meals", out Vector2 ageMarkers) ? ageMarkers.x : 1f;
+                appearance.x = SizesAndOpacity.TryGetValue("meals", out Vector2 meals) ? meals.x : 1f;
             appearance.x = HudLayoutEditor.ScaleFor(id, appearance.x);
             return appearance;
         }
@@ -84,8 +84,8 @@ namespace PlayerMapLayers
             // opacity) and potions as (1, .4).
             if (id == "potions")
             {
-                Vector2 ageMarkers = SizesAndOpacity.TryGetValue("meals", out Vector2 current) ? current : Vector2.one;
-                if (ageMarkers.x != value.x) SetAppearance("meals", new Vector2(value.x, ageMarkers.y));
+                Vector2 meals = SizesAndOpacity.TryGetValue("meals", out Vector2 current) ? current : Vector2.one;
+                if (meals.x != value.x) SetAppearance("meals", new Vector2(value.x, meals.y));
                 value.x = 1f;
             }
             // The default (1, 1) removes the entry instead of storing it.
