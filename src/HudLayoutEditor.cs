@@ -390,7 +390,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       // A hidden preview keeps its last visual size.
       if (!part.Target.gameObject.activeInHierarchy)
       {
-        if (PositionFor(id, out Vector2 full)) rect = UsesCenter(id) ? HudPlacement.Centered(full, rect.size) : HudPlacement.At(full, rect.size);
+        if (PositionFor(id, out Vector2 position)) rect = UsesCenter(id) ? HudPlacement.Centered(position, rect.size) : HudPlacement.At(position, rect.size);
         else rect = HudPlacement.At(HudPlacement.Anchor(rect), rect.size);
       }
       return true;
