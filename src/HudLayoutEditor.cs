@@ -58,7 +58,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
   private int _grip = -1;
   private Rect _groupStart;
   private Vector2 _press;
-  private float _compassWidth;
+  private float _compassExpansion;
   private float _staminaWidth;
   private float _initialWidth;
   private bool _changed;
@@ -246,7 +246,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
   }
 
   internal static float CompassExpansion =>
-    Active && _instance._changed && _instance._gesture.ContainsKey("compass") ? _instance._compassWidth : NavigationSettings.CompassExpansion.Value;
+    Active && _instance._changed && _instance._gesture.ContainsKey("compass") ? _instance._compassExpansion : NavigationSettings.CompassExpansion.Value;
 
   /// <summary>
   /// Only side grips (index 4 or 5) on a stamina selection change width live.
@@ -852,7 +852,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
     foreach (string id in _selection)
       if (Bounds(id, out Rect rect, out _))
         _gesture[id] = new ItemDrag(rect, InstrumentScale(id)?.Value ?? HudPlacement.Appearance(id).x);
-    _compassWidth = NavigationSettings.CompassExpansion.Value;
+    _compassExpansion = NavigationSettings.CompassExpansion.Value;
     _staminaWidth = _initialWidth = HudPlacement.StaminaWidth.Value;
     if (grip >= 0) return;
     // The screen itself is a snap reference.
@@ -892,8 +892,8 @@ internal sealed class HudLayoutEditor : MonoBehaviour
         // matches what the compass draws. The room to the screen edge caps it.
         float current = NavigationHud.EffectiveScale(drag.Scale);
         float maximumWidth = Mathf.Min(width, left ? anchor.x : Screen.width - anchor.x);
-        _compassWidth = NavigationMath.ExpansionFor(Screen.width / current, maximumWidth / current);
-        width = NavigationMath.CompassSpan(Screen.width / current, _compassWidth) * current;
+        _compassExpansion = NavigationMath.ExpansionFor(Screen.width / current, maximumWidth / current);
+        width = NavigationMath.CompassSpan(Screen.width / current, _compassExpansion) * current;
       }
       else
       {
@@ -937,7 +937,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       drag.Scale = drag.InitialScale * next;
       // Positions scale about the fixed anchor.
       drag.Rect = new Rect(anchor + (drag.Start.position - anchor) * next, drag.Start.size * next);
-      if (item.Key == "compass") _compassWidth = NavigationMath.ExpansionFor(Screen.width / drag.Scale, drag.Rect.width / drag.Scale);
+      if (item.Key == "compass") _compassExpansion = NavigationMath.ExpansionFor(Screen.width / drag.Scale, drag.Rect.width / drag.Scale);
     }
   }
 
@@ -1021,7 +1021,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
         }
         // Compass expansion is saved for any grip. Stamina width is saved only for side grips. The
         // position is always saved.
-        if (_grip >= 0 && id == "compass") NavigationSettings.CompassExpansion.Value = _compassWidth;
+        if (_grip >= 0 && id == "compass") NavigationSettings.CompassExpansion.Value = _compassExpansion;
         if (_grip >= 4 && HudPlacement.Stamina(id)) HudPlacement.StaminaWidth.Value = _staminaWidth;
         HudPlacement.SaveEdited(id, HudPlacement.EditedAnchor(id, drag.Rect));
       }
