@@ -293,7 +293,7 @@ sealed class HudStyleController : MonoBehaviour
             // capacity 0.
             GaugeReserve reserve = model != GaugeModel.Default || warning || CombatHud.Active
                  ? GaugeReserve.Read(resource, player) : default;
-            if (resource == 3)
+            if (resource == GaugeReserve.Adrenaline)
             {
                 if (reserve.Capacity > 0) _rageCapacity = reserve.Capacity;
                 else if (reserve.Current > 0) reserve = new GaugeReserve(reserve.Current, _rageCapacity);
@@ -322,7 +322,7 @@ sealed class HudStyleController : MonoBehaviour
                 }
                 // A zero capacity hides the instrument.
                 bool visible = reserve.Capacity > 0;
-                if (resource == 2 && model == GaugeModel.Flasks)
+                if (resource == GaugeReserve.Eitr && model == GaugeModel.Flasks)
                     visible = EitrFlask.Visible(player, reserve) || HudLayoutEditor.Previewing("eitr");
                 if (_instrument.gameObject.activeSelf != visible)
                     _instrument.gameObject.SetActive(visible);
