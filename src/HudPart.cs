@@ -110,7 +110,7 @@ namespace PlayerMapLayers
 			Rect bezel = Project(current!), outer = Project(_bounds);
 			// The life part also spans its outer bounds, which include the rage overlay; the other
 			// bars use just the bezel.
-			return _resource == 0
+			return _resource == GaugeReserve.Health
 				? Rect.MinMaxRect(Mathf.Min(bezel.xMin, outer.xMin), Mathf.Min(bezel.yMin, outer.yMin),
 					Mathf.Max(bezel.xMax, outer.xMax), Mathf.Max(bezel.yMax, outer.yMax))
 				: bezel;
