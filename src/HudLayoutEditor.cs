@@ -581,7 +581,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
     ConfigEntry<bool> shown = clock ? NavigationSettings.Clock : altimeter ? NavigationSettings.Altimeter : NavigationSettings.Compass;
     shown.Value = GUILayout.Toggle(shown.Value, L10n.Pick("Show this instrument", "Afficher cet instrument"));
     WindowAppearance.DrawInstrumentThemes(clock ? NavigationSettings.ClockTheme : altimeter ? NavigationSettings.AltimeterTheme : NavigationSettings.CompassTheme, 3);
-    PlayerMapLayersUi.DrawScale(InstrumentScale(id), L10n.Pick("Element size", "Taille de l’élément"), 0.5f, 2.5f);
+    PlayerMapLayersUi.DrawScale(InstrumentScale(id), L10n.Pick("Element size", "Taille de l’élément"), NavigationSettings.MinScale, NavigationSettings.MaxScale);
     PlayerMapLayersUi.DrawScale(clock ? NavigationSettings.ClockTransparency : altimeter ? NavigationSettings.AltimeterTransparency : NavigationSettings.CompassTransparency,
       L10n.Pick("Transparency", "Transparence"), 0f, 1f);
     if (altimeter) WindowAppearance.DrawAltimeterView();
@@ -604,7 +604,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       bool clock = _selected == "clock", altimeter = _selected == "altimeter";
       ConfigEntry<float> scale = InstrumentScale(_selected);
       ConfigEntry<float> opacity = altimeter ? NavigationSettings.AltimeterTransparency : clock ? NavigationSettings.ClockTransparency : NavigationSettings.CompassTransparency;
-      PlayerMapLayersUi.DrawScale(scale, scaleLabel, 0.5f, 2.5f);
+      PlayerMapLayersUi.DrawScale(scale, scaleLabel, NavigationSettings.MinScale, NavigationSettings.MaxScale);
       PlayerMapLayersUi.DrawScale(opacity, L10n.Pick("Transparency", "Transparence"), 0f, 1f);
       if (!clock && !altimeter)
         HudThemeSet.Horizon.Value = GUILayout.Toggle(HudThemeSet.Horizon.Value, L10n.Pick("Horizon compass band", "Bandeau Horizon"));
