@@ -16,7 +16,7 @@ namespace PlayerMapLayers
         internal const string Compass = "compass";
         internal const string Clock = "clock";
         internal const string Altimeter = "altimeter";
-        static ConfigEntry<string> _entry, _appearance, _centers;
+        static ConfigEntry<string> _positions, _appearance, _centers;
         internal static ConfigEntry<float> StaminaWidth;
 
         internal static bool Gauge(string id) => id is "health" or "eitr" or "rage" or "stamina" or "midgard.health" or "viking.stamina" or "midgard.eitr" or "midgard.stamina" or "viking.health" or "viking.eitr";
@@ -30,12 +30,12 @@ namespace PlayerMapLayers
         /// </summary>
         internal static void Bind(ConfigFile file)
         {
-            if (_entry != null) _entry.SettingChanged -= Reload;
+            if (_positions != null) _positions.SettingChanged -= Reload;
             if (_appearance != null) _appearance.SettingChanged -= Reload;
             if (_centers != null) _centers.SettingChanged -= Reload;
-            _entry = file.Bind("HUD layout", "Positions", "", L10n.Pick("Personal positions as fractions of the available screen.", "Positions personnelles exprimées en fractions de l’espace disponible."));
+            _positions = file.Bind("HUD layout", "Positions", "", L10n.Pick("Personal positions as fractions of the available screen.", "Positions personnelles exprimées en fractions de l’espace disponible."));
             _appearance = file.Bind("HUD layout", "ElementAppearance", "", L10n.Pick("Personal scale and opacity multipliers for HUD elements.", "Échelle et opacité personnelles des éléments du HUD."));
-            _entry.SettingChanged += Reload;
+            _positions.SettingChanged += Reload;
             _appearance.SettingChanged += Reload;
             _centers = file.Bind("HUD layout", "GaugeCenters", "", L10n.Pick("Gauge centres on the screen.", "Centres des jauges à l’écran."));
             StaminaWidth = file.Bind("HUD layout", "StaminaWidth", 1f, new ConfigDescription(L10n.Pick("Stamina width", "Largeur de l’endurance"), new AcceptableValueRange<float>(.35f, 4f)));
@@ -48,7 +48,7 @@ namespace PlayerMapLayers
         /// 0..1. An out-of-range pair is dropped, not clamped: "potions=3,0.5" is ignored.
         /// </summary>
         static void Reload(object sender, EventArgs args)
-        { Read(_entry, Positions, 0f, 1f); Read(_appearance, SizesAndOpacity, .5f, 2.5f); Read(_centers, GaugeCenters, 0f, 1f); }
+        { Read(_positions, Positions, 0f, 1f); Read(_appearance, SizesAndOpacity, .5f, 2.5f); Read(_centers, GaugeCenters, 0f, 1f); }
         static void Read(ConfigEntry<string> entry, Dictionary<string, Vector2> values, float min, float max)
         {
             values.Clear();
@@ -133,7 +133,7 @@ namespace PlayerMapLayers
                 NavigationSettings.ClockY.Value = value.y;
                 return;
             }
-            Write(_entry, id, point);
+            Write(_positions, id, point);
         }
         static void Write(ConfigEntry<string> entry, string id, Vector2? point)
         {
