@@ -212,10 +212,10 @@ namespace PlayerMapLayers
                 }
             if (_bossTemplate == null || !_enemy || !_enemy.m_hudRoot) return;
             bool custom = HudLayoutEditor.PositionFor("boss", out Vector2 bossPosition);
-            Vector2 scale = HudPlacement.Appearance("boss");
+            Vector2 appearance = HudPlacement.Appearance("boss");
             // Without a custom position or scale, cloned boss bars are restored and forgotten, so
             // the default layout does no per-frame work.
-            if (!custom && scale == Vector2.one)
+            if (!custom && appearance == Vector2.one)
             {
                 foreach (HudPart part in _bosses) part.Restore();
                 _bosses.Clear();
@@ -240,7 +240,7 @@ namespace PlayerMapLayers
                         part = new HudPart("boss", "Boss health", "Vie du boss", bar);
                         _bosses.Add(part);
                     }
-                    part.ApplyAppearance(scale, 1f);
+                    part.ApplyAppearance(appearance, 1f);
                     if (custom) part.Apply(bossPosition);
                     else part.RestorePosition();
                 }
