@@ -58,7 +58,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
   private int _grip = -1;
   private Rect _groupStart;
   private Vector2 _press;
-  private float _compassWidth;
+  private float _compassExpansion;
   private float _staminaWidth;
   private float _initialWidth;
   private bool _changed;
@@ -119,7 +119,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
     Rect rect = ResizeGrip(_window.size);
     Event current = Event.current;
     // A fixed hint keeps this control ID separate from the one HandlePointer requests.
-    int id = GUIUtility.GetControlID(unchecked((int)0x504D57), FocusType.Passive);
+    int id = GUIUtility.GetControlID(0x504D57, FocusType.Passive);
     EventType type = current.GetTypeForControl(id);
     if (type == EventType.Repaint)
     {
@@ -156,7 +156,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
     }
     // The scale is capped so the 280x220 minimum window always fits on screen. A 1920x1080 screen
     // at scale 2 gives min(2, 6.86, 4.91) = 2 and a 960x540 desktop.
-    float scale = Mathf.Min(WindowControls.Editor.Scale, Screen.width / 280f, Screen.height / 220f);
+    float scale = Mathf.Min(WindowControls.Editor.Scale, Screen.width / MinimumWindow.x, Screen.height / MinimumWindow.y);
     Vector2 desktop = new(Screen.width / scale, Screen.height / scale);
     // The window grows toward the bottom-right only, so the room left is measured from its
     // starting position.
@@ -246,7 +246,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
   }
 
   internal static float CompassExpansion =>
-    Active && _instance._changed && _instance._gesture.ContainsKey("compass") ? _instance._compassWidth : NavigationSettings.CompassExpansion.Value;
+    Active && _instance._changed && _instance._gesture.ContainsKey("compass") ? _instance._compassExpansion : NavigationSettings.CompassExpansion.Value;
 
   /// <summary>
   /// Only side grips (index 4 or 5) on a stamina selection change width live.
@@ -390,7 +390,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       // A hidden preview keeps its last visual size.
       if (!part.Target.gameObject.activeInHierarchy)
       {
-        if (PositionFor(id, out Vector2 full)) rect = UsesCenter(id) ? HudPlacement.Centered(full, rect.size) : HudPlacement.At(full, rect.size);
+        if (PositionFor(id, out Vector2 position)) rect = UsesCenter(id) ? HudPlacement.Centered(position, rect.size) : HudPlacement.At(position, rect.size);
         else rect = HudPlacement.At(HudPlacement.Anchor(rect), rect.size);
       }
       return true;
@@ -422,7 +422,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       // The selection overlay and HUD picking work in raw screen pixels. Only the window below is
       // drawn under the scale matrix.
       GUI.matrix = Matrix4x4.identity;
-      float scale = Mathf.Min(WindowControls.Editor.Scale, Mathf.Min(Screen.width / 280f, Screen.height / 220f));
+      float scale = Mathf.Min(WindowControls.Editor.Scale, Mathf.Min(Screen.width / MinimumWindow.x, Screen.height / MinimumWindow.y));
       float desktopWidth = Screen.width / scale, desktopHeight = Screen.height / scale;
       // During a resize the live size overrides the saved one.
       _window.size = _resizeControl != 0 ? _resizeSize :
@@ -581,7 +581,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
     ConfigEntry<bool> shown = clock ? NavigationSettings.Clock : altimeter ? NavigationSettings.Altimeter : NavigationSettings.Compass;
     shown.Value = GUILayout.Toggle(shown.Value, L10n.Pick("Show this instrument", "Afficher cet instrument"));
     WindowAppearance.DrawInstrumentThemes(clock ? NavigationSettings.ClockTheme : altimeter ? NavigationSettings.AltimeterTheme : NavigationSettings.CompassTheme, 3);
-    PlayerMapLayersUi.DrawScale(InstrumentScale(id), L10n.Pick("Element size", "Taille de l’élément"), 0.5f, 2.5f);
+    PlayerMapLayersUi.DrawScale(InstrumentScale(id), L10n.Pick("Element size", "Taille de l’élément"), NavigationSettings.MinScale, NavigationSettings.MaxScale);
     PlayerMapLayersUi.DrawScale(clock ? NavigationSettings.ClockTransparency : altimeter ? NavigationSettings.AltimeterTransparency : NavigationSettings.CompassTransparency,
       L10n.Pick("Transparency", "Transparence"), 0f, 1f);
     if (altimeter) WindowAppearance.DrawAltimeterView();
@@ -604,7 +604,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       bool clock = _selected == "clock", altimeter = _selected == "altimeter";
       ConfigEntry<float> scale = InstrumentScale(_selected);
       ConfigEntry<float> opacity = altimeter ? NavigationSettings.AltimeterTransparency : clock ? NavigationSettings.ClockTransparency : NavigationSettings.CompassTransparency;
-      PlayerMapLayersUi.DrawScale(scale, scaleLabel, 0.5f, 2.5f);
+      PlayerMapLayersUi.DrawScale(scale, scaleLabel, NavigationSettings.MinScale, NavigationSettings.MaxScale);
       PlayerMapLayersUi.DrawScale(opacity, L10n.Pick("Transparency", "Transparence"), 0f, 1f);
       if (!clock && !altimeter)
         HudThemeSet.Horizon.Value = GUILayout.Toggle(HudThemeSet.Horizon.Value, L10n.Pick("Horizon compass band", "Bandeau Horizon"));
@@ -787,7 +787,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
 
   private void HandlePointer(Rect panel, Event e)
   {
-    int id = GUIUtility.GetControlID(unchecked((int)0x504D4C), FocusType.Passive);
+    int id = GUIUtility.GetControlID(0x504D4C, FocusType.Passive);
     EventType type = e.GetTypeForControl(id);
     if (type == EventType.MouseDown && e.button == 0 && !panel.Contains(e.mousePosition))
     {
@@ -852,7 +852,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
     foreach (string id in _selection)
       if (Bounds(id, out Rect rect, out _))
         _gesture[id] = new ItemDrag(rect, InstrumentScale(id)?.Value ?? HudPlacement.Appearance(id).x);
-    _compassWidth = NavigationSettings.CompassExpansion.Value;
+    _compassExpansion = NavigationSettings.CompassExpansion.Value;
     _staminaWidth = _initialWidth = HudPlacement.StaminaWidth.Value;
     if (grip >= 0) return;
     // The screen itself is a snap reference.
@@ -892,8 +892,8 @@ internal sealed class HudLayoutEditor : MonoBehaviour
         // matches what the compass draws. The room to the screen edge caps it.
         float current = NavigationHud.EffectiveScale(drag.Scale);
         float maximumWidth = Mathf.Min(width, left ? anchor.x : Screen.width - anchor.x);
-        _compassWidth = NavigationMath.ExpansionFor(Screen.width / current, maximumWidth / current);
-        width = NavigationMath.CompassSpan(Screen.width / current, _compassWidth) * current;
+        _compassExpansion = NavigationMath.ExpansionFor(Screen.width / current, maximumWidth / current);
+        width = NavigationMath.CompassSpan(Screen.width / current, _compassExpansion) * current;
       }
       else
       {
@@ -937,7 +937,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
       drag.Scale = drag.InitialScale * next;
       // Positions scale about the fixed anchor.
       drag.Rect = new Rect(anchor + (drag.Start.position - anchor) * next, drag.Start.size * next);
-      if (item.Key == "compass") _compassWidth = NavigationMath.ExpansionFor(Screen.width / drag.Scale, drag.Rect.width / drag.Scale);
+      if (item.Key == "compass") _compassExpansion = NavigationMath.ExpansionFor(Screen.width / drag.Scale, drag.Rect.width / drag.Scale);
     }
   }
 
@@ -1021,7 +1021,7 @@ internal sealed class HudLayoutEditor : MonoBehaviour
         }
         // Compass expansion is saved for any grip. Stamina width is saved only for side grips. The
         // position is always saved.
-        if (_grip >= 0 && id == "compass") NavigationSettings.CompassExpansion.Value = _compassWidth;
+        if (_grip >= 0 && id == "compass") NavigationSettings.CompassExpansion.Value = _compassExpansion;
         if (_grip >= 4 && HudPlacement.Stamina(id)) HudPlacement.StaminaWidth.Value = _staminaWidth;
         HudPlacement.SaveEdited(id, HudPlacement.EditedAnchor(id, drag.Rect));
       }
