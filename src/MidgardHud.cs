@@ -43,8 +43,8 @@ namespace PlayerMapLayers
 			if (!visible)
 				return;
 			// Reserve 3 feeds the rage ring drawn over the life globe.
-			GaugeReserve purity = GaugeReserve.Read(3, player);
-			_life.Display(GaugeReserve.Read(0, player), purity);
+			GaugeReserve rage = GaugeReserve.Read(3, player);
+			_life.Display(GaugeReserve.Read(0, player), rage);
 			_stamina.Display(GaugeReserve.Read(1, player), default);
 			GaugeReserve eitr = GaugeReserve.Read(2, player);
 			_eitr.Display(eitr, default, showEitr: EitrFlask.Visible(player, eitr));
