@@ -17,9 +17,9 @@ readonly struct GaugeReserve {
     /// Index 0 is health, 1 stamina and 2 eitr, and any other index reads adrenaline.
     /// </summary>
     internal static GaugeReserve Read(int resource, Player player) => resource switch {
-        0 => new GaugeReserve(player.GetHealth(), player.GetMaxHealth()),
-        1 => new GaugeReserve(player.GetStamina(), player.GetMaxStamina()),
-        2 => new GaugeReserve(player.GetEitr(), player.GetMaxEitr()),
+        Health => new GaugeReserve(player.GetHealth(), player.GetMaxHealth()),
+        Stamina => new GaugeReserve(player.GetStamina(), player.GetMaxStamina()),
+        Eitr => new GaugeReserve(player.GetEitr(), player.GetMaxEitr()),
         _ => new GaugeReserve(player.GetAdrenaline(), player.GetMaxAdrenaline()),
     };
 }
