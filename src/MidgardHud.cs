@@ -43,10 +43,10 @@ namespace PlayerMapLayers
 			if (!visible)
 				return;
 			// Reserve 3 feeds the rage ring drawn over the life globe.
-			GaugeReserve rage = GaugeReserve.Read(3, player);
-			_life.Display(GaugeReserve.Read(0, player), rage);
-			_stamina.Display(GaugeReserve.Read(1, player), default);
-			GaugeReserve eitr = GaugeReserve.Read(2, player);
+			GaugeReserve rage = GaugeReserve.Read(GaugeReserve.Adrenaline, player);
+			_life.Display(GaugeReserve.Read(GaugeReserve.Health, player), rage);
+			_stamina.Display(GaugeReserve.Read(GaugeReserve.Stamina, player), default);
+			GaugeReserve eitr = GaugeReserve.Read(GaugeReserve.Eitr, player);
 			_eitr.Display(eitr, default, showEitr: EitrFlask.Visible(player, eitr));
 		}
 
