@@ -146,7 +146,7 @@ namespace PlayerMapLayers
             if (_root.gameObject.activeSelf != shown) _root.gameObject.SetActive(shown);
             if (!shown) return;
             var foods = player.GetFoods();
-            GaugeModel model = HudStyleSettings.ModelFor(0);
+            GaugeModel model = HudStyleSettings.ModelFor(GaugeReserve.Health);
             bool vertical = HudThemeSet.Current.VerticalMeals.Value;
             if (_vertical != vertical)
             {
