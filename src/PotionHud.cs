@@ -92,7 +92,7 @@ namespace PlayerMapLayers {
                 while (_slots.Count < shown) { var slot = new MealHud.Slot(_root, 0f, _hud.m_foodTime[0]); _slots.Add(slot); _bounds.Add(new HudPart("", "", "", slot.Object.transform as RectTransform)); }
                 for (var i = 0; i < _slots.Count; i++) { _slots[i].Object.SetActive(i < shown); if (i < shown) _slots[i].Place(i, shown, vertical); }
             }
-            var model = HudStyleSettings.ModelFor(0);
+            var model = HudStyleSettings.ModelFor(GaugeReserve.Health);
             var icon = new Vector2(30f, 30f);
             if (!HudStyleSettings.ThemedMeals.Value && shown > 0) {
                 var nativeIcon = _nativeFoodIcon.ScreenRect();
