@@ -198,7 +198,7 @@ namespace PlayerMapLayers
 						? new(life ? 0f : 1f, 0f, life ? 1f : -1f, 1f) : socket;
 					// Example: fill 162 wide gives 162 × .365 / .3125 ≈ 189.2 for Aesir, or ≈
 					// 176.0 otherwise.
-					float diameter = _fill.rectTransform.rect.width * .365f / (aesir ? .3125f : .3359375f);
+					float diameter = _fill.rectTransform.rect.width * MidgardGraphic.GlassRadius / (aesir ? .3125f : MidgardGraphic.GlassInTile);
 					_figure.rectTransform.anchorMin = _figure.rectTransform.anchorMax = new(.5f, .5f);
 					_figure.rectTransform.sizeDelta = Vector2.one * diameter;
 					_figure.rectTransform.anchoredPosition = aesir ? Vector2.zero
