@@ -51,13 +51,13 @@ namespace PlayerMapLayers
             // Rebuilds only when layer or resource changes, or when the fraction moves by a whole
             // 1/512 step: .5 and .5009 both round to 256 and skip the rebuild. The new fraction is
             // still stored, so any later rebuild draws it.
-            bool d = _layer != layer || _resource != resource ||
+            bool dirty = _layer != layer || _resource != resource ||
                 Mathf.RoundToInt(_fraction * 512f) !=
                 Mathf.RoundToInt(fraction * 512f);
             _layer = layer;
             _resource = resource;
             _fraction = fraction;
-            if (d) SetVerticesDirty();
+            if (dirty) SetVerticesDirty();
         }
 
         internal void SetAperture(
