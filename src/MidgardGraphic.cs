@@ -263,10 +263,10 @@ namespace PlayerMapLayers
         {
             // 28 cells at a 10.5° pitch span 294°, from 237° down to -57°, the same span as the
             // resource-3 flash. Each cell is drawn over 8.9° with a 1.6° gap.
-            const float steel = 10.5f, gap = 1.6f;
+            const float pitch = 10.5f, gap = 1.6f;
             for (int i = 0; i < 28; i++)
             {
-                float a = 237f - i * steel, b = a - steel, g = b + gap;
+                float a = 237f - i * pitch, b = a - pitch, g = b + gap;
                 Arc(v, radius, width, a, g, 3,
                     new Color(.12f, .057f, .033f), new Color(.35f, .255f, .16f));
                 // Each cell takes one 28th of the fraction. At .51 the product is 14.28, so cells
