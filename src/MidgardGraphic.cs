@@ -156,10 +156,10 @@ namespace PlayerMapLayers
             // With an aperture the sphere grows by 1.19 and the level shrinks by the same factor,
             // so a partly filled surface stays at (2f - 1) of the unscaled radius. At .75 the
             // level is .5 / 1.19, about .42. At 0 and 1 it clamps to the enlarged rim.
-            float plane = _aperture ? 1.19f : 1f;
+            float scale = _aperture ? 1.19f : 1f;
             float level = _fraction <= 0f ? -1f :
-                _fraction >= 1f ? 1f : (2f * _fraction - 1f) / plane;
-            radius *= plane;
+                _fraction >= 1f ? 1f : (2f * _fraction - 1f) / scale;
+            radius *= scale;
             // The dry band covers level to top and the wet band covers bottom to level. At exactly
             // 0 only the dry band is drawn, at exactly 1 only the wet one.
             if (_fraction < 1f) SphereBand(v, radius, level, 1f, ink, false);
