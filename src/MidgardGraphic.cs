@@ -41,7 +41,7 @@ namespace PlayerMapLayers
         public override Texture mainTexture
         {
             // The mesh samples the aperture when one is set, otherwise the base texture.
-            get { return _aperture ? (Texture)_aperture : base.mainTexture; }
+            get { return _aperture ? _aperture : base.mainTexture; }
         }
 
         internal float Fraction { get { return _fraction; } }
@@ -83,7 +83,7 @@ namespace PlayerMapLayers
             {
                 case MidgardLayer.Liquid:
                     Sphere(v, side * GlassRadius,
-                        _resource == 0 ? (Color)Blood : Eitr);
+                        _resource == 0 ? Blood : Eitr);
                     break;
                 case MidgardLayer.Rage:
                     RageBand(v, side * (_aperture ? .318f : .407f),
@@ -329,7 +329,7 @@ namespace PlayerMapLayers
             Gem(v, Vector2.zero, Vector2.right, Vector2.up, 9f,
                 height * 1.14f, Brass);
             Gem(v, Vector2.zero, Vector2.right, Vector2.up, 5f,
-                height * .75f, _fraction > 0f ? (Color)Amber : (Color)Iron);
+                height * .75f, _fraction > 0f ? Amber : Iron);
         }
 
         // Champion opens one central fracture. The native IMPERATOR PNG,
