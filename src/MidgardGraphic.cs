@@ -360,7 +360,7 @@ namespace PlayerMapLayers
             float cut = _fraction * half, y = r.height;
             // From mount value 3 upward the hot colour comes from the theme entry's Metal. Below
             // that it is a fixed orange per seat.
-            Color hot = (int)HudStyleSettings.Mount.Value >= 3
+            Color hot = HudStyleSettings.Mount.Value >= GlobeMount.Freyja
                 ? HudThemeSet.All[
                     HudThemeSet.Index(GaugeModel.Midgard, HudMotif.Original,
                         HudStyleSettings.Mount.Value)].Metal
