@@ -397,9 +397,8 @@ namespace PlayerMapLayers
         private void Halo(VertexHelper v, Rect r)
         {
             // Resource 0 gets Blood, 1 Amber, 2 Eitr, and any other value Ember.
-            Color32 k = _resource == 0 ? Blood : _resource == 1 ? Amber :
+            Color a = _resource == 0 ? Blood : _resource == 1 ? Amber :
                 _resource == 2 ? Eitr : Ember;
-            Color a = k;
             if (_resource == 1)
             {
                 if (_aperture)
