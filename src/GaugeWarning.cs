@@ -184,15 +184,15 @@ sealed class GaugeHaloGraphic : HudStyleGraphic {
     }
 
     static void Glow(VertexHelper v, Vector2 center, Vector2 size, float width, Color color) {
-        var outer = Vector2.right;
+        var previous = Vector2.right;
         // Draws 48 segments of 7.5 degrees, and the last one returns to the start, closing the
         // ellipse.
         for (int i = 1; i <= 48; i++) {
             float a = i * 2 * Mathf.PI / 48;
-            var inner = new Vector2(Mathf.Cos(a), Mathf.Sin(a));
-            Feather(v, center + Vector2.Scale(outer, size), center + Vector2.Scale(inner, size),
-                outer, inner, width, color);
-            outer = inner;
+            var next = new Vector2(Mathf.Cos(a), Mathf.Sin(a));
+            Feather(v, center + Vector2.Scale(previous, size), center + Vector2.Scale(next, size),
+                previous, next, width, color);
+            previous = next;
         }
     }
 
