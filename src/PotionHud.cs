@@ -118,7 +118,7 @@ namespace PlayerMapLayers {
         internal static void DrawTip() {
             if (_current == null || !Cursor.visible || Event.current.type != UnityEngine.EventType.Repaint || !_current._root
                 || !_current._root.gameObject.activeInHierarchy) return;
-            var mouse = (Vector2)Event.current.mousePosition;
+            var mouse = Event.current.mousePosition;
             // Only real drinks get a tip, so the preview slot has none. _bounds always has at
             // least as many entries as drinks, because slots grow to the shown count.
             for (var i = 0; i < _current._drinks.Count; i++) {
