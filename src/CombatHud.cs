@@ -25,7 +25,7 @@ namespace PlayerMapLayers
         /// character does not keep the combat look. Example: with Delay 8 and a hit at 100 s,
         /// Fighting stays true until just before 108 s.
         /// </summary>
-        internal static bool Fighting => Active && (bool)_player && _player == Player.m_localPlayer &&
+        internal static bool Fighting => Active && _player && _player == Player.m_localPlayer &&
             Time.unscaledTime - _lastHit < Delay.Value;
 
         internal static void Bind(ConfigFile file)
