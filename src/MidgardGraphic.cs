@@ -41,7 +41,7 @@ namespace PlayerMapLayers
         public override Texture mainTexture
         {
             // The mesh samples the aperture when one is set, otherwise the base texture.
-            get { return _aperture ? (Texture)_aperture : base.mainTexture; }
+            get { return _aperture ? _aperture : base.mainTexture; }
         }
 
         internal float Fraction { get { return _fraction; } }
@@ -51,13 +51,13 @@ namespace PlayerMapLayers
             // Rebuilds only when layer or resource changes, or when the fraction moves by a whole
             // 1/512 step: .5 and .5009 both round to 256 and skip the rebuild. The new fraction is
             // still stored, so any later rebuild draws it.
-            bool d = _layer != layer || _resource != resource ||
+            bool dirty = _layer != layer || _resource != resource ||
                 Mathf.RoundToInt(_fraction * 512f) !=
                 Mathf.RoundToInt(fraction * 512f);
             _layer = layer;
             _resource = resource;
             _fraction = fraction;
-            if (d) SetVerticesDirty();
+            if (dirty) SetVerticesDirty();
         }
 
         internal void SetAperture(
@@ -83,7 +83,7 @@ namespace PlayerMapLayers
             {
                 case MidgardLayer.Liquid:
                     Sphere(v, side * GlassRadius,
-                        _resource == 0 ? (Color)Blood : Eitr);
+                        _resource == 0 ? Blood : Eitr);
                     break;
                 case MidgardLayer.Rage:
                     RageBand(v, side * (_aperture ? .318f : .407f),
@@ -156,10 +156,10 @@ namespace PlayerMapLayers
             // With an aperture the sphere grows by 1.19 and the level shrinks by the same factor,
             // so a partly filled surface stays at (2f - 1) of the unscaled radius. At .75 the
             // level is .5 / 1.19, about .42. At 0 and 1 it clamps to the enlarged rim.
-            float plane = _aperture ? 1.19f : 1f;
+            float scale = _aperture ? 1.19f : 1f;
             float level = _fraction <= 0f ? -1f :
-                _fraction >= 1f ? 1f : (2f * _fraction - 1f) / plane;
-            radius *= plane;
+                _fraction >= 1f ? 1f : (2f * _fraction - 1f) / scale;
+            radius *= scale;
             // The dry band covers level to top and the wet band covers bottom to level. At exactly
             // 0 only the dry band is drawn, at exactly 1 only the wet one.
             if (_fraction < 1f) SphereBand(v, radius, level, 1f, ink, false);
@@ -263,10 +263,10 @@ namespace PlayerMapLayers
         {
             // 28 cells at a 10.5° pitch span 294°, from 237° down to -57°, the same span as the
             // resource-3 flash. Each cell is drawn over 8.9° with a 1.6° gap.
-            const float steel = 10.5f, gap = 1.6f;
+            const float pitch = 10.5f, gap = 1.6f;
             for (int i = 0; i < 28; i++)
             {
-                float a = 237f - i * steel, b = a - steel, g = b + gap;
+                float a = 237f - i * pitch, b = a - pitch, g = b + gap;
                 Arc(v, radius, width, a, g, 3,
                     new Color(.12f, .057f, .033f), new Color(.35f, .255f, .16f));
                 // Each cell takes one 28th of the fraction. At .51 the product is 14.28, so cells
@@ -329,7 +329,7 @@ namespace PlayerMapLayers
             Gem(v, Vector2.zero, Vector2.right, Vector2.up, 9f,
                 height * 1.14f, Brass);
             Gem(v, Vector2.zero, Vector2.right, Vector2.up, 5f,
-                height * .75f, _fraction > 0f ? (Color)Amber : (Color)Iron);
+                height * .75f, _fraction > 0f ? Amber : Iron);
         }
 
         // Champion opens one central fracture. The native IMPERATOR PNG,
@@ -360,7 +360,7 @@ namespace PlayerMapLayers
             float cut = _fraction * half, y = r.height;
             // From mount value 3 upward the hot colour comes from the theme entry's Metal. Below
             // that it is a fixed orange per seat.
-            Color hot = (int)HudStyleSettings.Mount.Value >= 3
+            Color hot = HudStyleSettings.Mount.Value >= GlobeMount.Freyja
                 ? HudThemeSet.All[
                     HudThemeSet.Index(GaugeModel.Midgard, HudMotif.Original,
                         HudStyleSettings.Mount.Value)].Metal
@@ -397,9 +397,8 @@ namespace PlayerMapLayers
         private void Halo(VertexHelper v, Rect r)
         {
             // Resource 0 gets Blood, 1 Amber, 2 Eitr, and any other value Ember.
-            Color32 k = _resource == 0 ? Blood : _resource == 1 ? Amber :
+            Color a = _resource == 0 ? Blood : _resource == 1 ? Amber :
                 _resource == 2 ? Eitr : Ember;
-            Color a = k;
             if (_resource == 1)
             {
                 if (_aperture)

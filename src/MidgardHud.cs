@@ -43,10 +43,10 @@ namespace PlayerMapLayers
 			if (!visible)
 				return;
 			// Reserve 3 feeds the rage ring drawn over the life globe.
-			GaugeReserve purity = GaugeReserve.Read(3, player);
-			_life.Display(GaugeReserve.Read(0, player), purity);
-			_stamina.Display(GaugeReserve.Read(1, player), default);
-			GaugeReserve eitr = GaugeReserve.Read(2, player);
+			GaugeReserve rage = GaugeReserve.Read(GaugeReserve.Adrenaline, player);
+			_life.Display(GaugeReserve.Read(GaugeReserve.Health, player), rage);
+			_stamina.Display(GaugeReserve.Read(GaugeReserve.Stamina, player), default);
+			GaugeReserve eitr = GaugeReserve.Read(GaugeReserve.Eitr, player);
 			_eitr.Display(eitr, default, showEitr: EitrFlask.Visible(player, eitr));
 		}
 
@@ -198,7 +198,7 @@ namespace PlayerMapLayers
 						? new(life ? 0f : 1f, 0f, life ? 1f : -1f, 1f) : socket;
 					// Example: fill 162 wide gives 162 × .365 / .3125 ≈ 189.2 for Aesir, or ≈
 					// 176.0 otherwise.
-					float diameter = _fill.rectTransform.rect.width * .365f / (aesir ? .3125f : .3359375f);
+					float diameter = _fill.rectTransform.rect.width * MidgardGraphic.GlassRadius / (aesir ? .3125f : MidgardGraphic.GlassInTile);
 					_figure.rectTransform.anchorMin = _figure.rectTransform.anchorMax = new(.5f, .5f);
 					_figure.rectTransform.sizeDelta = Vector2.one * diameter;
 					_figure.rectTransform.anchoredPosition = aesir ? Vector2.zero
