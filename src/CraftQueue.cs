@@ -221,7 +221,7 @@ internal static class CraftQueue
             // current owner, item and stack before it goes into the planned player slot.
             if (!CraftChests.Eligible(chest, _player) || !chest.IsOwner() ||
                 !inventory.ContainsItem(move.Item) || move.Item.m_stack < move.Amount ||
-                !((Humanoid)_player).GetInventory().MoveItemToThis(inventory, move.Item, move.Amount, move.Into.x, move.Into.y))
+                !_player.GetInventory().MoveItemToThis(inventory, move.Item, move.Amount, move.Into.x, move.Into.y))
             {
                 Stop(L10n.Pick("Chest contents changed", "Le contenu du coffre a changé"));
                 return;
@@ -294,7 +294,7 @@ internal static class CraftQueue
         if (!_crafting || _crafting != recipe || !_player || _player != Player.m_localPlayer ||
             _player.GetCurrentCraftingStation() != _station || !_player.RequiredCraftingStation(recipe, 1, true) ||
             (recipe.GetRequiredStation(1) && (!_station || !_station.CheckUsable(_player, false))) ||
-            (recipe.m_requireOnlyOneIngredient && _player.GetFirstRequiredItem(((Humanoid)_player).GetInventory(), recipe, 1, out _, out _, _quantity) == null))
+            (recipe.m_requireOnlyOneIngredient && _player.GetFirstRequiredItem(_player.GetInventory(), recipe, 1, out _, out _, _quantity) == null))
         {
             Stop(L10n.Pick("Crafting interrupted", "Fabrication interrompue"));
             return false;
@@ -326,7 +326,7 @@ internal static class CraftQueue
     /// </summary>
     internal static void Produced(Inventory inventory, string prefab, ItemDrop.ItemData item)
     {
-        if (_completing && item != null && _player && ((Humanoid)_player).GetInventory() == inventory &&
+        if (_completing && item != null && _player && _player.GetInventory() == inventory &&
             _crafting.m_item.name == prefab)
             _produced = true;
     }
