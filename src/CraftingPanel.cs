@@ -391,16 +391,16 @@ internal sealed class CraftPlan
             quality = found;
             // The part of the need the bag lacks at this quality is pulled from chests. For
             // example, 10 needed with 4 in the bag means 6 moves.
-            int fromBag = needed - Count(_bag, name, found);
+            int fromChests = needed - Count(_bag, name, found);
             foreach (var stack in _stock)
             {
-                if (fromBag <= 0) break;
+                if (fromChests <= 0) break;
                 if (stack.Count == 0 || stack.Item.m_shared.m_name != name || stack.Item.m_quality != found
                     || stack.Item.m_worldLevel < Game.m_worldLevel) continue;
-                int move = Math.Min(stack.Count, fromBag);
+                int move = Math.Min(stack.Count, fromChests);
                 if (!Place(stack.Item, move, stack.Chest, row)) { Fail(Space); complete = false; break; }
                 stack.Count -= move;
-                fromBag -= move;
+                fromChests -= move;
             }
         }
         row.Output = recipe.m_amount * quantity;
