@@ -84,9 +84,9 @@ internal sealed class CraftButtonCaption : MonoBehaviour
     {
         if (!_text) return;
         bool ready = _button.IsInteractable();
-        var enabled = ready ? _normal : _disabled;
+        var native = ready ? _normal : _disabled;
         var palette = WindowAppearance.Palette;
-        var color = enabled;
+        var color = native;
         if (_menuText is { } menu)
         {
             color = menu;
@@ -99,7 +99,7 @@ internal sealed class CraftButtonCaption : MonoBehaviour
             color = WindowAppearance.Ink(palette);
             if (!ready) color = Color.Lerp(color, Color.gray, .3f);
             // The palette ink keeps the alpha of the button's native colour.
-            color.a = enabled.a;
+            color.a = native.a;
         }
         // Assigning only on change avoids marking the text dirty every frame.
         if (_text.color != color) _text.color = color;
