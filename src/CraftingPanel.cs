@@ -349,15 +349,15 @@ internal sealed class CraftPlan
         {
             // Prefer an ingredient the bag alone covers, then one the bag plus chests cover, and
             // otherwise the first listed, which then fails as missing.
-            var cost = row.Costs.FirstOrDefault(r => Take(r, false) > 0)
-                ?? row.Costs.FirstOrDefault(r => Take(r, true) > 0)
+            var cost = row.Costs.FirstOrDefault(r => CoveringQuality(r, false) > 0)
+                ?? row.Costs.FirstOrDefault(r => CoveringQuality(r, true) > 0)
                 ?? row.Costs.FirstOrDefault();
             if (cost == null) { Fail(Missing); return false; }
             row.Costs = new[] { cost };
         }
         int quality = 1;
         bool complete = true;
-        int Take(Piece.Requirement r, bool chest)
+        int CoveringQuality(Piece.Requirement r, bool chest)
         {
             string name = r.m_resItem.m_itemData.m_shared.m_name;
             // Returns the lowest quality whose stacks alone meet the need, or 0 when none does.
@@ -385,8 +385,8 @@ internal sealed class CraftPlan
                 }
                 continue;
             }
-            int found = Take(requirement, false);
-            if (found == 0) found = Take(requirement, true);
+            int found = CoveringQuality(requirement, false);
+            if (found == 0) found = CoveringQuality(requirement, true);
             if (found == 0) { Fail(Missing + " · " + Localization.instance.Localize(name)); complete = false; continue; }
             quality = found;
             // The part of the need the bag lacks at this quality is pulled from chests. For
