@@ -354,20 +354,20 @@ sealed class CraftingWindow : MonoBehaviour
 
   void UpdatePageAppearance()
   {
-    RectTransform page = _gui.m_crafting;
-    Vector2 toCrafting(Vector3 point) => page.InverseTransformPoint(point);
+    RectTransform crafting = _gui.m_crafting;
+    Vector2 toCrafting(Vector3 point) => crafting.InverseTransformPoint(point);
     Vector2 listMin = toCrafting(_list.TransformPoint(_list.rect.min));
     Vector2 detailsMax = toCrafting(_recipeDetail.TransformPoint(_recipeDetail.rect.max));
     Vector2 detailsMin = toCrafting(_recipeDetail.TransformPoint(_recipeDetail.rect.min));
     // The page spans from the list's left edge and the lower of the list and detail bottoms up to
     // the detail pane's top-right corner, covering both native panes.
     Vector2 margin = new(listMin.x, Mathf.Min(detailsMin.y, listMin.y));
-    Vector2 inside = detailsMax - page.rect.max;
+    Vector2 inside = detailsMax - crafting.rect.max;
     // Offsets are written only when they move by more than a tiny epsilon, so this per-frame call
     // does not dirty the layout every frame.
-    if ((_page.offsetMin - (margin - page.rect.min)).sqrMagnitude > 1e-4f)
+    if ((_page.offsetMin - (margin - crafting.rect.min)).sqrMagnitude > 1e-4f)
     {
-      _page.offsetMin = margin - page.rect.min;
+      _page.offsetMin = margin - crafting.rect.min;
     }
 
     if ((_page.offsetMax - inside).sqrMagnitude > 1e-4f)
