@@ -1599,9 +1599,8 @@ sealed class CraftingWindow : MonoBehaviour
         60 + i / 2 * 29, pairWidth, 26);
     }
 
-    int type = _types.Count;
     // Rounded up, so an odd type count still gets its last row. For example, 5 types give 3 rows.
-    int rows = (type + 1) / 2;
+    int rows = (_types.Count + 1) / 2;
     _filterRows.sizeDelta = new(0, 60 + rows * 29);
   }
 
