@@ -84,9 +84,9 @@ internal sealed class CraftButtonCaption : MonoBehaviour
     {
         if (!_text) return;
         bool ready = _button.IsInteractable();
-        var enabled = ready ? _normal : _disabled;
+        var native = ready ? _normal : _disabled;
         var palette = WindowAppearance.Palette;
-        var color = enabled;
+        var color = native;
         if (_menuText is { } menu)
         {
             color = menu;
@@ -99,7 +99,7 @@ internal sealed class CraftButtonCaption : MonoBehaviour
             color = WindowAppearance.Ink(palette);
             if (!ready) color = Color.Lerp(color, Color.gray, .3f);
             // The palette ink keeps the alpha of the button's native colour.
-            color.a = enabled.a;
+            color.a = native.a;
         }
         // Assigning only on change avoids marking the text dirty every frame.
         if (_text.color != color) _text.color = color;
@@ -349,15 +349,15 @@ internal sealed class CraftPlan
         {
             // Prefer an ingredient the bag alone covers, then one the bag plus chests cover, and
             // otherwise the first listed, which then fails as missing.
-            var cost = row.Costs.FirstOrDefault(r => Take(r, false) > 0)
-                ?? row.Costs.FirstOrDefault(r => Take(r, true) > 0)
+            var cost = row.Costs.FirstOrDefault(r => CoveringQuality(r, false) > 0)
+                ?? row.Costs.FirstOrDefault(r => CoveringQuality(r, true) > 0)
                 ?? row.Costs.FirstOrDefault();
             if (cost == null) { Fail(Missing); return false; }
             row.Costs = new[] { cost };
         }
         int quality = 1;
         bool complete = true;
-        int Take(Piece.Requirement r, bool chest)
+        int CoveringQuality(Piece.Requirement r, bool chest)
         {
             string name = r.m_resItem.m_itemData.m_shared.m_name;
             // Returns the lowest quality whose stacks alone meet the need, or 0 when none does.
@@ -385,22 +385,22 @@ internal sealed class CraftPlan
                 }
                 continue;
             }
-            int found = Take(requirement, false);
-            if (found == 0) found = Take(requirement, true);
+            int found = CoveringQuality(requirement, false);
+            if (found == 0) found = CoveringQuality(requirement, true);
             if (found == 0) { Fail(Missing + " · " + Localization.instance.Localize(name)); complete = false; continue; }
             quality = found;
             // The part of the need the bag lacks at this quality is pulled from chests. For
             // example, 10 needed with 4 in the bag means 6 moves.
-            int fromBag = needed - Count(_bag, name, found);
+            int fromChests = needed - Count(_bag, name, found);
             foreach (var stack in _stock)
             {
-                if (fromBag <= 0) break;
+                if (fromChests <= 0) break;
                 if (stack.Count == 0 || stack.Item.m_shared.m_name != name || stack.Item.m_quality != found
                     || stack.Item.m_worldLevel < Game.m_worldLevel) continue;
-                int move = Math.Min(stack.Count, fromBag);
+                int move = Math.Min(stack.Count, fromChests);
                 if (!Place(stack.Item, move, stack.Chest, row)) { Fail(Space); complete = false; break; }
                 stack.Count -= move;
-                fromBag -= move;
+                fromChests -= move;
             }
         }
         row.Output = recipe.m_amount * quantity;
