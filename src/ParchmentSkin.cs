@@ -31,7 +31,7 @@ namespace PlayerMapLayers
 
             Color ink = new Color(0.16f, 0.10f, 0.06f, 1f);
             Color mutedInk = new Color(0.28f, 0.20f, 0.13f, 1f);
-            Color parchmentText = WindowAppearance.Foreground(WindowAppearance.Archive);
+            Color parchmentText = WindowAppearance.Foreground(WindowAppearance.ParchmentPalette);
             ApplyAllStates(_skin.window, windowTexture, ink);
             _skin.window.border = new RectOffset(9, 9, 24, 9);
             _skin.window.padding = new RectOffset(9, 9, 25, 10);

@@ -13,7 +13,7 @@ namespace PlayerMapLayers
         /// </summary>
         private const int FirstGauge = 6;
         // The parchment palette id.
-        internal const int Archive = (int)PanelTheme.Parchment;
+        internal const int ParchmentPalette = (int)PanelTheme.Parchment;
 
         // 0 = vanilla; themes until FirstGauge; then one palette per gauge motif. Palettes
         // above 99 carry a gauge's own colours - metal bezel, sheet, readouts - that a
