@@ -51,7 +51,7 @@ namespace PlayerMapLayers
 
         // Palette 1 puts cream letters on its buttons; all others use white.
         internal static Color Foreground(int id) =>
-            id == 1 ? new Color(0.96f, 0.88f, 0.68f) : Color.white;
+            id == ParchmentPalette ? new Color(0.96f, 0.88f, 0.68f) : Color.white;
 
         /// <summary>
         /// Ids below 100 without a case, Forge among them, share the last colour.
@@ -145,7 +145,7 @@ namespace PlayerMapLayers
             int id = Palette;
             // Palette 1 always uses parchment; palette 0 uses it only for the map, and only when
             // that option is on.
-            if (id == 1 || (map && id == 0 && Plugin.UseParchmentTheme.Value))
+            if (id == ParchmentPalette || (map && id == 0 && Plugin.UseParchmentTheme.Value))
             {
                 return ParchmentSkin.Get(original);
             }
@@ -354,7 +354,7 @@ namespace PlayerMapLayers
                     GUILayout.BeginHorizontal();
                     // Buttons stop after the 6 plain themes plus one per gauge palette; later
                     // values get none.
-                    for (int column = 0; column < 3 && start + column < HudThemeSet.All.Length + 6; column++)
+                    for (int column = 0; column < 3 && start + column < HudThemeSet.All.Length + FirstGauge; column++)
                     {
                         PanelTheme theme = (PanelTheme)(start + column);
                         if (GUILayout.Toggle(entry.Value == theme, Name(theme), GUI.skin.button))
