@@ -299,9 +299,9 @@ namespace PlayerMapLayers
 
         internal static void ApplyImage(Image img)
         {
-            Sprite image = img.sprite;
-            Sprite art = Artwork(img, image);
-            if (art != image) img.sprite = art;
+            Sprite sprite = img.sprite;
+            Sprite art = Artwork(img, sprite);
+            if (art != sprite) img.sprite = art;
             Sprite over = Override(img);
             art = Artwork(img, over);
             if (art != over) img.overrideSprite = art;
@@ -310,7 +310,7 @@ namespace PlayerMapLayers
                 Tint(img, owned);
                 return;
             }
-            if (!image || image.name != "UISprite" && image.name != "Background" ||
+            if (!sprite || sprite.name != "UISprite" && sprite.name != "Background" ||
                 !OnGameScreen(img)) return;
             // A scrollbar takes precedence over an enclosing slider.
             var scroll = img.GetComponentInParent<Scrollbar>(true);
