@@ -148,8 +148,8 @@ namespace PlayerMapLayers {
                 // -1 copies the first original palette into every slot instead of building a
                 // themed one.
                 var themed = next < 0 ? _originalColors.GetValue(0) : _containerPalette.Invoke(new object[] {
-                    Rgb((Color32)Color.Lerp(body, Color.black, .4f)), Rgb(ink), Rgb(body), Rgb(hover), Rgb(disabled),
-                    Rgb(ink), Rgb(hover), Rgb((Color32)Color.Lerp(ink, Color.white, .72f)), Rgb((Color32)Color.Lerp(ink, Color.white, .26f))
+                    Rgb(Color.Lerp(body, Color.black, .4f)), Rgb(ink), Rgb(body), Rgb(hover), Rgb(disabled),
+                    Rgb(ink), Rgb(hover), Rgb(Color.Lerp(ink, Color.white, .72f)), Rgb(Color.Lerp(ink, Color.white, .26f))
                 });
                 for (var i = 0; i < _containerColors.Length; i++) _containerColors.SetValue(themed, i);
             }
