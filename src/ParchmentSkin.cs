@@ -117,8 +117,7 @@ namespace PlayerMapLayers
                     // Distance to the nearest edge. In a 40x24 button with border 3, column 0 or 1
                     // is outer, column 2 is rim, and column 3 onward is grained center.
                     int distance = Math.Min(Math.Min(x, width - 1 - x), Math.Min(y, height - 1 - y));
-                    Color32 value = distance < 2 ? outer : distance < border ? rim : Grain(center, x, y);
-                    pixels[y * width + x] = value;
+                    pixels[y * width + x] = distance < 2 ? outer : distance < border ? rim : Grain(center, x, y);
                 }
             }
             texture.SetPixels32(pixels);
