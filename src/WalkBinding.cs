@@ -88,11 +88,11 @@ namespace PlayerMapLayers
             {
                 return;
             }
-            string cPath = walk.GetActionPath(true);
+            string walkPath = walk.GetActionPath(true);
             string chosen = NavigationSettings.AutoWalkPath.Value;
             // Walk moves only off c or off the key this code saved earlier; any other path is a
             // user choice and stays.
-            if (!PhysicalC(cPath) && (string.IsNullOrEmpty(chosen) || !Same(cPath, chosen)))
+            if (!PhysicalC(walkPath) && (string.IsNullOrEmpty(chosen) || !Same(walkPath, chosen)))
             {
                 return;
             }
@@ -226,7 +226,7 @@ namespace PlayerMapLayers
             }
 
             // Rebind and save only on change, so an unchanged result writes nothing.
-            if (!Same(cPath, safe))
+            if (!Same(walkPath, safe))
             {
                 walk.Rebind(safe);
             }
