@@ -35,11 +35,11 @@ internal sealed class CharacterTabGraphic : HudStyleGraphic
         v.Clear();
         Rect r = rectTransform.rect;
         Vector2 c = r.center;
-        Color32 navy = new(38, 33, 29, 244);
-        Color frame = Color.Lerp(navy, _metal, 0.52f);
+        Color32 fill = new(38, 33, 29, 244);
+        Color frame = Color.Lerp(fill, _metal, 0.52f);
         Quad(v, new Vector2(r.xMin, r.yMin), new Vector2(r.xMax, r.yMin), new Vector2(r.xMax, r.yMax), new Vector2(r.xMin, r.yMax), frame, _metal);
         // Inset by 1 unit on each side, leaving a 1-unit frame border.
-        Quad(v, r.min + Vector2.one, new Vector2(r.xMax - 1f, r.yMin + 1f), r.max - Vector2.one, new Vector2(r.xMin + 1f, r.yMax - 1f), navy, navy);
+        Quad(v, r.min + Vector2.one, new Vector2(r.xMax - 1f, r.yMin + 1f), r.max - Vector2.one, new Vector2(r.xMin + 1f, r.yMax - 1f), fill, fill);
         // Flips the chevron horizontally: closed points toward +x, open toward -x.
         float dir = _open ? -1 : 1;
         Line(v, c + new Vector2(-3f * dir, 5f), c + new Vector2(3f * dir, 0f), 2.6f, _metal);
