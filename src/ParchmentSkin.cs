@@ -31,7 +31,7 @@ namespace PlayerMapLayers
 
             Color ink = new Color(0.16f, 0.10f, 0.06f, 1f);
             Color mutedInk = new Color(0.28f, 0.20f, 0.13f, 1f);
-            Color parchmentText = WindowAppearance.Foreground(WindowAppearance.Archive);
+            Color parchmentText = WindowAppearance.Foreground(WindowAppearance.ParchmentPalette);
             ApplyAllStates(_skin.window, windowTexture, ink);
             _skin.window.border = new RectOffset(9, 9, 24, 9);
             _skin.window.padding = new RectOffset(9, 9, 25, 10);
@@ -117,8 +117,7 @@ namespace PlayerMapLayers
                     // Distance to the nearest edge. In a 40x24 button with border 3, column 0 or 1
                     // is outer, column 2 is rim, and column 3 onward is grained center.
                     int distance = Math.Min(Math.Min(x, width - 1 - x), Math.Min(y, height - 1 - y));
-                    Color32 value = distance < 2 ? outer : distance < border ? rim : Grain(center, x, y);
-                    pixels[y * width + x] = value;
+                    pixels[y * width + x] = distance < 2 ? outer : distance < border ? rim : Grain(center, x, y);
                 }
             }
             texture.SetPixels32(pixels);
