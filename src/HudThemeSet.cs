@@ -91,7 +91,7 @@ namespace PlayerMapLayers
         }
 
         internal static int CurrentIndex =>
-            Index(HudStyleSettings.ModelFor(0), HudStyleSettings.Bars[0].Value,
+            Index(HudStyleSettings.ModelFor(GaugeReserve.Health), HudStyleSettings.Bars[GaugeReserve.Health].Value,
                 HudStyleSettings.Mount.Value);
 
         internal static HudThemeSet Current => All[CurrentIndex];

@@ -83,7 +83,7 @@ namespace PlayerMapLayers
             internal void Paint(Sprite sprite, string text, GaugeModel model, float remaining,
                 bool ready, bool cooldown = false)
             {
-                _frame.Configure(model, HudStyleSettings.Bars[0].Value, HudStyleSettings.Mount.Value,
+                _frame.Configure(model, HudStyleSettings.Bars[GaugeReserve.Health].Value, HudStyleSettings.Mount.Value,
                     remaining, sprite != null, ready, cooldown);
                 if (_icon.sprite != sprite) _icon.sprite = sprite;
                 if (_icon.enabled != (sprite != null)) _icon.enabled = sprite != null;
